@@ -1,0 +1,17 @@
+using Veldetix.Core;
+
+namespace Veldetix.Perception;
+
+/// <summary>
+/// v0.4.1 origin-tag touch-permission check (policy pura).
+/// </summary>
+public static class TouchPermissionPolicy
+{
+    public static TouchDecision Check(OriginTag origin) => origin switch
+    {
+        OriginTag.Frozen => TouchDecision.Denied,
+        OriginTag.AiCreated => TouchDecision.Allowed,
+        OriginTag.Speculative => TouchDecision.Allowed,
+        _ => TouchDecision.RequiresApproval,
+    };
+}
