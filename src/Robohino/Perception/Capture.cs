@@ -95,7 +95,7 @@ public static class Capture
         int top = b.Top;
         using var g = Graphics.FromImage(bmp);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        using var font = new Font("Consolas", 8f);
+        using var font = new System.Drawing.Font("Consolas", 8f);
         foreach (var rec in map.All)
         {
             var color = OriginColor(rec.Origin);

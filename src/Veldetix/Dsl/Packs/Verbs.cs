@@ -420,7 +420,7 @@ namespace Veldetix.Dsl
                         if (map.TryGet(hit, out var rec))
                         {
                             bool conflict = TouchPermissionPolicy.Check(rec.Origin) !=
-                                Veldetix.Perception.TouchPermission.Forbidden;
+                                Veldetix.Perception.TouchDecision.Denied;
                             hits.Add(new Dictionary<string, object?>
                             {
                                 ["id"] = hit.ToString(),
