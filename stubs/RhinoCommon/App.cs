@@ -201,6 +201,13 @@ namespace Rhino.Commands
     {
         private static readonly Dictionary<string, Command> ByName = new(StringComparer.OrdinalIgnoreCase);
 
+        // The stand-in's own built-in commands (Top, Import, ...) are registered at first use.
+        static Command()
+        {
+            foreach (var t in typeof(Command).Assembly.GetTypes().Where(t => !t.IsAbstract && typeof(Command).IsAssignableFrom(t)))
+                Register((Command)Activator.CreateInstance(t, true));
+        }
+
         public abstract string EnglishName { get; }
         protected abstract Result RunCommand(RhinoDoc doc, RunMode mode);
 

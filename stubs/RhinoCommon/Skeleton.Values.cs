@@ -23,7 +23,13 @@ namespace Rhino.Geometry {
     public partial struct Cone { }
     public partial struct Ray3d { }
     public partial class RTree { }
-    public abstract partial class GeometryBase { }
+    public abstract partial class GeometryBase {
+        /// <summary>A deep copy.</summary>
+        public abstract GeometryBase Duplicate();
+        public abstract bool Transform(Transform xform);
+        public abstract BoundingBox GetBoundingBox(bool accurate);
+        public virtual bool IsValid => true;
+    }
     public partial class Point : GeometryBase { }
     public partial class PointCloud : GeometryBase { }
 }
