@@ -1,4 +1,5 @@
 // Stand-in for RhinoCommon (a CAD system's SDK; not served): meshes, SubD and space morphs.
+// Members live in Geometry/Mesh*.cs and Geometry/Morph*.cs.
 namespace Rhino.Geometry {
     public partial class Mesh : GeometryBase { }
     public partial struct MeshFace { }
@@ -7,7 +8,7 @@ namespace Rhino.Geometry {
     public partial class SubD : GeometryBase { }
     public partial class SubDToBrepOptions { }
     public abstract partial class SpaceMorph { }
-    public enum SmoothingCoordinateSystem { }
+    public enum SmoothingCoordinateSystem { World, Object, CPlane }
 }
 namespace Rhino.Geometry.Morphs {
     public partial class BendSpaceMorph : SpaceMorph { }
@@ -16,4 +17,3 @@ namespace Rhino.Geometry.Morphs {
     public partial class FlowSpaceMorph : SpaceMorph { }
     public partial class StretchSpaceMorph : SpaceMorph { }
 }
-
