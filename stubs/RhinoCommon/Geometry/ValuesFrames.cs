@@ -6,14 +6,14 @@ namespace Rhino.Geometry
     public partial struct Interval
     {
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
-        public double T0 { get; set; }
-        public double T1 { get; set; }
+        internal double T0 { get; set; }
+        internal double T1 { get; set; }
         public double Min => Math.Min(T0, T1);
         public double Max => Math.Max(T0, T1);
         public double Mid => (T0 + T1) / 2.0;
         public double Length => T1 - T0;
         public double ParameterAt(double normalized) => (1 - normalized) * T0 + normalized * T1;
-        public double NormalizedParameterAt(double t) => T1 == T0 ? 0 : (t - T0) / (T1 - T0);
+        internal double NormalizedParameterAt(double t) => T1 == T0 ? 0 : (t - T0) / (T1 - T0);
         public override string ToString() => FormattableString.Invariant($"{T0},{T1}");
     }
 
@@ -54,16 +54,8 @@ namespace Rhino.Geometry
             }
         }
         public Point3d PointAt(double u, double v) => Origin + XAxis * u + YAxis * v;
-        public Point3d PointAt(double u, double v, double w) => Origin + XAxis * u + YAxis * v + ZAxis * w;
-        public Point3d ClosestPoint(Point3d p) { var d = p - Origin; return PointAt(d * XAxis, d * YAxis); }
-        public double DistanceTo(Point3d p) => (p - Origin) * ZAxis;
-        public bool Transform(Transform xf)
-        {
-            var o = xf * Origin;
-            var x = xf * (Origin + XAxis) - o; var y = xf * (Origin + YAxis) - o;
-            this = new Plane(o, x, y);
-            return IsValid;
-        }
+        internal Point3d PointAt(double u, double v, double w) => Origin + XAxis * u + YAxis * v + ZAxis * w;
+        internal Point3d ClosestPoint(Point3d p) { var d = p - Origin; return PointAt(d * XAxis, d * YAxis); }
         public override string ToString() => $"Origin={Origin} XAxis={XAxis}, YAxis={YAxis}, ZAxis={ZAxis}";
     }
 
@@ -99,7 +91,7 @@ namespace Rhino.Geometry
         }
 
         public static Transform Translation(Vector3d v) { var x = Identity; x.M03 = v.X; x.M13 = v.Y; x.M23 = v.Z; return x; }
-        public static Transform Translation(double dx, double dy, double dz) => Translation(new Vector3d(dx, dy, dz));
+        internal static Transform Translation(double dx, double dy, double dz) => Translation(new Vector3d(dx, dy, dz));
 
         /// <summary>Rotation by angle (radians, right hand) about the axis through center.</summary>
         public static Transform Rotation(double angle, Vector3d axis, Point3d center)
@@ -178,7 +170,7 @@ namespace Rhino.Geometry
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
         public BoundingBox(double minX, double minY, double minZ, double maxX, double maxY, double maxZ)
             : this(new Point3d(minX, minY, minZ), new Point3d(maxX, maxY, maxZ)) { }
-        public BoundingBox(IEnumerable<Point3d> points) : this()
+        internal BoundingBox(IEnumerable<Point3d> points) : this()
         {
             this = Empty;
             foreach (var p in points) Union(p);
@@ -186,18 +178,18 @@ namespace Rhino.Geometry
         public Point3d Min { get; set; }
         public Point3d Max { get; set; }
         public static BoundingBox Empty => new(1, 0, 0, -1, 0, 0);
-        public static BoundingBox Unset => new(Point3d.Unset, Point3d.Unset);
+        internal static BoundingBox Unset => new(Point3d.Unset, Point3d.Unset);
         public bool IsValid => Min.IsValid && Max.IsValid && Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
         public Point3d Center => (Min + Max) * 0.5;
-        public Vector3d Diagonal => Max - Min;
-        public double Volume => IsValid ? (Max.X - Min.X) * (Max.Y - Min.Y) * (Max.Z - Min.Z) : 0;
-        public bool Contains(Point3d p) => Contains(p, false);
-        public bool Contains(Point3d p, bool strict) => IsValid && (strict
+        internal Vector3d Diagonal => Max - Min;
+        internal double Volume => IsValid ? (Max.X - Min.X) * (Max.Y - Min.Y) * (Max.Z - Min.Z) : 0;
+        internal bool Contains(Point3d p) => Contains(p, false);
+        internal bool Contains(Point3d p, bool strict) => IsValid && (strict
             ? p.X > Min.X && p.X < Max.X && p.Y > Min.Y && p.Y < Max.Y && p.Z > Min.Z && p.Z < Max.Z
             : p.X >= Min.X && p.X <= Max.X && p.Y >= Min.Y && p.Y <= Max.Y && p.Z >= Min.Z && p.Z <= Max.Z);
-        public bool Contains(BoundingBox b) => b.IsValid && Contains(b.Min) && Contains(b.Max);
+        internal bool Contains(BoundingBox b) => b.IsValid && Contains(b.Min) && Contains(b.Max);
         public void Inflate(double amount) => Inflate(amount, amount, amount);
-        public void Inflate(double x, double y, double z)
+        internal void Inflate(double x, double y, double z)
         {
             if (!IsValid) return;
             Min = new Point3d(Min.X - x, Min.Y - y, Min.Z - z); Max = new Point3d(Max.X + x, Max.Y + y, Max.Z + z);
@@ -209,9 +201,9 @@ namespace Rhino.Geometry
             Min = new Point3d(Math.Min(Min.X, b.Min.X), Math.Min(Min.Y, b.Min.Y), Math.Min(Min.Z, b.Min.Z));
             Max = new Point3d(Math.Max(Max.X, b.Max.X), Math.Max(Max.Y, b.Max.Y), Math.Max(Max.Z, b.Max.Z));
         }
-        public void Union(Point3d p) => Union(new BoundingBox(p, p));
-        public static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
-        public static BoundingBox Intersection(BoundingBox a, BoundingBox b)
+        internal void Union(Point3d p) => Union(new BoundingBox(p, p));
+        internal static BoundingBox Union(BoundingBox a, BoundingBox b) { a.Union(b); return a; }
+        internal static BoundingBox Intersection(BoundingBox a, BoundingBox b)
         {
             if (!a.IsValid || !b.IsValid) return Empty;
             var r = new BoundingBox(Math.Max(a.Min.X, b.Min.X), Math.Max(a.Min.Y, b.Min.Y), Math.Max(a.Min.Z, b.Min.Z),

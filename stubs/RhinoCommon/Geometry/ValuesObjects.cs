@@ -44,11 +44,11 @@ namespace Rhino.Geometry
     public partial class PointCloud
     {
         internal readonly List<Point3d> Points = new();
-        public PointCloud() { }
-        public PointCloud(IEnumerable<Point3d> points) { Points.AddRange(points); }
-        public int Count => Points.Count;
-        public void Add(Point3d point) => Points.Add(point);
-        public Point3d[] GetPoints() => Points.ToArray();
+        internal PointCloud() { }
+        internal PointCloud(IEnumerable<Point3d> points) { Points.AddRange(points); }
+        internal int Count => Points.Count;
+        internal void Add(Point3d point) => Points.Add(point);
+        internal Point3d[] GetPoints() => Points.ToArray();
         public override GeometryBase Duplicate() => new PointCloud(Points);
         public override bool Transform(Transform xform) { for (int i = 0; i < Points.Count; i++) Points[i] = xform * Points[i]; return true; }
         public override BoundingBox GetBoundingBox(bool accurate) => Points.Count == 0 ? BoundingBox.Empty : new BoundingBox(Points);

@@ -5,7 +5,7 @@ namespace Rhino
     public static partial class RhinoMath
     {
         public const double ZeroTolerance = 2.3283064365386963e-10;
-        public const double UnsetValue = -1.23432101234321e+308;
+        internal const double UnsetValue = -1.23432101234321e+308;
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
     }
 }
@@ -27,13 +27,13 @@ namespace Rhino.Geometry
     public partial struct Point3d : IEquatable<Point3d>
     {
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Point3d(Vector3d v) : this(v.X, v.Y, v.Z) { }
+        internal Point3d(Vector3d v) : this(v.X, v.Y, v.Z) { }
         public double X { get; set; }
         public double Y { get; set; }
         public double Z { get; set; }
         public static Point3d Origin => new(0, 0, 0);
         public static Point3d Unset => new(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
-        public bool IsValid => X != RhinoMath.UnsetValue && Y != RhinoMath.UnsetValue && Z != RhinoMath.UnsetValue
+        internal bool IsValid => X != RhinoMath.UnsetValue && Y != RhinoMath.UnsetValue && Z != RhinoMath.UnsetValue
                                && double.IsFinite(X) && double.IsFinite(Y) && double.IsFinite(Z);
         public double DistanceTo(Point3d p) => (this - p).Length;
         public void Transform(Transform xf) => this = xf * this;
@@ -70,7 +70,6 @@ namespace Rhino.Geometry
         public float X { get; set; }
         public float Y { get; set; }
         public float Z { get; set; }
-        public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
     }
 
     public partial struct Point2d
@@ -90,17 +89,16 @@ namespace Rhino.Geometry
         public static Vector3d XAxis => new(1, 0, 0);
         public static Vector3d YAxis => new(0, 1, 0);
         public static Vector3d ZAxis => new(0, 0, 1);
-        public static Vector3d Zero => new(0, 0, 0);
-        public static Vector3d Unset => new(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
+        internal static Vector3d Zero => new(0, 0, 0);
+        internal static Vector3d Unset => new(RhinoMath.UnsetValue, RhinoMath.UnsetValue, RhinoMath.UnsetValue);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public bool IsValid => X != RhinoMath.UnsetValue && double.IsFinite(X) && double.IsFinite(Y) && double.IsFinite(Z);
+        internal bool IsValid => X != RhinoMath.UnsetValue && double.IsFinite(X) && double.IsFinite(Y) && double.IsFinite(Z);
         public bool Unitize()
         {
             var l = Length;
             if (!(l > 0) || !double.IsFinite(l)) return false;
             X /= l; Y /= l; Z /= l; return true;
         }
-        public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
         /// <summary>Rodrigues rotation about the axis through the origin.</summary>
         public bool Rotate(double angleRadians, Vector3d axis)
         {
@@ -108,7 +106,6 @@ namespace Rhino.Geometry
             this = Geometry.Transform.Rotation(angleRadians, axis, Point3d.Origin) * this;
             return true;
         }
-        public void Transform(Transform xf) => this = xf * this;
         public static Vector3d CrossProduct(Vector3d a, Vector3d b)
             => new(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static double VectorAngle(Vector3d a, Vector3d b)

@@ -8,24 +8,24 @@ namespace Rhino.Geometry
     public partial struct Line
     {
         public Line(Point3d from, Point3d to) { From = from; To = to; }
-        public Point3d From { get; set; }
-        public Point3d To { get; set; }
-        public double Length => From.DistanceTo(To);
-        public Vector3d Direction => To - From;
-        public Point3d PointAt(double t) => From + (To - From) * t;
+        internal Point3d From { get; set; }
+        internal Point3d To { get; set; }
+        internal double Length => From.DistanceTo(To);
+        internal Vector3d Direction => To - From;
+        internal Point3d PointAt(double t) => From + (To - From) * t;
     }
 
     public partial struct Circle
     {
         public Circle(Plane plane, double radius) { Plane = plane; Radius = radius; }
         public Circle(Point3d center, double radius) : this(new Plane(center, Vector3d.ZAxis), radius) { }
-        public Plane Plane { get; set; }
+        internal Plane Plane { get; set; }
         public double Radius { get; set; }
         public Point3d Center => Plane.Origin;
-        public Vector3d Normal => Plane.ZAxis;
-        public bool IsValid => Radius > 0 && Plane.IsValid;
-        public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
-        public Vector3d TangentAt(double t) { var v = Plane.XAxis * -Math.Sin(t) + Plane.YAxis * Math.Cos(t); v.Unitize(); return v; }
+        internal Vector3d Normal => Plane.ZAxis;
+        internal bool IsValid => Radius > 0 && Plane.IsValid;
+        internal Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
+        internal Vector3d TangentAt(double t) { var v = Plane.XAxis * -Math.Sin(t) + Plane.YAxis * Math.Cos(t); v.Unitize(); return v; }
         public NurbsCurve ToNurbsCurve() => Shapes.Nurbs(this);
     }
 
@@ -48,27 +48,27 @@ namespace Rhino.Geometry
             if (ang <= 0) ang += 2 * Math.PI;
             AngleDomain = new Interval(0, ang);
         }
-        public Plane Plane { get; set; }
-        public double Radius { get; set; }
-        public Interval AngleDomain { get; set; }
-        public Point3d Center => Plane.Origin;
-        public double Angle => AngleDomain.Length;
-        public bool IsValid => Radius > 0 && Plane.IsValid && Angle > 0 && Angle <= 2 * Math.PI + RhinoMath.ZeroTolerance;
-        public bool IsCircle => Math.Abs(Angle - 2 * Math.PI) <= RhinoMath.ZeroTolerance;
-        public double Length => Math.Abs(Angle * Radius);
-        public Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
-        public Point3d StartPoint => PointAt(AngleDomain.T0);
-        public Point3d MidPoint => PointAt(AngleDomain.Mid);
-        public Point3d EndPoint => PointAt(AngleDomain.T1);
+        internal Plane Plane { get; set; }
+        internal double Radius { get; set; }
+        internal Interval AngleDomain { get; set; }
+        internal Point3d Center => Plane.Origin;
+        internal double Angle => AngleDomain.Length;
+        internal bool IsValid => Radius > 0 && Plane.IsValid && Angle > 0 && Angle <= 2 * Math.PI + RhinoMath.ZeroTolerance;
+        internal bool IsCircle => Math.Abs(Angle - 2 * Math.PI) <= RhinoMath.ZeroTolerance;
+        internal double Length => Math.Abs(Angle * Radius);
+        internal Point3d PointAt(double t) => Plane.PointAt(Radius * Math.Cos(t), Radius * Math.Sin(t));
+        internal Point3d StartPoint => PointAt(AngleDomain.T0);
+        internal Point3d MidPoint => PointAt(AngleDomain.Mid);
+        internal Point3d EndPoint => PointAt(AngleDomain.T1);
         public NurbsCurve ToNurbsCurve() => Shapes.Nurbs(this);
     }
 
     public partial struct Ellipse
     {
         public Ellipse(Plane plane, double radius1, double radius2) { Plane = plane; Radius1 = radius1; Radius2 = radius2; }
-        public Plane Plane { get; set; }
-        public double Radius1 { get; set; }
-        public double Radius2 { get; set; }
+        internal Plane Plane { get; set; }
+        internal double Radius1 { get; set; }
+        internal double Radius2 { get; set; }
         public NurbsCurve ToNurbsCurve()
         {
             var pl = new Polyline();
@@ -85,9 +85,9 @@ namespace Rhino.Geometry
     {
         public Polyline() { }
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
-        public bool IsValid => Count >= 2;
-        public bool IsClosed => Count > 2 && this[0].DistanceTo(this[Count - 1]) <= RhinoMath.ZeroTolerance;
-        public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
+        internal bool IsValid => Count >= 2;
+        internal bool IsClosed => Count > 2 && this[0].DistanceTo(this[Count - 1]) <= RhinoMath.ZeroTolerance;
+        internal double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
         public PolylineCurve ToPolylineCurve() => Shapes.Curve(this);
         public NurbsCurve ToNurbsCurve() => Shapes.Nurbs(this);
     }
@@ -95,12 +95,12 @@ namespace Rhino.Geometry
     public partial struct Rectangle3d
     {
         public Rectangle3d(Plane plane, double width, double height) { Plane = plane; X = new Interval(0, width); Y = new Interval(0, height); }
-        public Plane Plane { get; set; }
-        public Interval X { get; set; }
-        public Interval Y { get; set; }
-        public double Width => Math.Abs(X.Length);
-        public double Height => Math.Abs(Y.Length);
-        public Point3d Corner(int index) => index switch
+        internal Plane Plane { get; set; }
+        internal Interval X { get; set; }
+        internal Interval Y { get; set; }
+        internal double Width => Math.Abs(X.Length);
+        internal double Height => Math.Abs(Y.Length);
+        internal Point3d Corner(int index) => index switch
         {
             0 => Plane.PointAt(X.T0, Y.T0), 1 => Plane.PointAt(X.T1, Y.T0), 2 => Plane.PointAt(X.T1, Y.T1), _ => Plane.PointAt(X.T0, Y.T1),
         };
@@ -110,10 +110,10 @@ namespace Rhino.Geometry
     public partial struct Sphere
     {
         public Sphere(Point3d center, double radius) { EquatorialPlane = new Plane(center, Vector3d.ZAxis); Radius = radius; }
-        public Plane EquatorialPlane { get; set; }
-        public double Radius { get; set; }
-        public Point3d Center => EquatorialPlane.Origin;
-        public bool IsValid => Radius > 0 && EquatorialPlane.IsValid;
+        internal Plane EquatorialPlane { get; set; }
+        internal double Radius { get; set; }
+        internal Point3d Center => EquatorialPlane.Origin;
+        internal bool IsValid => Radius > 0 && EquatorialPlane.IsValid;
         public Brep ToBrep()
         {
             var p = EquatorialPlane;
@@ -125,14 +125,14 @@ namespace Rhino.Geometry
     public partial struct Box
     {
         public Box(Plane basePlane, Interval xSize, Interval ySize, Interval zSize) { Plane = basePlane; X = xSize; Y = ySize; Z = zSize; }
-        public Plane Plane { get; set; }
-        public Interval X { get; set; }
-        public Interval Y { get; set; }
-        public Interval Z { get; set; }
-        public Point3d Center => Plane.PointAt(X.Mid, Y.Mid, Z.Mid);
-        public double Volume => Math.Abs(X.Length * Y.Length * Z.Length);
-        public bool IsValid => Plane.IsValid && X.Length != 0 && Y.Length != 0 && Z.Length != 0;
-        public Point3d[] GetCorners() { var pl = Plane; return new BoundingBox(X.Min, Y.Min, Z.Min, X.Max, Y.Max, Z.Max).GetCorners().Select(c => pl.PointAt(c.X, c.Y, c.Z)).ToArray(); }
+        internal Plane Plane { get; set; }
+        internal Interval X { get; set; }
+        internal Interval Y { get; set; }
+        internal Interval Z { get; set; }
+        internal Point3d Center => Plane.PointAt(X.Mid, Y.Mid, Z.Mid);
+        internal double Volume => Math.Abs(X.Length * Y.Length * Z.Length);
+        internal bool IsValid => Plane.IsValid && X.Length != 0 && Y.Length != 0 && Z.Length != 0;
+        internal Point3d[] GetCorners() { var pl = Plane; return new BoundingBox(X.Min, Y.Min, Z.Min, X.Max, Y.Max, Z.Max).GetCorners().Select(c => pl.PointAt(c.X, c.Y, c.Z)).ToArray(); }
         public Brep ToBrep()
         {
             var b = Shapes.Box(new BoundingBox(X.Min, Y.Min, Z.Min, X.Max, Y.Max, Z.Max));
@@ -144,12 +144,12 @@ namespace Rhino.Geometry
     public partial struct Cylinder
     {
         public Cylinder(Circle baseCircle, double height) { BasePlane = baseCircle.Plane; Radius = baseCircle.Radius; Height1 = 0; Height2 = height; }
-        public Plane BasePlane { get; set; }
-        public double Radius { get; set; }
-        public double Height1 { get; set; }
-        public double Height2 { get; set; }
-        public double TotalHeight => Height2 - Height1;
-        public bool IsValid => Radius > 0 && BasePlane.IsValid && TotalHeight != 0;
+        internal Plane BasePlane { get; set; }
+        internal double Radius { get; set; }
+        internal double Height1 { get; set; }
+        internal double Height2 { get; set; }
+        internal double TotalHeight => Height2 - Height1;
+        internal bool IsValid => Radius > 0 && BasePlane.IsValid && TotalHeight != 0;
         public Brep ToBrep(bool capBottom, bool capTop)
         {
             var p = BasePlane;
@@ -166,12 +166,12 @@ namespace Rhino.Geometry
     public partial struct Cone
     {
         public Cone(Plane plane, double height, double radius) { Plane = plane; Height = height; Radius = radius; }
-        public Plane Plane { get; set; }
-        public double Height { get; set; }
-        public double Radius { get; set; }
-        public Point3d ApexPoint => Plane.Origin;
-        public Point3d BasePoint => Plane.Origin + Plane.ZAxis * Height;
-        public bool IsValid => Plane.IsValid && Height != 0 && Radius > 0;
+        internal Plane Plane { get; set; }
+        internal double Height { get; set; }
+        internal double Radius { get; set; }
+        internal Point3d ApexPoint => Plane.Origin;
+        internal Point3d BasePoint => Plane.Origin + Plane.ZAxis * Height;
+        internal bool IsValid => Plane.IsValid && Height != 0 && Radius > 0;
         public Brep ToBrep(bool capBottom)
         {
             var prof = new Polyline { ApexPoint, Plane.PointAt(Radius, 0, Height) };
@@ -183,9 +183,9 @@ namespace Rhino.Geometry
     public partial struct Ray3d
     {
         public Ray3d(Point3d position, Vector3d direction) { Position = position; Direction = direction; }
-        public Point3d Position { get; set; }
-        public Vector3d Direction { get; set; }
-        public Point3d PointAt(double t) => Position + Direction * t;
+        internal Point3d Position { get; set; }
+        internal Vector3d Direction { get; set; }
+        internal Point3d PointAt(double t) => Position + Direction * t;
     }
 
     // The hand-over to the curve and brep stand-ins (wired once those land).
