@@ -15,10 +15,10 @@ namespace Rhino.Display
     public partial struct Color4f
     {
         public Color4f(float r, float g, float b, float a) { R = r; G = g; B = b; A = a; }
-        public float R { get; set; }
-        public float G { get; set; }
-        public float B { get; set; }
-        public float A { get; set; }
+        internal float R { get; set; }
+        internal float G { get; set; }
+        internal float B { get; set; }
+        internal float A { get; set; }
     }
 }
 
@@ -75,8 +75,8 @@ namespace Rhino.Geometry
     public partial struct Point2d
     {
         public Point2d(double x, double y) { X = x; Y = y; }
-        public double X { get; set; }
-        public double Y { get; set; }
+        internal double X { get; set; }
+        internal double Y { get; set; }
     }
 
     public partial struct Vector3d : IEquatable<Vector3d>
