@@ -11,7 +11,7 @@ namespace Veldetix.Spatial
     internal abstract class SolidField
     {
         public abstract bool IsClosedSolid { get; }
-        public abstract bool Inside(Point3d p, double tol, bool strict);
+        public abstract bool Inside(Point3d p, double tol = Predicates3D.DefaultTol, bool strict = false);
         public abstract Point3d Closest(Point3d p);
         public abstract IEnumerable<Point3d> Seeds();
         public abstract List<Point3d> SurfaceSamples();

@@ -282,7 +282,7 @@ namespace Veldetix.Spatial
         /// vincolata, fino a maxCount o raggio &lt; minRadius.
         /// Ogni sfera piazzata viene aggiunta al pool di esclusione per la successiva.
         /// </summary>
-        public static List<(Point3d center, double radius)> PackSpheres(
+        public static List<(Point3d Center, double Radius)> PackSpheres(
             Brep solid,
             IReadOnlyList<Brep> brepExcl,
             int maxCount,
@@ -294,7 +294,7 @@ namespace Veldetix.Spatial
             return PackSpheres(new BrepField(solid), WrapAll(brepExcl), maxCount, clearance, minRadius, grid, starts);
         }
 
-        internal static List<(Point3d center, double radius)> PackSpheres(
+        internal static List<(Point3d Center, double Radius)> PackSpheres(
             SolidField solid,
             IReadOnlyList<SolidField> excl,
             int maxCount,
@@ -319,7 +319,7 @@ namespace Veldetix.Spatial
         /// ordinate per distanza crescente e al massimo maxPairs; le coppie la cui
         /// distanza tra BBox supera la peggiore già trovata vengono scartate.
         /// </summary>
-        public static List<(int ia, int ib, double gap, Point3d pa, Point3d pb)> EdgeGapPairs(
+        public static List<(int EdgeA, int EdgeB, double Gap, Point3d PointA, Point3d PointB)> EdgeGapPairs(
             Brep a, Brep b, int maxPairs = 8)
         {
             var pairs = new List<(int, int, double, Point3d, Point3d)>();

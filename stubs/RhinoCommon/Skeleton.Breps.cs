@@ -12,4 +12,7 @@ namespace Rhino.Geometry {
     public partial class AreaMassProperties { }
     public partial class VolumeMassProperties { }
     public partial class Unroller { }
+    public enum LoftType { Normal, Loose, Tight, Straight, Developable, Uniform }
+    public enum PipeCapMode { None, Flat, Round }
+    public enum RailType { DistanceFromEdge, RollingBall, DistanceBetweenRails }
 }
