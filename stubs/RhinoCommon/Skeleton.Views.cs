@@ -1,9 +1,10 @@
 // Stand-in for RhinoCommon (a CAD system's SDK; not served): views, capture, lights, materials, render settings.
-namespace Rhino { public enum UnitSystem { } }
+// The members are in Views.cs, Lights.cs and Materials.cs.
+namespace Rhino { public enum UnitSystem { None, Millimeters, Centimeters, Meters, Inches, Feet } }
 namespace Rhino.DocObjects {
     public partial class Material { }
     public partial class ViewportInfo { }
-    public enum CoordinateSystem { }
+    public enum CoordinateSystem { World, Screen }
 }
 namespace Rhino.Geometry { public partial class Light : GeometryBase { } }
 namespace Rhino.Display {
