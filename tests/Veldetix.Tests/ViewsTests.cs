@@ -13,9 +13,10 @@ public class ViewsTests
     readonly HostFixture H;
     public ViewsTests(HostFixture h) => H = h;
 
+    JsonElement Ok(string body) => H.Ok(body).GetProperty("stato_post");
     static string S(JsonElement e, string k) => e.GetProperty(k).GetString();
     static double N(JsonElement e, string k) => e.GetProperty(k).GetDouble();
-    string Rect(double x, double y, double w, double h, string layer = "Default") => S(H.Ok(
+    string Rect(double x, double y, double w, double h, string layer = "Default") => S(Ok(
         $$"""{"op":"create_rectangle","args":{"corner":[{{x}},{{y}},0],"width":{{w}},"height":{{h}},"layer":"{{layer}}"}}"""), "id");
     Point3d Project(Point3d p) => H.Ui(() =>
     {
@@ -34,7 +35,7 @@ public class ViewsTests
     public void Capture_grounding_base64_iso_and_verify()
     {
         var id = Rect(5000, 5000, 40, 20);
-        var o = H.Ok("""{"op":"capture_viewport","args":{"mode":"region","region":[4990,4990,0,5050,5030,0],"view":"Top","include_base64":true,"name":"vw-cap"}}""");
+        var o = Ok("""{"op":"capture_viewport","args":{"mode":"region","region":[4990,4990,0,5050,5030,0],"view":"Top","include_base64":true,"name":"vw-cap"}}""");
         var path = S(o, "path");
         Assert.Equal(Path.Combine(Path.GetTempPath(), "veldetix-captures", "vw-cap.png"), path);
         Assert.Equal(File.ReadAllBytes(path), Convert.FromBase64String(S(o, "base64")));
@@ -51,42 +52,42 @@ public class ViewsTests
             Assert.Contains(Enumerable.Range(6, 150), x => bmp.GetPixel(x, 12).R > 220);
         }
         Assert.Equal("ARG_INVALID", H.Err("""{"op":"capture_iso","args":{"corner":"xx"}}"""));
-        Assert.True(File.Exists(S(H.Ok("""{"op":"capture_iso","args":{"corner":"sw"}}"""), "path")));
-        Assert.Equal(600, N(H.Ok($$"""{"op":"visual_verify","args":{"id":"{{id}}"}}"""), "height"));
-        Assert.True(File.Exists(S(H.Ok("""{"op":"visual_verify","args":{"region":[0,0,0,10,10,10]}}"""), "path")));
+        Assert.True(File.Exists(S(Ok("""{"op":"capture_iso","args":{"corner":"sw"}}"""), "path")));
+        Assert.Equal(600, N(Ok($$"""{"op":"visual_verify","args":{"id":"{{id}}"}}"""), "height"));
+        Assert.True(File.Exists(S(Ok("""{"op":"visual_verify","args":{"region":[0,0,0,10,10,10]}}"""), "path")));
     }
 
     [Fact]
     public void SetView_zoom_and_isolate_layers()
     {
-        H.Ok("""{"op":"set_view","args":{"name":"Top"}}""");
+        Ok("""{"op":"set_view","args":{"name":"Top"}}""");
         Assert.True(H.Ui(() => RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport.IsParallelProjection));
         Assert.Equal("ARG_INVALID", H.Err("""{"op":"set_view","args":{"name":"bad name!"}}"""));
         H.Command("_Perspective");
         Assert.False(H.Ui(() => RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport.IsParallelProjection));
-        H.Ok("""{"op":"set_view","args":{"name":"Front"}}""");
+        Ok("""{"op":"set_view","args":{"name":"Front"}}""");
 
         Rect(7000, 0, 10, 10);
-        H.Ok("""{"op":"zoom_to","args":{"min":[6990,0,-10],"max":[7020,10,20]}}""");
-        var a = File.ReadAllBytes(S(H.Ok("""{"op":"capture_viewport","args":{"mode":"activeviewport","name":"vw-z1"}}"""), "path"));
+        Ok("""{"op":"zoom_to","args":{"min":[6990,0,-10],"max":[7020,10,20]}}""");
+        var a = File.ReadAllBytes(S(Ok("""{"op":"capture_viewport","args":{"mode":"activeviewport","name":"vw-z1"}}"""), "path"));
         var p = Project(new Point3d(7005, 5, 0));
-        H.Ok("""{"op":"zoom_to","args":{"min":[6900,0,-100],"max":[7100,10,100]}}""");
-        var b = File.ReadAllBytes(S(H.Ok("""{"op":"capture_viewport","args":{"mode":"activeviewport","name":"vw-z2"}}"""), "path"));
+        Ok("""{"op":"zoom_to","args":{"min":[6900,0,-100],"max":[7100,10,100]}}""");
+        var b = File.ReadAllBytes(S(Ok("""{"op":"capture_viewport","args":{"mode":"activeviewport","name":"vw-z2"}}"""), "path"));
         Assert.NotEqual(a, b);
         Assert.NotEqual(p, Project(new Point3d(7005, 5, 0)));
 
-        H.Ok("""{"op":"layer_create","args":{"name":"VwIsoA"}}""");
-        H.Ok("""{"op":"layer_create","args":{"name":"VwIsoB"}}""");
+        Ok("""{"op":"layer_create","args":{"name":"VwIsoA"}}""");
+        Ok("""{"op":"layer_create","args":{"name":"VwIsoB"}}""");
         Rect(-3000, -3000, 10, 10, "VwIsoA");
         Rect(9000, 9000, 10, 10, "VwIsoB");
-        Assert.Equal(1, N(H.Ok("""{"op":"isolate_layer","args":{"layer":"VwIsoA"}}"""), "layers_shown"));
+        Assert.Equal(1, N(Ok("""{"op":"isolate_layer","args":{"layer":"VwIsoA"}}"""), "layers_shown"));
         Assert.False(H.Ui(() => RhinoDoc.ActiveDoc.Layers.FindName("VwIsoB").IsVisible));
-        H.Ok("""{"op":"set_view","args":{"name":"Top"}}""");
-        H.Ok("""{"op":"zoom_extents"}""");
+        Ok("""{"op":"set_view","args":{"name":"Top"}}""");
+        Ok("""{"op":"zoom_extents"}""");
         var c = Project(new Point3d(-2995, -2995, 0));   // only the visible layer is fitted
         Assert.Equal(400, c.X, 1e-6);
         Assert.Equal(300, c.Y, 1e-6);
-        H.Ok("""{"op":"show_all_layers"}""");
+        Ok("""{"op":"show_all_layers"}""");
         Assert.True(H.Ui(() => RhinoDoc.ActiveDoc.Layers.FindName("VwIsoB").IsVisible));
     }
 
@@ -94,39 +95,39 @@ public class ViewsTests
     public void Units_camera_named_views_and_modes()
     {
         Rect(10, 20, 30, 40);
-        var before = H.Ok("""{"op":"scene_bbox"}""").GetProperty("max")[1].GetDouble();
-        Assert.Equal("Meters", S(H.Ok("""{"op":"doc_units","args":{"set":"m","scale":true}}"""), "units"));
-        Assert.Equal(before / 1000, H.Ok("""{"op":"scene_bbox"}""").GetProperty("max")[1].GetDouble(), 1e-9);
-        H.Ok("""{"op":"doc_units","args":{"set":"mm","scale":true}}""");
-        Assert.Equal(before, H.Ok("""{"op":"scene_bbox"}""").GetProperty("max")[1].GetDouble(), 1e-6);
-        Assert.Equal(0.005, N(H.Ok("""{"op":"doc_units","args":{"tolerance":0.005}}"""), "tolerance"));
+        var before = Ok("""{"op":"scene_bbox"}""").GetProperty("max")[1].GetDouble();
+        Assert.Equal("Meters", S(Ok("""{"op":"doc_units","args":{"set":"m","scale":true}}"""), "units"));
+        Assert.Equal(before / 1000, Ok("""{"op":"scene_bbox"}""").GetProperty("max")[1].GetDouble(), 1e-9);
+        Ok("""{"op":"doc_units","args":{"set":"mm","scale":true}}""");
+        Assert.Equal(before, Ok("""{"op":"scene_bbox"}""").GetProperty("max")[1].GetDouble(), 1e-6);
+        Assert.Equal(0.005, N(Ok("""{"op":"doc_units","args":{"tolerance":0.005}}"""), "tolerance"));
         Assert.Equal("ARG_INVALID", H.Err("""{"op":"doc_units","args":{"set":"parsecs"}}"""));
 
-        H.Ok("""{"op":"set_projection","args":{"mode":"perspective"}}""");
-        H.Ok("""{"op":"set_camera","args":{"target":[0,0,0],"location":[30,-40,20],"lens":35}}""");
+        Ok("""{"op":"set_projection","args":{"mode":"perspective"}}""");
+        Ok("""{"op":"set_camera","args":{"target":[0,0,0],"location":[30,-40,20],"lens":35}}""");
         var q = new Point3d(3, 4, 5);
         var p1 = Project(q);
-        H.Ok("""{"op":"named_view_save","args":{"name":"VwCam"}}""");
-        H.Ok("""{"op":"set_camera","args":{"target":[5,5,5],"location":[-50,0,20]}}""");
+        Ok("""{"op":"named_view_save","args":{"name":"VwCam"}}""");
+        Ok("""{"op":"set_camera","args":{"target":[5,5,5],"location":[-50,0,20]}}""");
         Assert.NotEqual(p1, Project(q));
-        H.Ok("""{"op":"named_view_restore","args":{"name":"VwCam"}}""");
+        Ok("""{"op":"named_view_restore","args":{"name":"VwCam"}}""");
         Assert.Equal(p1, Project(q));
         Assert.Equal("ARG_INVALID", H.Err("""{"op":"named_view_restore","args":{"name":"VwNone"}}"""));
-        Assert.Equal("parallel", S(H.Ok("""{"op":"set_projection","args":{"mode":"parallel"}}"""), "projection"));
-        Assert.Equal("perspective", S(H.Ok("""{"op":"set_projection","args":{"mode":"perspective"}}"""), "projection"));
+        Assert.Equal("parallel", S(Ok("""{"op":"set_projection","args":{"mode":"parallel"}}"""), "projection"));
+        Assert.Equal("perspective", S(Ok("""{"op":"set_projection","args":{"mode":"perspective"}}"""), "projection"));
         Assert.Equal("ARG_INVALID", H.Err("""{"op":"set_display_mode","args":{"mode":"Bogus"}}"""));
-        Assert.Equal("Rendered", S(H.Ok("""{"op":"set_display_mode","args":{"mode":"rendered"}}"""), "display_mode"));
-        H.Ok("""{"op":"set_cplane","args":{"plane":{"origin":[1,2,3],"normal":[0,0,1]}}}""");
+        Assert.Equal("Rendered", S(Ok("""{"op":"set_display_mode","args":{"mode":"rendered"}}"""), "display_mode"));
+        Ok("""{"op":"set_cplane","args":{"plane":{"origin":[1,2,3],"normal":[0,0,1]}}}""");
     }
 
     [Fact]
     public void Layers_groups_selection_and_empty_scene()
     {
-        H.Ok("""{"op":"layer_create","args":{"name":"VwParent"}}""");
-        var o = H.Ok("""{"op":"layer_create","args":{"name":"VwChild","parent":"VwParent","color":[200,10,10],"current":true}}""");
+        Ok("""{"op":"layer_create","args":{"name":"VwParent"}}""");
+        var o = Ok("""{"op":"layer_create","args":{"name":"VwChild","parent":"VwParent","color":[200,10,10],"current":true}}""");
         Assert.True(o.GetProperty("created").GetBoolean());
-        Assert.False(H.Ok("""{"op":"layer_create","args":{"name":"VwChild"}}""").GetProperty("created").GetBoolean());
-        H.Ok("""{"op":"layer_set","args":{"layer":"VwChild","visible":false,"locked":true,"color":[1,2,3]}}""");
+        Assert.False(Ok("""{"op":"layer_create","args":{"name":"VwChild"}}""").GetProperty("created").GetBoolean());
+        Ok("""{"op":"layer_set","args":{"layer":"VwChild","visible":false,"locked":true,"color":[1,2,3]}}""");
         H.Ui(() =>
         {
             var l = RhinoDoc.ActiveDoc.Layers.FindName("VwChild");
@@ -136,16 +137,16 @@ public class ViewsTests
             Assert.Equal(RhinoDoc.ActiveDoc.Layers.FindName("VwParent").Id, l.ParentLayerId);
         });
         Assert.Equal("ARG_INVALID", H.Err("""{"op":"layer_set","args":{"layer":"VwMissing"}}"""));
-        H.Ok("""{"op":"layer_set","args":{"layer":"VwChild","visible":true,"locked":false}}""");
+        Ok("""{"op":"layer_set","args":{"layer":"VwChild","visible":true,"locked":false}}""");
 
-        H.Ok("""{"op":"layer_create","args":{"name":"VwSel"}}""");
+        Ok("""{"op":"layer_create","args":{"name":"VwSel"}}""");
         var a = Rect(0, 0, 1, 1, "VwSel");
-        var b = S(H.Ok("""{"op":"create_line","args":{"from":[0,0,0],"to":[5,0,0],"layer":"VwSel"}}"""), "id");
-        Assert.Equal(2, N(H.Ok($$"""{"op":"group_create","args":{"ids":["{{a}}","{{b}}"]}}"""), "count"));
-        var sel = H.Ok("""{"op":"select_by","args":{"layer":"VwSel","type":"Line"}}""");
+        var b = S(Ok("""{"op":"create_line","args":{"from":[0,0,0],"to":[5,0,0],"layer":"VwSel"}}"""), "id");
+        Assert.Equal(2, N(Ok($$"""{"op":"group_create","args":{"ids":["{{a}}","{{b}}"]}}"""), "count"));
+        var sel = Ok("""{"op":"select_by","args":{"layer":"VwSel","type":"Line"}}""");
         Assert.Equal(1, N(sel, "count"));
         Assert.Equal(b, sel.GetProperty("ids")[0].GetString());
-        Assert.Contains(b, H.Ok("""{"op":"get_selection"}""").ToString());
+        Assert.Contains(b, Ok("""{"op":"get_selection"}""").ToString());
 
         H.Ui(() =>
         {
@@ -158,43 +159,43 @@ public class ViewsTests
     [Fact]
     public void Lights_sun_sky_ground()
     {
-        int n0 = (int)N(H.Ok("""{"op":"list_lights"}"""), "count");
-        H.Ok("""{"op":"light_point","args":{"location":[0,0,10],"intensity":0.8}}""");
-        Assert.Equal("WorldSpot", S(H.Ok("""{"op":"light_spot","args":{"location":[0,0,10],"target":[0,0,0],"angle":30}}"""), "style"));
-        H.Ok("""{"op":"light_directional","args":{"direction":[0,1,-1],"color":[255,200,100]}}""");
-        H.Ok("""{"op":"light_rectangular","args":{"corner":[0,0,5],"length":[2,0,0],"width":[0,1,0]}}""");
-        var lin = H.Ok("""{"op":"light_linear","args":{"from":[0,0,5],"to":[4,0,5]}}""");
+        int n0 = (int)N(Ok("""{"op":"list_lights"}"""), "count");
+        Ok("""{"op":"light_point","args":{"location":[0,0,10],"intensity":0.8}}""");
+        Assert.Equal("WorldSpot", S(Ok("""{"op":"light_spot","args":{"location":[0,0,10],"target":[0,0,0],"angle":30}}"""), "style"));
+        Ok("""{"op":"light_directional","args":{"direction":[0,1,-1],"color":[255,200,100]}}""");
+        Ok("""{"op":"light_rectangular","args":{"corner":[0,0,5],"length":[2,0,0],"width":[0,1,0]}}""");
+        var lin = Ok("""{"op":"light_linear","args":{"from":[0,0,5],"to":[4,0,5]}}""");
         Assert.Equal(n0 + 4, N(lin, "index"));
         Assert.Equal(new Vector3d(4, 0, 0), H.Ui(() => RhinoDoc.ActiveDoc.Lights[n0 + 4].LightGeometry.Length));
-        var list = H.Ok("""{"op":"list_lights"}""");
+        var list = Ok("""{"op":"list_lights"}""");
         Assert.Equal(n0 + 5, N(list, "count"));
         Assert.Equal("ARG_INVALID", H.Err($$"""{"op":"light_modify","args":{"index":{{n0 + 5}}}}"""));
-        H.Ok($$"""{"op":"light_modify","args":{"index":{{n0}},"intensity":0.25,"enabled":false}}""");
-        var l0 = H.Ok("""{"op":"list_lights"}""").GetProperty("lights")[n0];
+        Ok($$"""{"op":"light_modify","args":{"index":{{n0}},"intensity":0.25,"enabled":false}}""");
+        var l0 = Ok("""{"op":"list_lights"}""").GetProperty("lights")[n0];
         Assert.Equal(0.25, N(l0, "intensity"));
         Assert.False(l0.GetProperty("enabled").GetBoolean());
-        Assert.True(H.Ok($$"""{"op":"light_delete","args":{"index":{{n0 + 4}}}}""").GetProperty("deleted").GetBoolean());
-        Assert.False(H.Ok("""{"op":"light_delete","args":{"index":999}}""").GetProperty("deleted").GetBoolean());
-        Assert.Equal(n0 + 4, N(H.Ok("""{"op":"list_lights"}"""), "count"));
+        Assert.True(Ok($$"""{"op":"light_delete","args":{"index":{{n0 + 4}}}}""").GetProperty("deleted").GetBoolean());
+        Assert.False(Ok("""{"op":"light_delete","args":{"index":999}}""").GetProperty("deleted").GetBoolean());
+        Assert.Equal(n0 + 4, N(Ok("""{"op":"list_lights"}"""), "count"));
 
-        var sun = H.Ok("""{"op":"sun_set","args":{"azimuth":90,"altitude":30,"intensity":2}}""");
+        var sun = Ok("""{"op":"sun_set","args":{"azimuth":90,"altitude":30,"intensity":2}}""");
         Assert.Equal(30, N(sun, "altitude"));
-        sun = H.Ok("""{"op":"sun_set","args":{"latitude":45,"longitude":0,"month":6,"day":21,"hour":12}}""");
+        sun = Ok("""{"op":"sun_set","args":{"latitude":45,"longitude":0,"month":6,"day":21,"hour":12}}""");
         Assert.InRange(N(sun, "altitude"), 67.5, 69);
         Assert.InRange(N(sun, "azimuth"), 175, 185);
-        sun = H.Ok("""{"op":"sun_set","args":{"latitude":45,"longitude":0,"month":12,"day":21,"hour":9}}""");
+        sun = Ok("""{"op":"sun_set","args":{"latitude":45,"longitude":0,"month":12,"day":21,"hour":9}}""");
         Assert.InRange(N(sun, "altitude"), 5, 12);    // winter morning, low in the south-east
         Assert.InRange(N(sun, "azimuth"), 130, 150);
-        Assert.True(H.Ok("""{"op":"skylight_set","args":{"shadow_intensity":0.5}}""").GetProperty("enabled").GetBoolean());
-        Assert.Equal(-1.5, N(H.Ok("""{"op":"ground_plane_set","args":{"altitude":-1.5}}"""), "altitude"));
+        Assert.True(Ok("""{"op":"skylight_set","args":{"shadow_intensity":0.5}}""").GetProperty("enabled").GetBoolean());
+        Assert.Equal(-1.5, N(Ok("""{"op":"ground_plane_set","args":{"altitude":-1.5}}"""), "altitude"));
     }
 
     [Fact]
     public void Materials_and_assignment()
     {
-        var m = H.Ok("""{"op":"material_create","args":{"name":"VwRed","color":[200,0,0],"gloss":0.5,"transparency":0.2,"texture":"/tmp/t.png","bump":"/tmp/b.png"}}""");
+        var m = Ok("""{"op":"material_create","args":{"name":"VwRed","color":[200,0,0],"gloss":0.5,"transparency":0.2,"texture":"/tmp/t.png","bump":"/tmp/b.png"}}""");
         int mi = (int)N(m, "index");
-        var p = H.Ok("""{"op":"material_pbr","args":{"name":"VwMetal","base_color":[255,128,0],"metallic":1,"roughness":0.3}}""");
+        var p = Ok("""{"op":"material_pbr","args":{"name":"VwMetal","base_color":[255,128,0],"metallic":1,"roughness":0.3}}""");
         int pi = (int)N(p, "index");
         H.Ui(() =>
         {
@@ -204,12 +205,12 @@ public class ViewsTests
             Assert.Equal(127.5, RhinoDoc.ActiveDoc.Materials[mi].Shine);
         });
         var id = Rect(0, 0, 2, 2);
-        H.Ok($$"""{"op":"material_assign","args":{"id":"{{id}}","material_index":{{mi}}}}""");
+        Ok($$"""{"op":"material_assign","args":{"id":"{{id}}","material_index":{{mi}}}}""");
         Assert.Equal(mi, H.Ui(() => RhinoDoc.ActiveDoc.Objects.FindId(Guid.Parse(id)).Attributes.MaterialIndex));
         Assert.Equal("ARG_INVALID", H.Err($$"""{"op":"material_assign","args":{"id":"{{Guid.NewGuid()}}","material_index":0}}"""));
-        H.Ok($$"""{"op":"material_assign_layer","args":{"layer":"Default","material_index":{{pi}}}}""");
+        Ok($$"""{"op":"material_assign_layer","args":{"layer":"Default","material_index":{{pi}}}}""");
         Assert.Equal(pi, H.Ui(() => RhinoDoc.ActiveDoc.Layers.FindName("Default").RenderMaterialIndex));
-        var list = H.Ok("""{"op":"list_materials"}""");
+        var list = Ok("""{"op":"list_materials"}""");
         var red = list.GetProperty("materials").EnumerateArray().Single(x => S(x, "name") == "VwRed");
         Assert.Equal(200, red.GetProperty("diffuse")[0].GetDouble());
     }
@@ -217,12 +218,12 @@ public class ViewsTests
     [Fact]
     public void Render_settings_and_capture_to_file()
     {
-        H.Ok("""{"op":"render_settings","args":{"width":320,"height":200,"background":[10,20,30]}}""");
-        var r = H.Ok("""{"op":"render_settings"}""");
+        Ok("""{"op":"render_settings","args":{"width":320,"height":200,"background":[10,20,30]}}""");
+        var r = Ok("""{"op":"render_settings"}""");
         Assert.Equal(320, N(r, "width"));
         Assert.Equal(200, N(r, "height"));
         var path = Path.Combine(H.DataDir, "vw-render.png");
-        H.Ok($$"""{"op":"view_capture_to_file","args":{"path":"{{path}}","width":300,"height":150}}""");
+        Ok($$"""{"op":"view_capture_to_file","args":{"path":"{{path}}","width":300,"height":150}}""");
         using var bmp = new Bitmap(path);
         Assert.Equal(new System.Drawing.Size(300, 150), bmp.Size);
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(path)[..4]);
