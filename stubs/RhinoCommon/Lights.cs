@@ -9,7 +9,7 @@ using Rhino.Render;
 
 namespace Rhino.Geometry
 {
-    public enum LightStyle { None, WorldPoint, WorldDirectional, WorldSpot, WorldLinear, WorldRectangular }
+    public enum LightStyle { WorldPoint, WorldDirectional, WorldSpot, WorldLinear, WorldRectangular }
 
     public partial class Light
     {
@@ -66,7 +66,7 @@ namespace Rhino.DocObjects.Tables
 
         public int Add(Light light)
         {
-            if (light == null || light.LightStyle == LightStyle.None) return -1;
+            if (light == null) return -1;
             _list.Add(new LightObject((Light)light.Duplicate()));
             return _list.Count - 1;
         }

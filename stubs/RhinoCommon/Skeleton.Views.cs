@@ -1,6 +1,6 @@
 // Stand-in for RhinoCommon (a CAD system's SDK; not served): views, capture, lights, materials, render settings.
 // The members are in Views.cs, Lights.cs and Materials.cs.
-namespace Rhino { public enum UnitSystem { None, Millimeters, Centimeters, Meters, Inches, Feet } }
+namespace Rhino { public enum UnitSystem { Millimeters, Centimeters, Meters, Inches, Feet } }
 namespace Rhino.DocObjects {
     public partial class Material { }
     public partial class ViewportInfo { }

@@ -40,7 +40,6 @@ namespace Rhino
         /// <summary>Changes the model units; with scale the geometry is scaled about the origin to keep its size.</summary>
         public bool AdjustModelUnitSystem(UnitSystem newUnitSystem, bool scale)
         {
-            if (newUnitSystem == UnitSystem.None) return false;
             double f = Meters(_units) / Meters(newUnitSystem);
             _units = newUnitSystem;
             if (scale && f != 1)
@@ -152,8 +151,8 @@ namespace Rhino.Display
             DisplayMode = DisplayModeDescription.FindByName("Shaded");
         }
 
-        public Guid Id { get; } = Guid.NewGuid();
-        public string Name { get; }
+        internal Guid Id { get; } = Guid.NewGuid();
+        internal string Name { get; }
         public Size Size { get; } = new Size(800, 600);
         public Rectangle Bounds => new Rectangle(0, 0, Size.Width, Size.Height);
         public DisplayModeDescription DisplayMode { get; set; }

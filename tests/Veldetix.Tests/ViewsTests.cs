@@ -201,7 +201,7 @@ public class ViewsTests
         {
             var mat = RhinoDoc.ActiveDoc.Materials[pi].PhysicallyBased;
             Assert.Equal(1, mat.Metallic);
-            Assert.Equal(0.5, mat.BaseColor.G, 2);
+            Assert.Equal(0.3, mat.Roughness);
             Assert.Equal(127.5, RhinoDoc.ActiveDoc.Materials[mi].Shine);
         });
         var id = Rect(0, 0, 2, 2);
