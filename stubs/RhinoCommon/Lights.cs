@@ -27,9 +27,7 @@ namespace Rhino.Geometry
 
         public override bool Transform(Transform xform)
         {
-            var p = Location; p.Transform(xform); var d = Direction; d.Transform(xform);
-            var l = Length; l.Transform(xform); var w = Width; w.Transform(xform);
-            Location = p; Direction = d; Length = l; Width = w;
+            Location = xform * Location; Direction = xform * Direction; Length = xform * Length; Width = xform * Width;
             return true;
         }
 
