@@ -113,6 +113,7 @@ namespace Rhino.DocObjects
     public partial class Layer
     {
         public bool IsVisible { get; set; } = true;
+        public bool IsDeleted { get; internal set; }
         public bool IsLocked { get; set; }
         public Guid ParentLayerId { get; set; }
         public int RenderMaterialIndex { get; set; } = -1;
