@@ -397,7 +397,7 @@ public sealed class OnboardingCefHost
     {
         try
         {
-            return _w.Form.Invoke(() =>
+            return (string?)_w.Form.Invoke(() =>
             {
                 using var dlg = new FolderBrowserDialog
                 {
@@ -432,7 +432,7 @@ public sealed class OnboardingCefHost
         // retry su conferma dell'utente (dialog sull'UI thread).
         try
         {
-            var r = _w.Form.Invoke(() => MessageBox.Show(_w.Form,
+            var r = (DialogResult)_w.Form.Invoke(() => MessageBox.Show(_w.Form,
                 id + " install failed: " + msg + "\n\nRetry?",
                 "Robohino", MessageBoxButtons.YesNo, MessageBoxIcon.Warning));
             if (r != DialogResult.Yes) return false;
