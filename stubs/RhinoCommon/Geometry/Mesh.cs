@@ -37,8 +37,8 @@ namespace Rhino.Geometry
 
     public partial class Mesh
     {
-        internal readonly List<Point3d> V = new();
-        internal readonly List<MeshFace> F = new();
+        internal readonly Tracked<Point3d> V = new();
+        internal readonly Tracked<MeshFace> F = new();
         internal readonly List<Vector3d> N = new();
 
         public Mesh() { Vertices = new MeshVertexList(this); Faces = new MeshFaceList(this); Normals = new MeshVertexNormalList(this); }
@@ -93,14 +93,8 @@ namespace Rhino.Geometry
         /// <summary>Index of the face holding the closest point (-1 when the mesh is empty or nothing lies within maximumDistance &gt; 0).</summary>
         public int ClosestPoint(Point3d testPoint, out Point3d pointOnMesh, double maximumDistance)
         {
-            double best = double.MaxValue; int face = -1; pointOnMesh = Point3d.Unset;
-            foreach (var (f, a, b, c) in Tris())
-            {
-                var q = ClosestOnTri(testPoint, a, b, c);
-                double d = q.DistanceTo(testPoint);
-                if (d < best) { best = d; face = f; pointOnMesh = q; }
-            }
-            if (face >= 0 && maximumDistance > 0 && best > maximumDistance) { pointOnMesh = Point3d.Unset; return -1; }
+            int face = Index().Closest(testPoint, out pointOnMesh);
+            if (face >= 0 && maximumDistance > 0 && pointOnMesh.DistanceTo(testPoint) > maximumDistance) { pointOnMesh = Point3d.Unset; return -1; }
             return face;
         }
 
@@ -108,19 +102,17 @@ namespace Rhino.Geometry
         public bool IsPointInside(Point3d point, double tolerance, bool strictlyIn)
         {
             if (F.Count == 0) return false;
-            if (ClosestPoint(point, out var cp, 0.0) >= 0 && cp.DistanceTo(point) <= Math.Max(tolerance, 1e-12)) return !strictlyIn;
-            int votes = 0;
-            foreach (var d in Rays)
-            {
-                int hits = 0;
-                foreach (var (_, a, b, c) in Tris()) if (RayHit(point, d, a, b, c) > 0) hits++;
-                if (hits % 2 == 1) votes++;
-            }
-            return votes >= 2;
+            if (ClosestPoint(point, out _, Math.Max(tolerance, 1e-12)) >= 0) return !strictlyIn;
+            var ix = Index();
+            return Enumerable.Range(0, 3).Count(r => ix.RayHits(point, r) % 2 == 1) >= 2;
         }
 
-        static readonly Vector3d[] Rays = { U(0.2345, 0.6182, 0.7504), U(-0.8134, 0.3711, 0.4479), U(0.1093, -0.9021, -0.4175) };
-        static Vector3d U(double x, double y, double z) { var v = new Vector3d(x, y, z); v.Unitize(); return v; }
+        MeshIndex _ix; int _tv = -1, _tf = -1;
+        internal MeshIndex Index()
+        {
+            if (_ix == null || _tv != V.Version || _tf != F.Version) (_ix, _tv, _tf) = (new MeshIndex(this), V.Version, F.Version);
+            return _ix;
+        }
 
         // ---------- primitives ----------
         public static Mesh CreateFromBox(BoundingBox box, int xCount, int yCount, int zCount)
@@ -426,10 +418,138 @@ namespace Rhino.Geometry
 
         internal static Point3f F3(Point3d p) => new((float)p.X, (float)p.Y, (float)p.Z);
     }
+
+    /// <summary>The mesh's triangles in a bounding-box tree: closest point descends nearer boxes first and skips boxes
+    /// farther than the best so far; ray parity visits only the boxes the ray crosses.</summary>
+    internal sealed class MeshIndex
+    {
+        internal static readonly Vector3d[] Rays = { U(0.2345, 0.6182, 0.7504), U(-0.8134, 0.3711, 0.4479), U(0.1093, -0.9021, -0.4175) };
+        static Vector3d U(double x, double y, double z) { var v = new Vector3d(x, y, z); v.Unitize(); return v; }
+
+        readonly Point3d[] P; readonly int[] Face, Ord;
+        readonly double[] Bb;   // per triangle: min xyz, max xyz
+        readonly List<(double[] box, int a, int b, int start, int count)> N = new();
+
+        public MeshIndex(Mesh m)
+        {
+            var l = m.Tris().ToList();
+            P = new Point3d[l.Count * 3]; Face = new int[l.Count]; Bb = new double[l.Count * 6];
+            for (int k = 0; k < l.Count; k++)
+            {
+                var (f, a, b, c) = l[k];
+                P[3 * k] = a; P[3 * k + 1] = b; P[3 * k + 2] = c; Face[k] = f;
+                double[] x = { a.X, a.Y, a.Z }, y = { b.X, b.Y, b.Z }, z = { c.X, c.Y, c.Z };
+                for (int j = 0; j < 3; j++) { Bb[6 * k + j] = Math.Min(x[j], Math.Min(y[j], z[j])); Bb[6 * k + 3 + j] = Math.Max(x[j], Math.Max(y[j], z[j])); }
+            }
+            Ord = Enumerable.Range(0, l.Count).ToArray();
+            if (l.Count > 0) Build(0, l.Count);
+        }
+
+        int Build(int start, int count)
+        {
+            var box = new double[] { double.MaxValue, double.MaxValue, double.MaxValue, double.MinValue, double.MinValue, double.MinValue };
+            for (int i = start; i < start + count; i++)
+                for (int j = 0; j < 3; j++) { box[j] = Math.Min(box[j], Bb[6 * Ord[i] + j]); box[j + 3] = Math.Max(box[j + 3], Bb[6 * Ord[i] + 3 + j]); }
+            int id = N.Count;
+            N.Add((box, -1, -1, start, count));
+            if (count <= 4) return id;
+            int ax = Enumerable.Range(0, 3).OrderByDescending(j => box[j + 3] - box[j]).First();
+            var seg = Ord[start..(start + count)];
+            Array.Sort(seg.Select(t => Bb[6 * t + ax] + Bb[6 * t + 3 + ax]).ToArray(), seg);
+            seg.CopyTo(Ord, start);
+            int h = count / 2;
+            int a = Build(start, h), b = Build(start + h, count - h);
+            N[id] = (box, a, b, start, count);
+            return id;
+        }
+
+        static double BoxDist2(double[] b, int o, Point3d p)
+        {
+            double dx = Math.Max(0, Math.Max(b[o] - p.X, p.X - b[o + 3])), dy = Math.Max(0, Math.Max(b[o + 1] - p.Y, p.Y - b[o + 4])),
+                   dz = Math.Max(0, Math.Max(b[o + 2] - p.Z, p.Z - b[o + 5]));
+            return dx * dx + dy * dy + dz * dz;
+        }
+
+        /// <summary>Face index of the closest point (-1 when empty).</summary>
+        public int Closest(Point3d p, out Point3d q)
+        {
+            q = Point3d.Unset;
+            int face = -1; double best = double.MaxValue;
+            if (N.Count == 0) return -1;
+            var stack = new Stack<int>(); stack.Push(0);
+            while (stack.Count > 0)
+            {
+                var (box, a, b, start, count) = N[stack.Pop()];
+                if (BoxDist2(box, 0, p) > best) continue;
+                if (a < 0)
+                {
+                    for (int i = start; i < start + count; i++)
+                    {
+                        int t = Ord[i];
+                        if (BoxDist2(Bb, 6 * t, p) > best) continue;
+                        var x = Mesh.ClosestOnTri(p, P[3 * t], P[3 * t + 1], P[3 * t + 2]);
+                        double d = (x - p) * (x - p);
+                        if (d < best || face < 0) { best = d; q = x; face = Face[t]; }
+                    }
+                    continue;
+                }
+                bool aFirst = BoxDist2(N[a].box, 0, p) <= BoxDist2(N[b].box, 0, p);
+                stack.Push(aFirst ? b : a); stack.Push(aFirst ? a : b);
+            }
+            return face;
+        }
+
+        /// <summary>Crossings of the ray from p along Rays[r].</summary>
+        public int RayHits(Point3d p, int r)
+        {
+            var d = Rays[r];
+            int hits = 0;
+            if (N.Count == 0) return 0;
+            var stack = new Stack<int>(); stack.Push(0);
+            while (stack.Count > 0)
+            {
+                var (box, a, b, start, count) = N[stack.Pop()];
+                if (!RayBox(box, p, d)) continue;
+                if (a >= 0) { stack.Push(a); stack.Push(b); continue; }
+                for (int i = start; i < start + count; i++)
+                {
+                    int t = Ord[i];
+                    if (Mesh.RayHit(p, d, P[3 * t], P[3 * t + 1], P[3 * t + 2]) > 0) hits++;
+                }
+            }
+            return hits;
+        }
+
+        static bool RayBox(double[] b, Point3d p, Vector3d d)
+        {
+            double t0 = 0, t1 = double.MaxValue;
+            double[] o = { p.X, p.Y, p.Z }, v = { d.X, d.Y, d.Z };
+            for (int j = 0; j < 3; j++)
+            {
+                double lo = b[j] - 1e-9, hi = b[j + 3] + 1e-9;
+                if (Math.Abs(v[j]) < 1e-300) { if (o[j] < lo || o[j] > hi) return false; continue; }
+                double ta = (lo - o[j]) / v[j], tb = (hi - o[j]) / v[j];
+                t0 = Math.Max(t0, Math.Min(ta, tb)); t1 = Math.Min(t1, Math.Max(ta, tb));
+                if (t0 > t1) return false;
+            }
+            return true;
+        }
+    }
 }
 
 namespace Rhino.Geometry.Collections
 {
+    /// <summary>A list that counts its changes (the mesh's cached triangle index follows it).</summary>
+    internal sealed class Tracked<T> : System.Collections.ObjectModel.Collection<T>
+    {
+        public int Version { get; private set; }
+        protected override void InsertItem(int index, T item) { Version++; base.InsertItem(index, item); }
+        protected override void SetItem(int index, T item) { Version++; base.SetItem(index, item); }
+        protected override void RemoveItem(int index) { Version++; base.RemoveItem(index); }
+        protected override void ClearItems() { Version++; base.ClearItems(); }
+        public void AddRange(IEnumerable<T> items) { foreach (var x in items) Add(x); }
+    }
+
     public class MeshVertexList : IEnumerable<Point3f>
     {
         readonly Mesh m;

@@ -38,8 +38,32 @@ namespace Rhino.Geometry
             return p;
         }
 
-        bool MorphCurve(Curve c) => false;
+        bool MorphCurve(Curve c)
+        {
+            switch (c)
+            {
+                case PolyCurve pc: foreach (var s in pc.Segs) MorphCurve(s); break;
+                case PolylineCurve pl: for (int i = 0; i < pl.Pts.Count; i++) pl.Pts[i] = MorphPoint(pl.Pts[i]); break;
+                case NurbsCurve n: for (int i = 0; i < n.P.Length; i++) n.P[i] = MorphPoint(n.P[i]); break;
+                case LineCurve l: l.MorphBy(this); break;
+                case ArcCurve a: a.MorphBy(this); break;
+                default: return false;
+            }
+            c.Changed();
+            return true;
+        }
         bool MorphBrep(Brep b) => false;
+    }
+
+    // Curves: the defining points move (a line's ends; an arc's centre and axis ends, so it stays an ellipse arc).
+    public partial class LineCurve
+    {
+        internal void MorphBy(SpaceMorph m) { A = m.MorphPoint(A); B = m.MorphPoint(B); }
+    }
+
+    public partial class ArcCurve
+    {
+        internal void MorphBy(SpaceMorph m) { var c = m.MorphPoint(Cn); U = m.MorphPoint(Cn + U) - c; V = m.MorphPoint(Cn + V) - c; Cn = c; }
     }
 }
 
