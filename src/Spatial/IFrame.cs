@@ -15,6 +15,7 @@ public interface IFrame
     double DistanceInDomain(Point3d worldPoint);
     /// <summary>marcatore serializzabile nei report diagnostici.</summary>
     string Kind { get; }
+    Plane Plane { get; }
 }
 
 public sealed class PlaneFrame : IFrame
