@@ -1,8 +1,7 @@
 // Stand-in for RhinoCommon (a CAD system's SDK; not served): curve construction and editing (join, planar offset,
-// 2-D region booleans via Clipper2, fillet, rebuild, fair, simplify, blend, tween, mean, projections).
+// 2-D region booleans via Clipper2, fillet, rebuild, fair, simplify, blend, tween, mean, projection to a plane).
 // See Curve.cs for what is exact and what is a plain result.
 using Clipper2Lib;
-using Rhino.Geometry.Intersect;
 
 namespace Rhino.Geometry;
 
@@ -275,23 +274,5 @@ public abstract partial class Curve
         var c = curve.DuplicateCurve();
         c.Transform(x);
         return c;
-    }
-
-    /// <summary>Sample points of the curve moved along direction onto the brep (nearest hit), joined into polylines.</summary>
-    public static Curve[] ProjectToBrep(Curve curve, Brep brep, Vector3d direction, double tolerance)
-    {
-        var res = new List<Curve>(); var run = new List<Point3d>();
-        var ts = curve.DivideByCount(Math.Max(64, curve.ST.Length), true).ToList();
-        if (!curve.IsClosed) { } else ts.Add(curve.Domain.T1);
-        foreach (var t in ts)
-        {
-            var p = curve.PointAt(t);
-            var hits = Intersection.ProjectPointsToBreps(new[] { brep }, new[] { p }, direction, tolerance);
-            if (hits != null && hits.Length > 0) { run.Add(hits.OrderBy(h => Math.Abs((h - p) * direction)).First()); continue; }
-            if (run.Count > 1) res.Add(new PolylineCurve(run));
-            run = new List<Point3d>();
-        }
-        if (run.Count > 1) res.Add(new PolylineCurve(run));
-        return res.ToArray();
     }
 }
