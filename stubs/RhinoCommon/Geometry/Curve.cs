@@ -96,8 +96,10 @@ public abstract partial class Curve
     double H => Math.Max(Math.Abs(Domain.Length), 1e-12) * 1e-6;
     Vector3d D1(double t)
     {
-        double h = H, a = Math.Max(Domain.T0, t - h), b = Math.Min(Domain.T1, t + h);
-        return (PointAt(b) - PointAt(a)) / (b - a);
+        double h = H;
+        if (t - h < Domain.T0) return (PointAt(t) * -3 + PointAt(t + h) * 4 - PointAt(t + 2 * h)) / (2 * h) - Point3d.Origin;
+        if (t + h > Domain.T1) return (PointAt(t) * 3 - PointAt(t - h) * 4 + PointAt(t - 2 * h)) / (2 * h) - Point3d.Origin;
+        return (PointAt(t + h) - PointAt(t - h)) / (2 * h);
     }
     public Vector3d TangentAt(double t) { var v = D1(t); v.Unitize(); return v; }
     public Vector3d CurvatureAt(double t)
