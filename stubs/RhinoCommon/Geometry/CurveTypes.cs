@@ -58,7 +58,6 @@ public partial class ArcCurve
         Cn = arc.Plane.Origin; U = arc.Plane.XAxis * arc.Radius; V = arc.Plane.YAxis * arc.Radius;
         A0 = arc.AngleDomain.T0; A1 = arc.AngleDomain.T1;
     }
-    internal static ArcCurve Ellipse(Plane pl, double r1, double r2) => new() { Cn = pl.Origin, U = pl.XAxis * r1, V = pl.YAxis * r2, A0 = 0, A1 = 2 * Math.PI };
     internal double? RadiusIfCircular =>
         Math.Abs(U.Length - V.Length) < 1e-9 * U.Length && Math.Abs(U * V) < 1e-9 * (U * U) ? U.Length : null;
     internal ArcCurve Sub(double a, double b) => new() { Cn = Cn, U = U, V = V, A0 = a, A1 = b };
