@@ -97,8 +97,9 @@ public abstract partial class Curve
     Vector3d D1(double t)
     {
         double h = H;
-        if (t - h < Domain.T0) return (PointAt(t) * -3 + PointAt(t + h) * 4 - PointAt(t + 2 * h)) / (2 * h) - Point3d.Origin;
-        if (t + h > Domain.T1) return (PointAt(t) * 3 - PointAt(t - h) * 4 + PointAt(t - 2 * h)) / (2 * h) - Point3d.Origin;
+        Point3d p0 = PointAt(t);
+        if (t - h < Domain.T0) return ((PointAt(t + h) - p0) * 4 - (PointAt(t + 2 * h) - p0)) / (2 * h);
+        if (t + h > Domain.T1) return ((p0 - PointAt(t - h)) * 4 - (p0 - PointAt(t - 2 * h))) / (2 * h);
         return (PointAt(t + h) - PointAt(t - h)) / (2 * h);
     }
     public Vector3d TangentAt(double t) { var v = D1(t); v.Unitize(); return v; }
