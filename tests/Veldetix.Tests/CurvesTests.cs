@@ -123,7 +123,7 @@ public class CurvesTests
             Op("region_intersection", $$"""{"a":{{R("a")}},"b":{{R("b")}},"assign":"x"}"""), Op("geometry_area", $$"""{"geom":{{R("x")}}}"""),
             Op("curve_line", """{"from":[0,0],"to":[10,0],"assign":"l"}"""), Op("curve_circle", """{"center":[5,0],"radius":3,"assign":"c"}"""),
             Op("curve_curve_intersect", $$"""{"a":{{R("l")}},"b":{{R("c")}}}"""),
-            Op("curve_plane_intersect", $$"""{"curve":{{R("c")}},"plane":{"origin":[5,0,0],"normal":[1,0,0]}}"""));
+            Op("curve_plane_intersect", $$"""{"plane":{"origin":[5,0,0],"normal":[1,0,0]},"curve":{{R("c")}}}"""));
         Assert.Equal(1, N(o[2], "count")); Near(28, N(o[3], "area"), 1e-6);
         Assert.Equal(1, N(o[4], "count")); Near(12, N(o[5], "area"), 1e-6);
         Assert.Equal(1, N(o[6], "count")); Near(4, N(o[7], "area"), 1e-6);
