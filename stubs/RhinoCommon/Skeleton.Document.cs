@@ -1,22 +1,7 @@
 // Stand-in for RhinoCommon (a CAD system's SDK; not served): the document, its objects and annotations.
-namespace Rhino { public partial class RhinoDoc { public static RhinoDoc ActiveDoc { get; set; } } }
-namespace Rhino.FileIO { public static partial class FileObj { } }
+// The members are in Document.cs, DocObjects.cs, Annotations.cs and DocumentImport.cs.
 namespace Rhino.DocObjects {
-    public partial class RhinoObject { }
-    public partial class ObjectAttributes { }
-    public partial class Layer { }
-    public partial class Font { }
-    public partial class HatchPattern { }
-    public enum ObjectColorSource { }
-    public enum ObjectLinetypeSource { }
-    public enum ObjectMaterialSource { }
-    public partial class RhinoObjectEventArgs : EventArgs { }
-    public partial class RhinoReplaceObjectEventArgs : EventArgs { }
-    public partial class RhinoModifyObjectAttributesEventArgs : EventArgs { }
-}
-namespace Rhino.Geometry {
-    public partial class TextDot : GeometryBase { }
-    public partial class TextEntity : GeometryBase { }
-    public partial class LinearDimension : GeometryBase { }
-    public partial class Hatch : GeometryBase { }
+    public enum ObjectColorSource { ColorFromLayer, ColorFromObject }
+    public enum ObjectLinetypeSource { LinetypeFromLayer, LinetypeFromObject }
+    public enum ObjectMaterialSource { MaterialFromLayer, MaterialFromObject }
 }
