@@ -22,7 +22,7 @@ namespace Rhino.DocObjects
             return f;
         }
 
-        public static Font[] InstalledFonts() => System.Drawing.FontFamily.Families.Select(f => new Font(f.Name)).ToArray();
+        public static Font[] InstalledFonts() => System.Drawing.FontFamily.Families.Select(f => f.Name).Distinct().Select(n => new Font(n)).ToArray();
 
         /// <summary>The document's default: Arial when installed, else the system's sans-serif family.</summary>
         internal static Font Default => FromQuartetProperties("Arial", false, false) ?? new Font(System.Drawing.FontFamily.GenericSansSerif.Name);
