@@ -28,6 +28,7 @@ namespace Veldetix.Ui {
                 Rhino.RhinoApp.WriteLine("[Robohino] favorites: rui illeggibile (" + ex.Message + ")");
             }
             LiveSet = names;
+            Rhino.RhinoApp.WriteLine("[Robohino] favorites: toolbar con " + names.Count + " tool (" + string.Join(", ", names) + ")");
         }
 
         public static void Rebuild() {
