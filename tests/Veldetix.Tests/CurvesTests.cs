@@ -160,7 +160,7 @@ public class CurvesTests
     }
 
     private string Bake(string curveOp, string args) =>
-        Seq(Op(curveOp, args.TrimEnd('}') + ",\"assign\":\"h\"}"), Op("bake", $$"""{"handle":{{R("h")}}}"""))[1].GetProperty("id").GetString();
+        Seq(Op(curveOp, "{\"assign\":\"h\"," + args[1..]), Op("bake", $$"""{"handle":{{R("h")}}}"""))[1].GetProperty("id").GetString();
     private static string Poly(double x, double y, double w) => $"{{\"points\":[[{x},{y}],[{x + w},{y}],[{x + w},{y + w}],[{x},{y + w}]],\"closed\":true}}";
 
     [Fact]
