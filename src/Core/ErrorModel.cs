@@ -9,6 +9,7 @@ public static class ErrorModel
     public static (string Code, string Message) Translate(Exception ex) => ex switch
     {
         DslException d                     => (d.Code, d.Message),
+        InvalidOperationException { InnerException: Exception inner } => Translate(inner),
         TimeoutException                   => ("UI_TIMEOUT", ex.Message),
         KeyNotFoundException               => ("REF_UNKNOWN", ex.Message),
         FormatException                    => ("ARG_FORMAT", ex.Message),

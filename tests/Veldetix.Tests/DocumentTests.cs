@@ -34,10 +34,12 @@ public class DocumentTests
     [Fact]
     public void Create_sequence_list_properties_and_deleted_object()
     {
-        var ids = H.Ok("""{"op":"sequence","children":[
+        var ids = H.Ok("""
+            {"op":"sequence","children":[
             {"op":"create_line","args":{"from":[-30000,0,0],"to":[-29990,0,0]}},
             {"op":"create_circle","args":{"center":[-29980,0,0],"radius":5}},
-            {"op":"create_rectangle","args":{"corner":[-29970,0,0],"width":4,"height":2}}]}""")
+            {"op":"create_rectangle","args":{"corner":[-29970,0,0],"width":4,"height":2}}]}
+            """)
             .GetProperty("stato_post").EnumerateArray().Select(o => S(o, "id")).ToArray();
         var list = Ok("list_entities", "\"filter_origin\":\"AiCreated\"").GetProperty("entities").EnumerateArray().ToList();
         var ents = ids.Select(id => list.Single(e => S(e, "id") == id)).ToArray();
@@ -103,6 +105,7 @@ public class DocumentTests
     [Fact]
     public void User_import_is_baseline_gated_and_checked()
     {
+        Directory.CreateDirectory(H.DataDir);
         var obj = Path.Combine(H.DataDir, "doc-pyramid.obj");
         File.WriteAllText(obj, "# pyramid\nv -33000 0 0\nv -32990 0 0\nv -32990 10 0\nv -33000 10 0\nv -32995 5 5\nvn 0 0 1\n" +
                                "f 1 4 3 2\nf 1/1/1 2/1/1 5/1/1\nf 2 3 5\nf 3 4 5\nf 4 1 5\n");
