@@ -56,7 +56,7 @@ public sealed class DslInterpreter
             case "map":
             {
                 // Eseguiamo il sotto-DSL per ogni elemento, binding scope vars.
-                var d = Resolve(node.Args, ctx);
+                var d = Resolve(node.Args, ctx, "body", "steps");
                 if (!d.TryGetValue("list", out var listObj) || listObj is not List<object?> list)
                     throw new DslException("ARG_INVALID", "for_each: 'list' deve risolvere a una lista (es. $ref:\"d.points\")");
                 string asName = d.TryGetValue("as", out var asv) && asv is string s ? s : "item";
@@ -119,9 +119,12 @@ public sealed class DslInterpreter
         }
     }
 
-    private static Dictionary<string, object?> Resolve(JsonElement args, VerbContext ctx)
-        => Json.ResolveRefs(Json.ToNative(args) as Dictionary<string, object?> ?? new(), ctx.Scope)
-           as Dictionary<string, object?> ?? new();
+    private static Dictionary<string, object?> Resolve(JsonElement args, VerbContext ctx, params string[] skip)
+    {
+        var n = Json.ToNative(args) as Dictionary<string, object?> ?? new();
+        foreach (var k in skip) n.Remove(k);   // il sotto-DSL si risolve per elemento, non prima del ciclo
+        return Json.ResolveRefs(n, ctx.Scope) as Dictionary<string, object?> ?? new();
+    }
 
     private static int NativeInt(JsonElement args, string key, VerbContext ctx)
     {
