@@ -188,16 +188,17 @@ namespace Rhino.Geometry
         internal Point3d PointAt(double t) => Position + Direction * t;
     }
 
-    // The hand-over to the curve and brep stand-ins (wired once those land).
+    // The hand-over to the curve and brep stand-ins.
     static class Shapes
     {
-        static Exception Todo(string m) => new NotSupportedException("values: " + m);
-        internal static PolylineCurve Curve(Polyline pl) => throw Todo("Polyline.ToPolylineCurve");
-        internal static NurbsCurve Nurbs(Polyline pl) => throw Todo("Polyline.ToNurbsCurve");
-        internal static NurbsCurve Nurbs(Circle c) => throw Todo("Circle.ToNurbsCurve");
-        internal static NurbsCurve Nurbs(Arc a) => throw Todo("Arc.ToNurbsCurve");
-        internal static Brep Box(BoundingBox bb) => throw Todo("Box.ToBrep");
-        internal static Brep Revolve(Arc profile, Point3d axisPoint, Vector3d axis) => throw Todo("Sphere.ToBrep");
-        internal static Brep Revolve(Polyline profile, Point3d axisPoint, Vector3d axis) => throw Todo("ToBrep");
+        internal static PolylineCurve Curve(Polyline pl) => new PolylineCurve(pl);
+        internal static NurbsCurve Nurbs(Polyline pl) => new PolylineCurve(pl).ToNurbsCurve();
+        internal static NurbsCurve Nurbs(Circle c) => new ArcCurve(c).ToNurbsCurve();
+        internal static NurbsCurve Nurbs(Arc a) => new ArcCurve(a).ToNurbsCurve();
+        internal static Brep Box(BoundingBox bb) => Brep.CreateFromBox(bb);
+        internal static Brep Revolve(Arc profile, Point3d axisPoint, Vector3d axis) => Revolve(new ArcCurve(profile), axisPoint, axis);
+        internal static Brep Revolve(Polyline profile, Point3d axisPoint, Vector3d axis) => Revolve(new PolylineCurve(profile), axisPoint, axis);
+        static Brep Revolve(Curve profile, Point3d axisPoint, Vector3d axis)
+            => RevSurface.Create(profile, new Line(axisPoint, axisPoint + axis), 0.0, 2 * Math.PI)?.ToBrep();
     }
 }
