@@ -183,7 +183,7 @@ public class CurvesTests
             Op("find_largest_inscribed_rect", $$"""{"id":"{{sq}}","exclude":["{{hole}}"],"clearance":0.5}"""),
             Op("check_self_intersection", """{"points":[[0,0],[2,2],[2,0],[0,2]]}"""),
             Op("check_self_intersection", """{"points":[[0,0],[2,0],[2,2],[0,2]]}"""));
-        Assert.Equal(5, N(o[0], "count")); Assert.Equal(5, N(o[1], "count"));
+        Assert.Equal(4, N(o[0], "count")); Assert.Equal(5, N(o[1], "count"));   // closed: 4 segments, 4 points
         Assert.True(o[2].GetProperty("inside").GetBoolean());
         Assert.Equal(new[] { true, false }, o[3].GetProperty("inside").EnumerateArray().Select(b => b.GetBoolean()));
         Assert.True(o[4].GetProperty("on").GetBoolean()); Assert.True(o[5].GetProperty("closed").GetBoolean());

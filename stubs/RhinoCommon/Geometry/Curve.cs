@@ -117,7 +117,8 @@ public abstract partial class Curve
     {
         var z = TangentAt(t);
         var x = CurvatureAt(t);
-        if (x.Length < 1e-12) x = Vector3d.CrossProduct(Math.Abs(z.Z) < 0.9 ? Vector3d.ZAxis : Vector3d.XAxis, z);
+        x -= z * (x * z);
+        if (x.Length < 1e-9) x = Vector3d.CrossProduct(Math.Abs(z.Z) < 0.9 ? Vector3d.ZAxis : Vector3d.XAxis, z);
         x.Unitize();
         plane = new Plane(PointAt(t), x, Vector3d.CrossProduct(z, x));
         return z.Length > 0;
