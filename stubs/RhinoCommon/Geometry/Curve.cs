@@ -19,8 +19,10 @@ public abstract partial class Curve
     internal virtual Curve Trim(double t0, double t1) => throw new NotSupportedException(GetType().Name + ".Trim");
     public virtual bool Reverse() => throw new NotSupportedException(GetType().Name + ".Reverse");
 
-    double[] _t; Point3d[] _p;
+    double[] _t; Point3d[] _p; bool _lin;
     internal void Changed() { _t = null; _p = null; }
+    /// <summary>True when the curve is linear between its sample parameters (lines, polylines).</summary>
+    internal bool Linear { get { Fill(); return _lin; } }
     internal double[] ST { get { Fill(); return _t; } }
     internal Point3d[] SP { get { Fill(); return _p; } }
     void Fill()
@@ -29,7 +31,7 @@ public abstract partial class Curve
         var t = SampleParams();
         var p = new Point3d[t.Length];
         for (int i = 0; i < t.Length; i++) p[i] = PointAt(t[i]);
-        _p = p; _t = t;
+        _p = p; _lin = AsPolyline()?.Count == t.Length; _t = t;
     }
     /// <summary>Sample with the midpoint of each sample segment added.</summary>
     internal (double[] t, Point3d[] p) Fine()
@@ -187,6 +189,7 @@ public abstract partial class Curve
             double d = SegPt(p[i], p[i + 1], testPoint, out _);
             if (d < bd) { bd = d; best = i; }
         }
+        if (Linear) { SegPt(p[best], p[best + 1], testPoint, out double f); t = st[best] + (st[best + 1] - st[best]) * f; return true; }
         double bt = st[best]; bd = double.MaxValue;
         for (int i = Math.Max(0, best - 1); i <= Math.Min(p.Length - 2, best + 1); i++)
         {

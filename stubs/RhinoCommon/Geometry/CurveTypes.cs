@@ -160,19 +160,20 @@ public partial class NurbsCurve
     public override Point3d PointAt(double t)
     {
         int p = Deg, s = Span(t);
-        var d = new double[p + 1, 4];
+        Span<double> d = stackalloc double[(p + 1) * 4];
         for (int j = 0; j <= p; j++)
         {
             int i = s - p + j; double w = W[i];
-            d[j, 0] = P[i].X * w; d[j, 1] = P[i].Y * w; d[j, 2] = P[i].Z * w; d[j, 3] = w;
+            d[4 * j] = P[i].X * w; d[4 * j + 1] = P[i].Y * w; d[4 * j + 2] = P[i].Z * w; d[4 * j + 3] = w;
         }
         for (int r = 1; r <= p; r++)
             for (int j = p; j >= r; j--)
             {
                 int i = s - p + j; double den = K[i + p + 1 - r] - K[i], a = den == 0 ? 0 : (t - K[i]) / den;
-                for (int c = 0; c < 4; c++) d[j, c] = (1 - a) * d[j - 1, c] + a * d[j, c];
+                for (int c = 0; c < 4; c++) d[4 * j + c] = (1 - a) * d[4 * j - 4 + c] + a * d[4 * j + c];
             }
-        return new Point3d(d[p, 0] / d[p, 3], d[p, 1] / d[p, 3], d[p, 2] / d[p, 3]);
+        int e = 4 * p;
+        return new Point3d(d[e] / d[e + 3], d[e + 1] / d[e + 3], d[e + 2] / d[e + 3]);
     }
     internal override double[] SampleParams()
     {
