@@ -272,9 +272,8 @@ public class DocumentTests
     public void Measure_bbox_distance_center_midpoint()
     {
         var c = Id("create_circle", "\"center\":[-38000,0,0],\"radius\":2");
-        var m = Ok("measure_bbox", $"\"id\":\"{c}\",\"name\":\"doc-measure\"");
-        Assert.True(File.Exists(S(m, "path")));
-        Assert.True(N(m, "width") > 0);
+        var m = Ok("measure_bbox", $"\"id\":\"{c}\"");
+        Near(new[] { -38002.0, -2, 0 }, V(m, "min")); Near(new[] { -37998.0, 2, 0 }, V(m, "max"));
         Assert.Equal(5, N(Ok("measure_distance", "\"a\":[0,0,0],\"b\":[3,4,0]"), "distance"), 9);
         Near(new[] { -38000.0, 0, 0 }, V(Ok("bbox_center", $"\"id\":\"{c}\""), "center"));
         Near(new[] { 1.0, 2, 3 }, V(Ok("bbox_center", "\"min\":[0,0,0],\"max\":[2,4,6]"), "center"));

@@ -68,7 +68,7 @@ public static class EventBridge
 
     private static void OnModifyAttr(object sender, RhinoModifyObjectAttributesEventArgs e)
     {
-        if (AiDispatchScope.Active) return;
+        if (AiDispatchScope.Active && !(Veldetix.Core.VeldetixContext.Map?.TryGet(e.RhinoObject.Id, out _) ?? false)) return;
         var map = Veldetix.Core.VeldetixContext.Map;
         if (map == null) return;
         var rec = e.RhinoObject;
