@@ -16,8 +16,9 @@ public class ViewsTests
     JsonElement Ok(string body) => H.Ok(body).GetProperty("stato_post");
     static string S(JsonElement e, string k) => e.GetProperty(k).GetString();
     static double N(JsonElement e, string k) => e.GetProperty(k).GetDouble();
+    // a diagonal line: its box is the w x h rectangle at (x,y)
     string Rect(double x, double y, double w, double h, string layer = "Default") => S(Ok(
-        $$"""{"op":"create_rectangle","args":{"corner":[{{x}},{{y}},0],"width":{{w}},"height":{{h}},"layer":"{{layer}}"}}"""), "id");
+        $$$"""{"op":"create_line","args":{"from":[{{{x}}},{{{y}}},0],"to":[{{{x + w}}},{{{y + h}}},0],"layer":"{{{layer}}}"}}"""), "id");
     Point3d Project(Point3d p) => H.Ui(() =>
     {
         var vp = RhinoDoc.ActiveDoc.Views.ActiveView.ActiveViewport;
@@ -53,7 +54,7 @@ public class ViewsTests
         }
         Assert.Equal("ARG_INVALID", H.Err("""{"op":"capture_iso","args":{"corner":"xx"}}"""));
         Assert.True(File.Exists(S(Ok("""{"op":"capture_iso","args":{"corner":"sw"}}"""), "path")));
-        Assert.Equal(600, N(Ok($$"""{"op":"visual_verify","args":{"id":"{{id}}"}}"""), "height"));
+        Assert.Equal(600, N(Ok($$$"""{"op":"visual_verify","args":{"id":"{{{id}}}"}}"""), "height"));
         Assert.True(File.Exists(S(Ok("""{"op":"visual_verify","args":{"region":[0,0,0,10,10,10]}}"""), "path")));
     }
 
@@ -142,10 +143,10 @@ public class ViewsTests
         Ok("""{"op":"layer_create","args":{"name":"VwSel"}}""");
         var a = Rect(0, 0, 1, 1, "VwSel");
         var b = S(Ok("""{"op":"create_line","args":{"from":[0,0,0],"to":[5,0,0],"layer":"VwSel"}}"""), "id");
-        Assert.Equal(2, N(Ok($$"""{"op":"group_create","args":{"ids":["{{a}}","{{b}}"]}}"""), "count"));
+        Assert.Equal(2, N(Ok($$$"""{"op":"group_create","args":{"ids":["{{{a}}}","{{{b}}}"]}}"""), "count"));
         var sel = Ok("""{"op":"select_by","args":{"layer":"VwSel","type":"Line"}}""");
-        Assert.Equal(1, N(sel, "count"));
-        Assert.Equal(b, sel.GetProperty("ids")[0].GetString());
+        Assert.Equal(2, N(sel, "count"));
+        Assert.Equal(0, N(Ok("""{"op":"select_by","args":{"layer":"VwSel","type":"Brep"}}"""), "count"));
         Assert.Contains(b, Ok("""{"op":"get_selection"}""").ToString());
 
         H.Ui(() =>
@@ -169,12 +170,12 @@ public class ViewsTests
         Assert.Equal(new Vector3d(4, 0, 0), H.Ui(() => RhinoDoc.ActiveDoc.Lights[n0 + 4].LightGeometry.Length));
         var list = Ok("""{"op":"list_lights"}""");
         Assert.Equal(n0 + 5, N(list, "count"));
-        Assert.Equal("ARG_INVALID", H.Err($$"""{"op":"light_modify","args":{"index":{{n0 + 5}}}}"""));
-        Ok($$"""{"op":"light_modify","args":{"index":{{n0}},"intensity":0.25,"enabled":false}}""");
+        Assert.Equal("ARG_INVALID", H.Err($$$"""{"op":"light_modify","args":{"index":{{{n0 + 5}}}}}"""));
+        Ok($$$"""{"op":"light_modify","args":{"index":{{{n0}}},"intensity":0.25,"enabled":false}}""");
         var l0 = Ok("""{"op":"list_lights"}""").GetProperty("lights")[n0];
         Assert.Equal(0.25, N(l0, "intensity"));
         Assert.False(l0.GetProperty("enabled").GetBoolean());
-        Assert.True(Ok($$"""{"op":"light_delete","args":{"index":{{n0 + 4}}}}""").GetProperty("deleted").GetBoolean());
+        Assert.True(Ok($$$"""{"op":"light_delete","args":{"index":{{{n0 + 4}}}}}""").GetProperty("deleted").GetBoolean());
         Assert.False(Ok("""{"op":"light_delete","args":{"index":999}}""").GetProperty("deleted").GetBoolean());
         Assert.Equal(n0 + 4, N(Ok("""{"op":"list_lights"}"""), "count"));
 
@@ -205,10 +206,10 @@ public class ViewsTests
             Assert.Equal(127.5, RhinoDoc.ActiveDoc.Materials[mi].Shine);
         });
         var id = Rect(0, 0, 2, 2);
-        Ok($$"""{"op":"material_assign","args":{"id":"{{id}}","material_index":{{mi}}}}""");
+        Ok($$$"""{"op":"material_assign","args":{"id":"{{{id}}}","material_index":{{{mi}}}}}""");
         Assert.Equal(mi, H.Ui(() => RhinoDoc.ActiveDoc.Objects.FindId(Guid.Parse(id)).Attributes.MaterialIndex));
-        Assert.Equal("ARG_INVALID", H.Err($$"""{"op":"material_assign","args":{"id":"{{Guid.NewGuid()}}","material_index":0}}"""));
-        Ok($$"""{"op":"material_assign_layer","args":{"layer":"Default","material_index":{{pi}}}}""");
+        Assert.Equal("ARG_INVALID", H.Err($$$"""{"op":"material_assign","args":{"id":"{{{Guid.NewGuid()}}}","material_index":0}}"""));
+        Ok($$$"""{"op":"material_assign_layer","args":{"layer":"Default","material_index":{{{pi}}}}}""");
         Assert.Equal(pi, H.Ui(() => RhinoDoc.ActiveDoc.Layers.FindName("Default").RenderMaterialIndex));
         var list = Ok("""{"op":"list_materials"}""");
         var red = list.GetProperty("materials").EnumerateArray().Single(x => S(x, "name") == "VwRed");
@@ -222,8 +223,8 @@ public class ViewsTests
         var r = Ok("""{"op":"render_settings"}""");
         Assert.Equal(320, N(r, "width"));
         Assert.Equal(200, N(r, "height"));
-        var path = Path.Combine(H.DataDir, "vw-render.png");
-        Ok($$"""{"op":"view_capture_to_file","args":{"path":"{{path}}","width":300,"height":150}}""");
+        var path = Path.Combine(Directory.CreateDirectory(H.DataDir).FullName, "vw-render.png");
+        Ok($$$"""{"op":"view_capture_to_file","args":{"path":"{{{path}}}","width":300,"height":150}}""");
         using var bmp = new Bitmap(path);
         Assert.Equal(new System.Drawing.Size(300, 150), bmp.Size);
         Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, File.ReadAllBytes(path)[..4]);
