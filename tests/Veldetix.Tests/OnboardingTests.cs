@@ -16,8 +16,8 @@ public class OnboardingTests
     {
         var psi = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "RhinoHost.dll"))
         { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-        psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(dir, "config");
-        psi.Environment["XDG_DATA_HOME"] = Path.Combine(dir, "data");
+        psi.Environment["XDG_CONFIG_HOME"] = Directory.CreateDirectory(Path.Combine(dir, "config")).FullName;
+        psi.Environment["XDG_DATA_HOME"] = Directory.CreateDirectory(Path.Combine(dir, "data")).FullName;
         psi.Environment["TMPDIR"] = Directory.CreateDirectory(Path.Combine(dir, "tmp")).FullName;
         psi.Environment["VELDETIX_PORT"] = "0";
         using var p = Process.Start(psi);

@@ -42,7 +42,7 @@ public class UiTests
         Save("UI_PAL_B");
         Assert.Contains(PanelControls(), c => c is Label l && l.Text.StartsWith("UI_PAL_B"));
         ClickRow("UI_PAL_B", 1, null);   // Esegui runs the tool (logged)
-        Assert.Contains(H.Ok("""{"op":"read_execution_logs","args":{"name":"UI_PAL_B"}}""").ToString(), "UI_PAL_B");
+        Assert.Single(H.Ok("""{"op":"read_execution_logs","args":{"name":"UI_PAL_B"}}""").GetProperty("stato_post").GetProperty("logs").EnumerateArray());
         Assert.Contains("palette chiusa", H.Command("Robohino"));
         Assert.False(H.Ui(() => Rhino.UI.Panels.IsPanelVisible(VeldetixPalettePanel.PanelId)));
     }
@@ -133,7 +133,7 @@ public class UiTests
             var psi = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "RhinoHost.dll"))
             { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(dir, "config");
-            psi.Environment["XDG_DATA_HOME"] = Path.Combine(dir, "data");
+            psi.Environment["XDG_DATA_HOME"] = Directory.CreateDirectory(Path.Combine(dir, "data")).FullName;
             psi.Environment["VELDETIX_PORT"] = "0";
             using var p = Process.Start(psi);
             p.StandardInput.Close();
