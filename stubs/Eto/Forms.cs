@@ -65,7 +65,7 @@ namespace Eto.Forms
         public Window Owner { get; set; }
         public event EventHandler<EventArgs> Closed;
 
-        public void BringToFront() => Application.Instance.Add(this);
+        public void BringToFront() { }
 
         public void Close()
         {
