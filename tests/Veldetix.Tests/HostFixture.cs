@@ -18,8 +18,8 @@ public sealed class HostFixture : IDisposable
     public HostFixture()
     {
         DataDir = Path.Combine(Path.GetTempPath(), "veldetix-tests-" + Guid.NewGuid().ToString("N")[..8]);
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(DataDir, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(DataDir, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(DataDir, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(DataDir, "data")).FullName);
         Environment.SetEnvironmentVariable("VELDETIX_PORT", "0");
         var loaded = new TaskCompletionSource<bool>();
         _ui = new Thread(() =>

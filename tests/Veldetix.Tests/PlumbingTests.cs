@@ -15,8 +15,8 @@ public class PlumbingTests
         var dir = Path.Combine(H.DataDir, "host-run");
         var psi = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "RhinoHost.dll"))
         { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-        psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(dir, "config");
-        psi.Environment["XDG_DATA_HOME"] = Path.Combine(dir, "data");
+        psi.Environment["XDG_CONFIG_HOME"] = Directory.CreateDirectory(Path.Combine(dir, "config")).FullName;
+        psi.Environment["XDG_DATA_HOME"] = Directory.CreateDirectory(Path.Combine(dir, "data")).FullName;
         psi.Environment["VELDETIX_PORT"] = "0";
         using var p = Process.Start(psi)!;
         p.StandardInput.WriteLine("RobohinoDispatch");
