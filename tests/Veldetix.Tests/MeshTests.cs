@@ -159,6 +159,11 @@ public class MeshTests
         var bd = Verts(Op("morph_bend", $$$""" "geom":"{{{box}}}","spine_start":[0,0,0],"spine_end":[0,0,1],"bend_point":[1,0,0.5],"angle":90 """));
         int tl = Array.FindIndex(v0, v => v[0] == 0 && v[1] == 0 && v[2] == 1);
         Near(new[] { 2 / Math.PI, 0, 2 / Math.PI }, bd[tl]);
+        var sb = Op("surface_box", """ "min":[0,0,0],"max":[1,1,1] """);
+        var bent = Op("morph_bend", $$$""" "geom":"{{{sb}}}","spine_start":[0,0,0],"spine_end":[0,0,1],"bend_point":[1,0,0.5],"angle":90 """);
+        var id = O($$$"""{"op":"bake","args":{"handle":"{{{bent}}}"}}""").GetProperty("id").GetString();
+        var bb = O($$$"""{"op":"measure_bbox","args":{"id":"{{{id}}}"}}""");
+        Near(new[] { 0, 0, 2 / Math.PI - 1 }, bb.GetProperty("min").EnumerateArray().Select(x => x.GetDouble()).ToArray());
 
         var c0 = Op("curve_line", """ "from":[0,0,0],"to":[10,0,0] """);
         var c1 = Op("curve_line", """ "from":[0,0,0],"to":[0,10,0] """);

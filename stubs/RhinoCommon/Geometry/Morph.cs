@@ -1,7 +1,7 @@
 // Stand-in for RhinoCommon (a CAD system's SDK; not served): space morphs. Only the members src/ calls.
 // Each morph moves points by its own closed formula (below); Morph applies it to a point's location, a mesh's (or a
-// SubD cage's) vertices, a curve's points and a Brep's faces. Plain, not the kernel's: no refinement of the geometry
-// before moving it, so a coarse mesh bends only at its vertices.
+// SubD cage's) vertices, a curve's points, a surface's evaluator and a Brep's faces with its mesh. Plain, not the
+// kernel's: no refinement before moving, so a coarse mesh (or a Brep's own mesh) bends only at its vertices.
 namespace Rhino.Geometry
 {
     public abstract partial class SpaceMorph
@@ -19,7 +19,8 @@ namespace Rhino.Geometry
                     return true;
                 case SubD s: return Morph(s.Cage);
                 case Curve c: return MorphCurve(c);
-                case Brep b: return MorphBrep(b);
+                case Brep b: return b.Morph(MorphPoint);
+                case Surface f: { var g = f.F; f.F = (u, v) => MorphPoint(g(u, v)); return true; }
                 default: return false;
             }
         }
@@ -52,7 +53,6 @@ namespace Rhino.Geometry
             c.Changed();
             return true;
         }
-        bool MorphBrep(Brep b) => false;
     }
 
     // Curves: the defining points move (a line's ends; an arc's centre and axis ends, so it stays an ellipse arc).
