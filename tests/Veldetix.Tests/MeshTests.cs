@@ -175,6 +175,19 @@ public class MeshTests
     }
 
     [Fact]
+    public void SpatialVerbsOnMeshSolids()
+    {
+        string a = Box("[0,0,0]", "[10,10,10]"), b = Box("[8,0,0]", "[18,10,10]"), far = Box("[13,0,0]", "[15,2,2]");
+        var ins = O($$$"""{"op":"point_in_solid","args":{"id":"{{{a}}}","points":[[5,5,5],[15,5,5]]}}""").GetProperty("inside");
+        Assert.True(ins[0].GetBoolean()); Assert.False(ins[1].GetBoolean());
+        var cl = O($$$"""{"op":"clearance_to_surface","args":{"id":"{{{a}}}","point":[5,5,4]}}""");
+        Assert.Equal(4, Num(cl, "distance"), 9); Assert.Equal(-4, Num(cl, "signed_distance"), 9);
+        Assert.True(O($$$"""{"op":"solids_collide","args":{"id_a":"{{{a}}}","id_b":"{{{b}}}"}}""").GetProperty("collide").GetBoolean());
+        Assert.Equal(3, Num(O($$$"""{"op":"min_distance_solid","args":{"id_a":"{{{a}}}","id_b":"{{{far}}}"}}"""), "distance"), 3);
+        Assert.Equal("ARG_INVALID", H.Err($$$"""{"op":"point_in_solid","args":{"id":"{{{OpenBox()}}}","point":[0.5,0.5,0.5]}}"""));
+    }
+
+    [Fact]
     public void SpatialSelfTestMeshChecksPass()
     {
         var res = O("""{"op":"run_spatial_selftest"}""").GetProperty("results").EnumerateArray()
