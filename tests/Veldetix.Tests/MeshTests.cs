@@ -114,10 +114,12 @@ public class MeshTests
     [Fact]
     public void BooleansAndIntersections()
     {
-        string a = Box("[0,0,0]", "[1,1,1]", 10), b = Box("[0.5,0.5,0.5]", "[1.5,1.5,1.5]", 10);
-        Assert.Equal(1.875, Vol(Op("mesh_boolean_union", $$$""" "meshes":["{{{a}}}","{{{b}}}"] """)), 6);
-        Assert.Equal(0.875, Vol(Op("mesh_boolean_difference", $$$""" "a":"{{{a}}}","b":"{{{b}}}" """)), 6);
-        Assert.Equal(0.125, Vol(Op("mesh_boolean_intersection", $$$""" "a":"{{{a}}}","b":"{{{b}}}" """)), 6);
+        string a = Box("[0,0,0]", "[1,1,1]"), b = Box("[0.5,0.4,0.3]", "[1.5,1.7,1.2]");
+        var u = Op("mesh_boolean_union", $$$""" "meshes":["{{{a}}}","{{{b}}}"] """);
+        Assert.True(Check(u).GetProperty("closed").GetBoolean());
+        Assert.Equal(1.96, Vol(u), 6);
+        Assert.Equal(0.79, Vol(Op("mesh_boolean_difference", $$$""" "a":"{{{a}}}","b":"{{{b}}}" """)), 6);
+        Assert.Equal(0.21, Vol(Op("mesh_boolean_intersection", $$$""" "a":"{{{a}}}","b":"{{{b}}}" """)), 6);
         Assert.Equal("ENGINE", H.Err($$$"""{"op":"mesh_boolean_intersection","args":{"a":"{{{a}}}","b":"{{{Box("[5,5,5]", "[6,6,6]")}}}"}}"""));
 
         var x = O($$$"""{"op":"mesh_mesh_intersect","args":{"a":"{{{Box("[0,0,0]", "[1,1,1]")}}}","b":"{{{Box("[0.5,0.5,0.5]", "[1.5,1.5,1.5]")}}}"}}""");

@@ -499,6 +499,25 @@ namespace Rhino.Geometry
             return face;
         }
 
+        internal int FaceOf(int t) => Face[t];
+        internal (Point3d, Point3d, Point3d) Tri(int t) => (P[3 * t], P[3 * t + 1], P[3 * t + 2]);
+
+        /// <summary>Triangles whose box comes within e of the box.</summary>
+        internal IEnumerable<int> Overlapping(BoundingBox q, double e)
+        {
+            if (N.Count == 0) yield break;
+            var stack = new Stack<int>(); stack.Push(0);
+            while (stack.Count > 0)
+            {
+                var (box, a, b, start, count) = N[stack.Pop()];
+                if (!Hit(box, 0)) continue;
+                if (a >= 0) { stack.Push(a); stack.Push(b); continue; }
+                for (int i = start; i < start + count; i++) if (Hit(Bb, 6 * Ord[i])) yield return Ord[i];
+            }
+            bool Hit(double[] x, int o) => x[o] <= q.Max.X + e && q.Min.X <= x[o + 3] + e && x[o + 1] <= q.Max.Y + e && q.Min.Y <= x[o + 4] + e
+                && x[o + 2] <= q.Max.Z + e && q.Min.Z <= x[o + 5] + e;
+        }
+
         /// <summary>Crossings of the ray from p along Rays[r].</summary>
         public int RayHits(Point3d p, int r)
         {

@@ -8,8 +8,9 @@
 // - QuadRemesh is not the kernel's field-aligned remesher: reduce to about target/3 triangles, split each triangle
 //   into three quads (then each quad into four while that nears the target).
 // - FillHoles closes each naked loop with a fan around its centroid.
-// - Booleans keep or drop each triangle by a ray-parity inside test of its centroid against the other meshes (no
-//   cutting along the intersection: the result is as fine as the input meshes).
+// - Booleans, as the Brep booleans: each mesh's triangles are cut by the planes of the other's triangles crossing them,
+//   each piece kept or dropped by a ray-parity inside test of the other mesh at its centroid (coplanar pieces by the
+//   side their normal faces); seams are re-triangulated so the result closes. Exact for planar meshes.
 namespace Rhino.Geometry
 {
     public partial class Mesh
@@ -269,50 +270,139 @@ namespace Rhino.Geometry
         // ---------- booleans ----------
         public static Mesh[] CreateBooleanUnion(IEnumerable<Mesh> meshes)
         {
-            var l = meshes?.Where(m => m != null).ToList() ?? new();
-            var r = new Mesh();
-            for (int i = 0; i < l.Count; i++) r.Keep(l[i], c => !In(l, i, c), false);
-            return r.Result();
+            var l = meshes?.Where(m => m != null && m.F.Count > 0).ToList() ?? new();
+            if (l.Count == 0) return Array.Empty<Mesh>();
+            var r = l[0];
+            foreach (var m in l.Skip(1)) if ((r = Bool(r, m, c => c == 0 || c == 2, c => c == 0, false)) == null) return Array.Empty<Mesh>();
+            return new[] { r == l[0] ? (Mesh)r.Duplicate() : r };
         }
 
         public static Mesh[] CreateBooleanDifference(IEnumerable<Mesh> firstSet, IEnumerable<Mesh> secondSet)
         {
-            var a = firstSet?.Where(m => m != null).ToList() ?? new();
-            var b = secondSet?.Where(m => m != null).ToList() ?? new();
-            var r = new Mesh();
-            for (int i = 0; i < a.Count; i++) r.Keep(a[i], c => !In(a, i, c) && !In(b, -1, c), false);
-            for (int i = 0; i < b.Count; i++) r.Keep(b[i], c => In(a, -1, c) && !In(b, i, c), true);
-            return r.Result();
+            var res = new List<Mesh>();
+            foreach (var a in firstSet?.Where(m => m != null && m.F.Count > 0) ?? Array.Empty<Mesh>())
+            {
+                var r = (Mesh)a.Duplicate();
+                foreach (var b in secondSet?.Where(m => m != null && m.F.Count > 0) ?? Array.Empty<Mesh>())
+                    if ((r = Bool(r, b, c => c == 0 || c == 3, c => c == 1, true)) == null) break;
+                if (r != null) res.Add(r);
+            }
+            return res.ToArray();
         }
 
         public static Mesh[] CreateBooleanIntersection(IEnumerable<Mesh> firstSet, IEnumerable<Mesh> secondSet)
         {
-            var a = firstSet?.Where(m => m != null).ToList() ?? new();
-            var b = secondSet?.Where(m => m != null).ToList() ?? new();
+            var b = secondSet?.Where(m => m != null && m.F.Count > 0).ToList() ?? new();
+            return (firstSet ?? Array.Empty<Mesh>()).Where(m => m != null && m.F.Count > 0)
+                .SelectMany(a => b.Select(x => Bool(a, x, c => c == 1 || c == 2, c => c == 1, false))).Where(r => r != null).ToArray();
+        }
+
+        /// <summary>Both meshes' triangles cut along the other's, each piece kept by its class (see Pieces); null when none is kept.</summary>
+        static Mesh Bool(Mesh a, Mesh b, Func<int, bool> keepA, Func<int, bool> keepB, bool flipB)
+        {
+            double scale = 1 + a.GetBoundingBox(true).Diagonal.Length + b.GetBoundingBox(true).Diagonal.Length, eps = 1e-9 * scale;
             var r = new Mesh();
-            for (int i = 0; i < a.Count; i++) r.Keep(a[i], c => In(b, -1, c) && !In(a, i, c), false);
-            for (int i = 0; i < b.Count; i++) r.Keep(b[i], c => In(a, -1, c) && !In(b, i, c), false);
-            return r.Result();
+            foreach (var (t, c) in a.Pieces(b, eps)) if (keepA(c)) r.AddTri(t, false);
+            foreach (var (t, c) in b.Pieces(a, eps)) if (keepB(c)) r.AddTri(t, flipB);
+            if (r.F.Count == 0) return null;
+            r.Weld(Math.PI);
+            r.CloseTJunctions(10 * eps);
+            r.Normals.ComputeNormals();
+            return r;
         }
 
-        static bool In(List<Mesh> set, int skip, Point3d p) => set.Where((m, j) => j != skip).Any(m => m.IsPointInside(p, 1e-9, true));
-
-        void Keep(Mesh m, Func<Point3d, bool> keep, bool flip)
+        void AddTri(Point3d[] t, bool flip)
         {
-            foreach (var (_, a, b, c) in m.Tris())
+            int i = Vertices.Add(t[0]), j = Vertices.Add(t[1]), k = Vertices.Add(t[2]);
+            F.Add(flip ? new MeshFace(i, k, j) : new MeshFace(i, j, k));
+        }
+
+        /// <summary>This mesh's triangles cut by the planes of the cutter's triangles that cross them (convex clipping), each
+        /// piece classed by the cutter at its centroid: 0 outside, 1 inside, 2 on its surface facing the same way, 3 facing away.</summary>
+        List<(Point3d[] t, int cls)> Pieces(Mesh cutter, double eps)
+        {
+            var res = new List<(Point3d[], int)>();
+            var ci = cutter.Index();
+            foreach (var (_, a, b, c) in Tris())
             {
-                if (!keep(new Point3d((a.X + b.X + c.X) / 3, (a.Y + b.Y + c.Y) / 3, (a.Z + b.Z + c.Z) / 3))) continue;
-                int i = Vertices.Add(a), j = Vertices.Add(b), k = Vertices.Add(c);
-                F.Add(flip ? new MeshFace(i, k, j) : new MeshFace(i, j, k));
+                var n = Vector3d.CrossProduct(b - a, c - a);
+                if (!n.Unitize()) continue;
+                var polys = new List<List<Point3d>> { new() { a, b, c } };
+                foreach (int k in ci.Overlapping(new BoundingBox(new[] { a, b, c }), eps))
+                {
+                    var (o0, o1, o2) = ci.Tri(k);
+                    var on = Vector3d.CrossProduct(o1 - o0, o2 - o0);
+                    if (!on.Unitize()) continue;
+                    var da = new[] { (a - o0) * on, (b - o0) * on, (c - o0) * on };
+                    var db = new[] { (o0 - a) * n, (o1 - a) * n, (o2 - a) * n };
+                    if (!(da.Min() < -eps && da.Max() > eps && db.Min() <= eps && db.Max() >= -eps)) continue;
+                    polys = polys.SelectMany(p => Clip(p, o0, on, eps)).Where(p => p.Count >= 3).ToList();
+                }
+                foreach (var p in polys)
+                    for (int i = 1; i + 1 < p.Count; i++)
+                    {
+                        var t = new[] { p[0], p[i], p[i + 1] };
+                        if (Vector3d.CrossProduct(t[1] - t[0], t[2] - t[0]).Length < eps * eps) continue;
+                        var m = new Point3d((t[0].X + t[1].X + t[2].X) / 3, (t[0].Y + t[1].Y + t[2].Y) / 3, (t[0].Z + t[1].Z + t[2].Z) / 3);
+                        bool ip = cutter.Inside(m + n * eps * 10), im = cutter.Inside(m - n * eps * 10);
+                        res.Add((t, ip == im ? (ip ? 1 : 0) : (im ? 2 : 3)));
+                    }
             }
+            return res;
         }
 
-        Mesh[] Result()
+        /// <summary>A convex polygon's parts on the front and on the back of the plane (o, n).</summary>
+        static List<Point3d>[] Clip(List<Point3d> poly, Point3d o, Vector3d n, double eps)
         {
-            if (F.Count == 0) return Array.Empty<Mesh>();
-            Weld(Math.PI);
-            Normals.ComputeNormals();
-            return new[] { this };
+            var front = new List<Point3d>(); var back = new List<Point3d>();
+            for (int i = 0; i < poly.Count; i++)
+            {
+                Point3d p = poly[i], q = poly[(i + 1) % poly.Count];
+                double dp = (p - o) * n, dq = (q - o) * n;
+                if (dp >= -eps) front.Add(p);
+                if (dp <= eps) back.Add(p);
+                if (dp > eps && dq < -eps || dp < -eps && dq > eps) { var x = p + (q - p) * (dp / (dp - dq)); front.Add(x); back.Add(x); }
+            }
+            return new[] { front, back };
+        }
+
+        internal bool Inside(Point3d p) { var ix = Index(); return Enumerable.Range(0, 3).Count(r => ix.RayHits(p, r) % 2 == 1) >= 2; }
+
+        /// <summary>Re-triangulates every face with vertices lying inside its edges (fan around the face centroid), so
+        /// pieces cut on both sides of a seam share their vertices.</summary>
+        void CloseTJunctions(double tol)
+        {
+            var ix = Index();
+            var extra = new Dictionary<int, List<(int edge, double t, int v)>>();
+            for (int i = 0; i < V.Count; i++)
+                foreach (int k in ix.Overlapping(new BoundingBox(V[i], V[i]), tol))
+                {
+                    int f = ix.FaceOf(k);
+                    var c = F[f].Corners;
+                    if (c.Contains(i)) continue;
+                    for (int e = 0; e < c.Length; e++)
+                    {
+                        Point3d a = V[c[e]], ab = V[c[(e + 1) % c.Length]];
+                        var d = ab - a; double l2 = d * d, t = l2 > 0 ? (V[i] - a) * d / l2 : 0;
+                        if (t <= 1e-9 || t >= 1 - 1e-9 || (a + d * t).DistanceTo(V[i]) > tol) continue;
+                        if (!extra.TryGetValue(f, out var l)) extra[f] = l = new();
+                        if (!l.Any(x => x.v == i)) l.Add((e, t, i));
+                        break;
+                    }
+                }
+            if (extra.Count == 0) return;
+            var verts = V.ToList(); var faces = new List<int[]>();
+            for (int f = 0; f < F.Count; f++)
+            {
+                var c = F[f].Corners;
+                if (!extra.TryGetValue(f, out var l)) { faces.Add(c); continue; }
+                var poly = new List<int>();
+                for (int e = 0; e < c.Length; e++) { poly.Add(c[e]); poly.AddRange(l.Where(x => x.edge == e).OrderBy(x => x.t).Select(x => x.v)); }
+                int ctr = verts.Count;
+                verts.Add(new Point3d(c.Average(i => V[i].X), c.Average(i => V[i].Y), c.Average(i => V[i].Z)));
+                for (int j = 0; j < poly.Count; j++) faces.Add(new[] { poly[j], poly[(j + 1) % poly.Count], ctr });
+            }
+            Rebuild(verts, faces);
         }
     }
 }
