@@ -173,7 +173,8 @@ public abstract partial class Curve
         var r = new List<double>();
         for (int k = 0; k * segmentLength <= L + 1e-9; k++)
         {
-            if (!includeEnds && (k == 0 || Math.Abs(k * segmentLength - L) < 1e-9)) continue;
+            bool atEnd = Math.Abs(k * segmentLength - L) < 1e-9;
+            if (k > 0 && atEnd && IsClosed || !includeEnds && (k == 0 || atEnd)) continue;
             r.Add(ParamAtLength(t, s, k * segmentLength));
         }
         return r.ToArray();
