@@ -53,14 +53,14 @@ namespace Rhino.Geometry
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public override string ToString() => FormattableString.Invariant($"{X},{Y},{Z}");
 
-        /// <summary>Drops points closer than tolerance to an earlier kept one; null when nothing is dropped.</summary>
+        /// <summary>Keeps each point not within tolerance of an earlier kept one (input order); null for no input.</summary>
         public static Point3d[] CullDuplicates(IEnumerable<Point3d> points, double tolerance)
         {
-            var src = points.ToList();
+            if (points == null) return null;
             var kept = new List<Point3d>();
-            foreach (var p in src)
+            foreach (var p in points)
                 if (!kept.Any(k => k.DistanceTo(p) <= tolerance)) kept.Add(p);
-            return kept.Count == src.Count ? null : kept.ToArray();
+            return kept.ToArray();
         }
     }
 

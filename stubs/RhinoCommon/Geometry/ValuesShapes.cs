@@ -86,7 +86,7 @@ namespace Rhino.Geometry
         public Polyline() { }
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
         internal bool IsValid => Count >= 2;
-        internal bool IsClosed => Count > 2 && this[0].DistanceTo(this[Count - 1]) <= RhinoMath.ZeroTolerance;
+        internal bool IsClosed => Count >= 4 && this[0].DistanceTo(this[Count - 1]) <= RhinoMath.ZeroTolerance;
         internal double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
         public PolylineCurve ToPolylineCurve() => Shapes.Curve(this);
         public NurbsCurve ToNurbsCurve() => Shapes.Nurbs(this);
