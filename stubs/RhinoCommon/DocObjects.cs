@@ -21,7 +21,6 @@ namespace Rhino.DocObjects
         public RhinoDoc Document { get; internal set; }
         public GeometryBase Geometry { get; }
         public ObjectAttributes Attributes { get; internal set; }
-        public bool IsSelected(bool checkSubObjects) => Selected;
         internal bool Selected;
 
         /// <summary>Selects or deselects; returns 1 when the state changed, else 0.</summary>
@@ -29,7 +28,7 @@ namespace Rhino.DocObjects
         {
             if (Selected == on || Document == null) return 0;
             Selected = on;
-            Document.RaiseSelect(this, on);
+            Document.RaiseSelect(on);
             return 1;
         }
     }
@@ -75,13 +74,13 @@ namespace Rhino.DocObjects
 
     public class Linetype
     {
-        public string Name { get; internal set; }
+        internal string Name;
         public int Index { get; internal set; }
     }
 
     public partial class HatchPattern
     {
-        public string Name { get; set; } = "";
+        internal string Name = "";
         public int Index { get; internal set; } = -1;
 
         public static class Defaults
@@ -93,19 +92,15 @@ namespace Rhino.DocObjects
     public class DimensionStyle
     {
         public Guid Id { get; } = Guid.NewGuid();
-        public string Name { get; internal set; } = "Default";
         public double DimensionScale { get; set; } = 1;
-        public double TextHeight { get; set; } = 1;
+        internal double TextHeight = 1;
     }
 
     public class InstanceDefinition
     {
-        public string Name { get; internal set; }
-        public string Description { get; internal set; }
+        internal string Name;
         public int Index { get; internal set; }
-        public Guid Id { get; } = Guid.NewGuid();
         internal List<GeometryBase> Geometry = new();
-        internal List<ObjectAttributes> Attributes = new();
     }
 }
 
@@ -117,7 +112,6 @@ namespace Rhino.DocObjects.Tables
         private readonly List<RhinoObject> _objects = new();
         internal ObjectTable(RhinoDoc doc) => _doc = doc;
 
-        public int Count => _objects.Count;
         public IEnumerator<RhinoObject> GetEnumerator() => _objects.ToList().GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
@@ -191,26 +185,22 @@ namespace Rhino.DocObjects.Tables
         {
             var o = FindId(objectId);
             if (o == null || newAttributes == null) return false;
-            var old = o.Attributes;
             o.Attributes = newAttributes.Duplicate();
-            _doc.RaiseModify(o, old);
+            _doc.RaiseModify(o);
             return true;
         }
 
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) => _objects.Where(o => o.Selected).ToList();
     }
 
-    public sealed class LayerTable : IEnumerable<Layer>
+    public sealed class LayerTable
     {
         private readonly List<Layer> _layers = new();
         internal LayerTable() => Add(new Layer { Name = "Default" });
 
         public int Count => _layers.Count;
         public Layer this[int index] => index >= 0 && index < _layers.Count ? _layers[index] : null;
-        public int CurrentLayerIndex { get; private set; }
-        public Layer CurrentLayer => this[CurrentLayerIndex];
-        public IEnumerator<Layer> GetEnumerator() => _layers.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+        internal int CurrentLayerIndex;
 
         public Layer FindName(string layerName) => _layers.Find(l => string.Equals(l.Name, layerName, StringComparison.OrdinalIgnoreCase));
 
@@ -251,7 +241,6 @@ namespace Rhino.DocObjects.Tables
                 _items.Add(new Linetype { Name = n, Index = _items.Count });
         }
 
-        public int Count => _items.Count;
         public Linetype FindName(string name) => _items.Find(l => string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase));
     }
 
@@ -265,8 +254,7 @@ namespace Rhino.DocObjects.Tables
         }
 
         public int Count => _items.Count;
-        public int CurrentHatchPatternIndex { get; set; }
-        public HatchPattern this[int index] => index >= 0 && index < _items.Count ? _items[index] : null;
+        public int CurrentHatchPatternIndex { get; }
         public HatchPattern FindName(string name) => _items.Find(h => string.Equals(h.Name, name, StringComparison.OrdinalIgnoreCase));
 
         public int Add(HatchPattern pattern)
@@ -287,15 +275,14 @@ namespace Rhino.DocObjects.Tables
     {
         private readonly List<InstanceDefinition> _items = new();
 
-        public int Count => _items.Count;
-        public InstanceDefinition this[int index] => index >= 0 && index < _items.Count ? _items[index] : null;
+        internal InstanceDefinition this[int index] => index >= 0 && index < _items.Count ? _items[index] : null;
         public InstanceDefinition Find(string instanceDefinitionName) => _items.Find(d => string.Equals(d.Name, instanceDefinitionName, StringComparison.OrdinalIgnoreCase));
 
         /// <summary>Adds a definition from copies of the geometry, moved so that basePoint is the definition's origin.</summary>
         public int Add(string name, string description, Point3d basePoint, IEnumerable<GeometryBase> geometry, IEnumerable<ObjectAttributes> attributes)
         {
             if (string.IsNullOrEmpty(name) || Find(name) != null || geometry == null) return -1;
-            var def = new InstanceDefinition { Name = name, Description = description, Index = _items.Count };
+            var def = new InstanceDefinition { Name = name, Index = _items.Count };
             var toOrigin = Transform.Translation(Point3d.Origin - basePoint);
             foreach (var g in geometry)
             {
@@ -304,7 +291,6 @@ namespace Rhino.DocObjects.Tables
                 def.Geometry.Add(d);
             }
             if (def.Geometry.Count == 0) return -1;
-            if (attributes != null) def.Attributes.AddRange(attributes.Select(a => a.Duplicate()));
             _items.Add(def);
             return def.Index;
         }
@@ -313,8 +299,6 @@ namespace Rhino.DocObjects.Tables
     public sealed class GroupTable
     {
         private readonly List<Guid[]> _groups = new();
-
-        public int Count => _groups.Count;
 
         public int Add(IEnumerable<Guid> objectIds)
         {

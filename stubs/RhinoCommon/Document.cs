@@ -65,9 +65,9 @@ namespace Rhino
         internal void RaiseAdd(RhinoObject o) => AddRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o));
         internal void RaiseDelete(RhinoObject o) => DeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o));
         internal void RaiseReplace(RhinoObject oldObj, RhinoObject newObj) => ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(this, oldObj, newObj));
-        internal void RaiseModify(RhinoObject o, ObjectAttributes oldAttr) => ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(this, o, oldAttr, o.Attributes));
-        internal void RaiseSelect(RhinoObject o, bool on) => (on ? SelectObjects : DeselectObjects)?.Invoke(this, new RhinoObjectSelectionEventArgs(this, on, new[] { o }));
-        internal void RaiseEndOpen(string path, bool merge) => EndOpenDocument?.Invoke(this, new DocumentOpenEventArgs(this, path, merge));
+        internal void RaiseModify(RhinoObject o) => ModifyObjectAttributes?.Invoke(this, new RhinoModifyObjectAttributesEventArgs(this, o));
+        internal void RaiseSelect(bool on) => (on ? SelectObjects : DeselectObjects)?.Invoke(this, new RhinoObjectSelectionEventArgs(this));
+        internal void RaiseEndOpen() => EndOpenDocument?.Invoke(this, new DocumentOpenEventArgs(this));
     }
 
     public class DocumentEventArgs : EventArgs
@@ -78,9 +78,7 @@ namespace Rhino
 
     public class DocumentOpenEventArgs : DocumentEventArgs
     {
-        internal DocumentOpenEventArgs(RhinoDoc doc, string fileName, bool merge) : base(doc) { FileName = fileName; Merge = merge; }
-        public string FileName { get; }
-        public bool Merge { get; }
+        internal DocumentOpenEventArgs(RhinoDoc doc) : base(doc) { }
     }
 }
 
@@ -103,25 +101,19 @@ namespace Rhino.DocObjects
 
     public partial class RhinoModifyObjectAttributesEventArgs : EventArgs
     {
-        internal RhinoModifyObjectAttributesEventArgs(RhinoDoc doc, RhinoObject o, ObjectAttributes oldAttr, ObjectAttributes newAttr)
-        { Document = doc; RhinoObject = o; OldAttributes = oldAttr; NewAttributes = newAttr; }
+        internal RhinoModifyObjectAttributesEventArgs(RhinoDoc doc, RhinoObject o) { Document = doc; RhinoObject = o; }
         public RhinoDoc Document { get; }
         public RhinoObject RhinoObject { get; }
-        public ObjectAttributes OldAttributes { get; }
-        public ObjectAttributes NewAttributes { get; }
     }
 
     public class RhinoObjectSelectionEventArgs : EventArgs
     {
-        internal RhinoObjectSelectionEventArgs(RhinoDoc doc, bool selected, RhinoObject[] objs) { Document = doc; Selected = selected; RhinoObjects = objs; }
+        internal RhinoObjectSelectionEventArgs(RhinoDoc doc) => Document = doc;
         public RhinoDoc Document { get; }
-        public bool Selected { get; }
-        public RhinoObject[] RhinoObjects { get; }
     }
 
     public class RhinoDeselectAllObjectsEventArgs : EventArgs
     {
-        internal RhinoDeselectAllObjectsEventArgs(RhinoDoc doc) => Document = doc;
         public RhinoDoc Document { get; }
     }
 }

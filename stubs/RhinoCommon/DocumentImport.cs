@@ -63,7 +63,7 @@ namespace Rhino.Commands
             catch (FormatException ex) { RhinoApp.WriteLine(ex.Message); return Result.Failure; }
             if (mesh == null) { RhinoApp.WriteLine("No geometry in " + path); return Result.Failure; }
             var id = doc.Objects.AddMesh(mesh);
-            doc.RaiseEndOpen(path, true);
+            doc.RaiseEndOpen();
             RhinoApp.WriteLine($"1 mesh imported from {Path.GetFileName(path)} ({id})");
             return Result.Success;
         }
