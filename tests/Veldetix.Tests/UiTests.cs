@@ -52,7 +52,7 @@ public class UiTests
     {
         Save("UI_META");
         Open();
-        var png = Path.Combine(H.DataDir, "big.png");
+        var png = Path.Combine(Directory.CreateDirectory(H.DataDir).FullName, "big.png");
         using (var b = new System.Drawing.Bitmap(600, 300)) b.Save(png, System.Drawing.Imaging.ImageFormat.Png);
 
         // Cancel: nothing changes.
@@ -127,12 +127,14 @@ public class UiTests
         // A restart (the host example on a copy of this data): the suppression is kept, shutdown writes the
         // toolbar with the favourite's macro, and the next start's CaptureLiveSet sees it.
         var dir = Path.Combine(H.DataDir, "fav-restart");
-        CopyDir(Path.Combine(H.DataDir, "config"), Path.Combine(dir, "config"));
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        CopyDir(Path.Combine(appData, "McNeel"), Path.Combine(dir, "config", "McNeel"));
+        var rui = Path.Combine(dir, "config", Path.GetRelativePath(Path.GetFullPath(appData.Length > 0 ? appData : "."), Path.GetFullPath(FavoritesToolbar.RuiPath)));
         string Run()
         {
             var psi = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "RhinoHost.dll"))
             { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
-            psi.Environment["XDG_CONFIG_HOME"] = Path.Combine(dir, "config");
+            psi.Environment["XDG_CONFIG_HOME"] = Path.GetFullPath(Path.Combine(dir, "config"));
             psi.Environment["XDG_DATA_HOME"] = Directory.CreateDirectory(Path.Combine(dir, "data")).FullName;
             psi.Environment["VELDETIX_PORT"] = "0";
             using var p = Process.Start(psi);
@@ -141,9 +143,9 @@ public class UiTests
             Assert.True(p.WaitForExit(60000));
             return o;
         }
-        File.Delete(Path.Combine(dir, "config", Path.GetRelativePath(Path.Combine(H.DataDir, "config"), FavoritesToolbar.RuiPath)));
+        File.Delete(rui);
         Assert.Contains("favorites: toolbar con 0 tool", Run());
-        Assert.Contains("_RobohinoRunTool UI_FAV", File.ReadAllText(Path.Combine(dir, "config", Path.GetRelativePath(Path.Combine(H.DataDir, "config"), FavoritesToolbar.RuiPath))));
+        Assert.Contains("_RobohinoRunTool UI_FAV", File.ReadAllText(rui));
         Assert.Matches("favorites: toolbar con \\d+ tool \\(.*UI_FAV", Run());
         var settings = Directory.GetFiles(Path.Combine(dir, "config"), "settings.json", SearchOption.AllDirectories).Single();
         Assert.Contains("\"fav_restart_notice_off\":true", File.ReadAllText(settings));
