@@ -28,7 +28,7 @@ namespace Veldetix.Ui {
                 Rhino.RhinoApp.WriteLine("[Robohino] favorites: rui illeggibile (" + ex.Message + ")");
             }
             LiveSet = names;
-            Rhino.RhinoApp.WriteLine("[Robohino] favorites: toolbar con " + names.Count + " tool (" + string.Join(", ", names) + ")");
+            Rhino.RhinoApp.WriteLine("[Robohino] favorites: toolbar con " + names.Count + " tool" + (names.Count > 0 ? " (" + string.Join(", ", names) + ")" : ""));
         }
 
         public static void Rebuild() {
