@@ -63,7 +63,7 @@ public abstract partial class Curve
                 double sg = s == 0 ? 1 : -1; int best = 0;
                 for (int i = 1; i < p.Length; i++) if (sg * C(p[i], k) > sg * C(p[best], k)) best = i;
                 double v = C(p[best], k);
-                if (p.Length > 2)
+                if (!Linear && p.Length > 2)
                 {
                     double a = t[Math.Max(0, best - 1)], b = t[Math.Min(t.Length - 1, best + 1)];
                     double tm = Golden(x => -sg * C(PointAt(x), k), a, b);
@@ -214,6 +214,7 @@ public abstract partial class Curve
                 if (d < bd) { bd = d; bi = i; bj = j; bs = s; bu = u; }
             }
         double x = ta[bi] + (ta[bi + 1] - ta[bi]) * bs, y = tb[bj] + (tb[bj + 1] - tb[bj]) * bu;
+        if (Linear && otherCurve.Linear) { pointOnThisCurve = PointAt(x); pointOnOtherCurve = otherCurve.PointAt(y); return true; }
         double a0 = ta[Math.Max(0, bi - 1)], a1 = ta[Math.Min(ta.Length - 1, bi + 2)];
         double b0 = tb[Math.Max(0, bj - 1)], b1 = tb[Math.Min(tb.Length - 1, bj + 2)];
         for (int k = 0; k < 40; k++)
