@@ -37,7 +37,7 @@ public class CurvesTests
             Op("curve_divide_length", $$"""{"curve":{{R("l")}},"length":1}"""));
         Assert.Equal("Line", o[0].GetProperty("kind").GetString());
         Near(5, N(o[1], "length"));
-        Near(4 * Math.PI, N(o[3], "length"), 1e-6);
+        Near(4 * Math.PI, N(o[3], "length"), 1e-12);
         Assert.Equal(5, N(o[4], "count"));
         for (int k = 0; k < 5; k++) Pt(new[] { 0.75 * k, 1.0 * k, 0 }, o[4].GetProperty("points")[k]);
         Pt(new[] { 1.08, 1.44, 0 }, o[5].GetProperty("point")); Near(2.4, N(o[5], "distance"));

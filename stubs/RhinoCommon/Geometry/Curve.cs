@@ -136,6 +136,7 @@ public abstract partial class Curve
     }
     public double GetLength()
     {
+        if (this is ArcCurve ac && ac.RadiusIfCircular is double r) return r * Math.Abs(Domain.Length);
         var p = SP; double l1 = 0;
         for (int i = 1; i < p.Length; i++) l1 += p[i].DistanceTo(p[i - 1]);
         var s = LengthTable().s; double l2 = s[^1];
