@@ -291,9 +291,43 @@ namespace Rhino.Geometry
         /// <summary>Ray-parity count along one direction (odd = inside).</summary>
         internal bool Parity(Point3d p, Vector3d d)
         {
+            var g = Grid(Array.IndexOf(Rays, d));
             int n = 0;
-            foreach (var t in T) if (Mesh.RayHit(p, d, t.A, t.B, t.C) > 0) n++;
+            foreach (int i in g.At(p)) { var t = T[i]; if (Mesh.RayHit(p, d, t.A, t.B, t.C) > 0) n++; }
             return n % 2 == 1;
+        }
+
+        /// <summary>Triangles binned by their shadow on the plane across a ray direction (ray tests look in one cell).</summary>
+        sealed class RayGrid
+        {
+            public Vector3d E1, E2; public double X0, Y0, Cs; public int N; public List<int>[] Cells;
+            public IEnumerable<int> At(Point3d p)
+            {
+                int i = (int)Math.Floor(((Vector3d)p * E1 - X0) / Cs), j = (int)Math.Floor(((Vector3d)p * E2 - Y0) / Cs);
+                return i < 0 || j < 0 || i >= N || j >= N ? Array.Empty<int>() : Cells[i * N + j];
+            }
+        }
+        RayGrid[] grids; int gridN = -1;
+
+        RayGrid Grid(int k)
+        {
+            if (gridN != T.Count || grids == null) { grids = new RayGrid[Rays.Length]; gridN = T.Count; }
+            if (grids[k] != null) return grids[k];
+            var d = Rays[k]; d.Unitize();
+            var e1 = Vector3d.CrossProduct(d, Vector3d.ZAxis); e1.Unitize(); var e2 = Vector3d.CrossProduct(d, e1);
+            var pr = T.Select(t => new[] { t.A, t.B, t.C }.Select(p => ((Vector3d)p * e1, (Vector3d)p * e2)).ToArray()).ToList();
+            double x0 = pr.Min(a => a.Min(q => q.Item1)), x1 = pr.Max(a => a.Max(q => q.Item1)), y0 = pr.Min(a => a.Min(q => q.Item2)), y1 = pr.Max(a => a.Max(q => q.Item2));
+            int n = Math.Clamp((int)Math.Sqrt(T.Count), 1, 64);
+            double cs = Math.Max(x1 - x0, y1 - y0) / n * 1.0001 + 1e-12;
+            var g = new RayGrid { E1 = e1, E2 = e2, X0 = x0, Y0 = y0, Cs = cs, N = n, Cells = new List<int>[n * n] };
+            for (int c = 0; c < n * n; c++) g.Cells[c] = new List<int>();
+            for (int t = 0; t < pr.Count; t++)
+            {
+                int i0 = (int)((pr[t].Min(q => q.Item1) - x0) / cs), i1 = (int)((pr[t].Max(q => q.Item1) - x0) / cs);
+                int j0 = (int)((pr[t].Min(q => q.Item2) - y0) / cs), j1 = (int)((pr[t].Max(q => q.Item2) - y0) / cs);
+                for (int i = Math.Max(0, i0); i <= Math.Min(n - 1, i1); i++) for (int j = Math.Max(0, j0); j <= Math.Min(n - 1, j1); j++) g.Cells[i * n + j].Add(t);
+            }
+            return grids[k] = g;
         }
 
         internal bool InsideRaw(Point3d p)
@@ -378,6 +412,7 @@ namespace Rhino.Geometry
         {
             foreach (var f in faces) { f.S.Transform(xform); f.Init<BrepFace>(f.S.F, f.S.U, f.S.V, f.S.UB, f.S.VB); }
             for (int i = 0; i < T.Count; i++) T[i] = T[i].Map(p => xform * p);
+            boxN = gridN = -1;
             var x = xform * Vector3d.XAxis; var y = xform * Vector3d.YAxis; var z = xform * Vector3d.ZAxis;
             if (Vector3d.CrossProduct(x, y) * z < 0) for (int i = 0; i < T.Count; i++) T[i] = T[i].Flip();
             topo = null;
@@ -389,12 +424,16 @@ namespace Rhino.Geometry
         {
             foreach (var fc in faces) { var g = fc.S.F; fc.S.F = (u, v) => f(g(u, v)); fc.F = fc.S.F; }
             for (int i = 0; i < T.Count; i++) T[i] = T[i].Map(f);
-            topo = null;
+            topo = null; boxN = gridN = -1;
             return true;
         }
 
+        BoundingBox box; int boxN = -1;
         public override BoundingBox GetBoundingBox(bool accurate)
-            => T.Count == 0 ? BoundingBox.Empty : new BoundingBox(T.SelectMany(t => new[] { t.A, t.B, t.C }));
+        {
+            if (boxN != T.Count) { box = T.Count == 0 ? BoundingBox.Empty : new BoundingBox(T.SelectMany(t => new[] { t.A, t.B, t.C })); boxN = T.Count; }
+            return box;
+        }
     }
 
     public partial class BrepFace

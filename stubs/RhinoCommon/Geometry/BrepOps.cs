@@ -56,7 +56,7 @@ namespace Rhino.Geometry
                         var o = cutter[j]; var on = o.N; if (!on.Unitize()) continue;
                         var (a0, a1) = Dist(t, o.A, on); var (b0, b1) = Dist(o, t.A, tn);
                         if (!(a0 < -eps && a1 > eps && b0 <= eps && b1 >= -eps)) continue;
-                        polys = polys.SelectMany(p => SplitPoly(p, o.A, on, eps)).Where(p => p.Count >= 3).ToList();
+                        polys = polys.SelectMany(p => Overlap(new BoundingBox(p), boxes[j], eps) ? SplitPoly(p, o.A, on, eps) : new[] { p }).Where(p => p.Count >= 3).ToList();
                     }
                 foreach (var p in polys)
                     for (int i = 1; i + 1 < p.Count; i++)
