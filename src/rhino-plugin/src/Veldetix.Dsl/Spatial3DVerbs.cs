@@ -187,7 +187,7 @@ internal static class Spatial3DVerbs
     // Null/assente -> null (PackSpheres/LargestInscribedSphere gestiscono null come "nessun escluso").
     private static List<SolidField>? ExcludeFields(Dictionary<string, object> a)
     {
-        var raw = Args.Raw(a, "exclude") as List<object>;
+        var raw = a.TryGetValue("exclude", out var ex) ? ex as List<object> : null;
         if (raw == null || raw.Count == 0) return null;
         var fields = new List<SolidField>();
         foreach (var e in raw)
