@@ -37,7 +37,7 @@ public class DocumentTests
         var ids = H.Ok("""
             {"op":"sequence","children":[
             {"op":"create_line","args":{"from":[-30000,0,0],"to":[-29990,0,0]}},
-            {"op":"create_circle","args":{"center":[-29980,0,0],"radius":5}},
+            {"op":"create_circle","args":{"center":[-29980,0,0],"radius":5,"layer":"doc-seq"}},
             {"op":"create_rectangle","args":{"corner":[-29970,0,0],"width":4,"height":2}}]}
             """)
             .GetProperty("stato_post").EnumerateArray().Select(o => S(o, "id")).ToArray();
@@ -51,7 +51,7 @@ public class DocumentTests
 
         var p = Props(ids[1]);
         Assert.Equal("Circle", S(p, "type"));
-        Assert.Equal("Default", S(p, "layer"));
+        Assert.Equal("doc-seq", S(p, "layer"));
         Assert.Equal(5, N(p, "radius"), 9);
         Assert.Equal(2 * Math.PI * 5, N(p, "length"), 3);
         Assert.Equal("AiCreated", S(p, "origin"));
