@@ -72,7 +72,7 @@ namespace Rhino.DocObjects
         public Color Color { get; set; } = Color.Black;
     }
 
-    public class Linetype
+    public partial class Linetype
     {
         internal string Name;
         public int Index { get; internal set; }
@@ -89,14 +89,14 @@ namespace Rhino.DocObjects
         }
     }
 
-    public class DimensionStyle
+    public partial class DimensionStyle
     {
         public Guid Id { get; } = Guid.NewGuid();
         public double DimensionScale { get; set; } = 1;
         internal double TextHeight = 1;
     }
 
-    public class InstanceDefinition
+    public partial class InstanceDefinition
     {
         internal string Name;
         public int Index { get; internal set; }
@@ -106,7 +106,7 @@ namespace Rhino.DocObjects
 
 namespace Rhino.DocObjects.Tables
 {
-    public sealed class ObjectTable : IEnumerable<RhinoObject>
+    public sealed partial class ObjectTable : IEnumerable<RhinoObject>
     {
         private readonly RhinoDoc _doc;
         private readonly List<RhinoObject> _objects = new();
@@ -193,7 +193,7 @@ namespace Rhino.DocObjects.Tables
         public IEnumerable<RhinoObject> GetSelectedObjects(bool includeLights, bool includeGrips) => _objects.Where(o => o.Selected).ToList();
     }
 
-    public sealed class LayerTable
+    public sealed partial class LayerTable
     {
         private readonly List<Layer> _layers = new();
         internal LayerTable() => Add(new Layer { Name = "Default" });
@@ -232,7 +232,7 @@ namespace Rhino.DocObjects.Tables
         }
     }
 
-    public sealed class LinetypeTable
+    public sealed partial class LinetypeTable
     {
         private readonly List<Linetype> _items = new();
         internal LinetypeTable()
@@ -244,7 +244,7 @@ namespace Rhino.DocObjects.Tables
         public Linetype FindName(string name) => _items.Find(l => string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase));
     }
 
-    public sealed class HatchPatternTable
+    public sealed partial class HatchPatternTable
     {
         private readonly List<HatchPattern> _items = new();
         internal HatchPatternTable()
@@ -266,12 +266,12 @@ namespace Rhino.DocObjects.Tables
         }
     }
 
-    public sealed class DimStyleTable
+    public sealed partial class DimStyleTable
     {
         public DimensionStyle Current { get; } = new();
     }
 
-    public sealed class InstanceDefinitionTable
+    public sealed partial class InstanceDefinitionTable
     {
         private readonly List<InstanceDefinition> _items = new();
 
@@ -296,7 +296,7 @@ namespace Rhino.DocObjects.Tables
         }
     }
 
-    public sealed class GroupTable
+    public sealed partial class GroupTable
     {
         private readonly List<Guid[]> _groups = new();
 
