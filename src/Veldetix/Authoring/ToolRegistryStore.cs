@@ -15,7 +15,7 @@ public static class ToolRegistryStore
     private static readonly object Gate = new();
     private static readonly JsonSerializerOptions Opts = new() { WriteIndented = true };
     private static string Base => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "McNeel", "Rhinoceros");
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "McNeel", "Rhinoceros");
     private static string Root => Path.Combine(Base, "veldetix-tools");
     private static string Norm(string n) => (n ?? "").Trim().ToUpperInvariant();
     private static string DirOf(string name) => Path.Combine(Root, Norm(name));
