@@ -11,6 +11,7 @@ public static class Host
     /// <summary>Creates the document and loads the plug-in on the calling thread, which becomes the UI thread.</summary>
     public static bool Load()
     {
+        Rhino.Commands.Command.Register(new GrasshopperCommand());
         // Rhino's data folders exist on an installed machine (on Linux: XDG_CONFIG_HOME and XDG_DATA_HOME).
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create);
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create);
