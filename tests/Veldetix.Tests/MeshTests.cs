@@ -159,6 +159,11 @@ public class MeshTests
         var bd = Verts(Op("morph_bend", $$$""" "geom":"{{{box}}}","spine_start":[0,0,0],"spine_end":[0,0,1],"bend_point":[1,0,0.5],"angle":90 """));
         int tl = Array.FindIndex(v0, v => v[0] == 0 && v[1] == 0 && v[2] == 1);
         Near(new[] { 2 / Math.PI, 0, 2 / Math.PI }, bd[tl]);
+        var sb = Op("surface_box", """ "min":[0,0,0],"max":[1,1,1] """);
+        var bent = Op("morph_bend", $$$""" "geom":"{{{sb}}}","spine_start":[0,0,0],"spine_end":[0,0,1],"bend_point":[1,0,0.5],"angle":90 """);
+        var id = O($$$"""{"op":"bake","args":{"handle":"{{{bent}}}"}}""").GetProperty("id").GetString();
+        var bb = O($$$"""{"op":"measure_bbox","args":{"id":"{{{id}}}"}}""");
+        Near(new[] { 0, 0, 2 / Math.PI - 1 }, bb.GetProperty("min").EnumerateArray().Select(x => x.GetDouble()).ToArray());
 
         var c0 = Op("curve_line", """ "from":[0,0,0],"to":[10,0,0] """);
         var c1 = Op("curve_line", """ "from":[0,0,0],"to":[0,10,0] """);
@@ -167,6 +172,19 @@ public class MeshTests
         var f0 = Verts(fb);
         int corner = Array.FindIndex(f0, v => v[0] == 4 && v[1] == 0 && v[2] == 0);
         Near(new[] { 0.0, 4, 0 }, fl[corner]);
+    }
+
+    [Fact]
+    public void SpatialVerbsOnMeshSolids()
+    {
+        string a = Box("[0,0,0]", "[10,10,10]"), b = Box("[8,0,0]", "[18,10,10]"), far = Box("[13,0,0]", "[15,2,2]");
+        var ins = O($$$"""{"op":"point_in_solid","args":{"id":"{{{a}}}","points":[[5,5,5],[15,5,5]]}}""").GetProperty("inside");
+        Assert.True(ins[0].GetBoolean()); Assert.False(ins[1].GetBoolean());
+        var cl = O($$$"""{"op":"clearance_to_surface","args":{"id":"{{{a}}}","point":[5,5,4]}}""");
+        Assert.Equal(4, Num(cl, "distance"), 9); Assert.Equal(-4, Num(cl, "signed_distance"), 9);
+        Assert.True(O($$$"""{"op":"solids_collide","args":{"id_a":"{{{a}}}","id_b":"{{{b}}}"}}""").GetProperty("collide").GetBoolean());
+        Assert.Equal(3, Num(O($$$"""{"op":"min_distance_solid","args":{"id_a":"{{{a}}}","id_b":"{{{far}}}"}}"""), "distance"), 3);
+        Assert.Equal("ARG_INVALID", H.Err($$$"""{"op":"point_in_solid","args":{"id":"{{{OpenBox()}}}","point":[0.5,0.5,0.5]}}"""));
     }
 
     [Fact]
