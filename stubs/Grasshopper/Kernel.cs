@@ -209,7 +209,6 @@ namespace Grasshopper.Kernel.Parameters
         {
             double d => d,
             string s => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : null,
-            bool => null,
             IConvertible c => c.ToDouble(CultureInfo.InvariantCulture),
             _ => null,
         };
