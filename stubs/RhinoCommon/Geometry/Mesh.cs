@@ -50,6 +50,8 @@ namespace Rhino.Geometry
         public override bool Transform(Transform xform)
         {
             for (int i = 0; i < V.Count; i++) V[i] = xform * V[i];
+            if (Vector3d.CrossProduct(xform * Vector3d.XAxis, xform * Vector3d.YAxis) * (xform * Vector3d.ZAxis) < 0)
+                for (int i = 0; i < F.Count; i++) F[i] = F[i].Flip();
             if (N.Count > 0) Normals.ComputeNormals();
             return true;
         }

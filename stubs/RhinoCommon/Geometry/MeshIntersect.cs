@@ -12,15 +12,13 @@ namespace Rhino.Geometry.Intersect
         {
             var res = new List<Line>();
             if (meshA == null || meshB == null) return res.ToArray();
-            var tb = meshB.Tris().Select(x => (x.a, x.b, x.c, box: new BoundingBox(new[] { x.a, x.b, x.c }))).ToList();
-            var bbB = meshB.GetBoundingBox(true);
+            var ib = meshB.Index();
             foreach (var (_, a0, a1, a2) in meshA.Tris())
-            {
-                var ba = new BoundingBox(new[] { a0, a1, a2 });
-                if (!Overlap(ba, bbB)) continue;
-                foreach (var (b0, b1, b2, bb) in tb)
-                    if (Overlap(ba, bb) && TriTri(a0, a1, a2, b0, b1, b2, out var seg)) res.Add(seg);
-            }
+                foreach (int k in ib.Overlapping(new BoundingBox(new[] { a0, a1, a2 }), 1e-9))
+                {
+                    var (b0, b1, b2) = ib.Tri(k);
+                    if (TriTri(a0, a1, a2, b0, b1, b2, out var seg)) res.Add(seg);
+                }
             return res.ToArray();
         }
 
@@ -65,10 +63,6 @@ namespace Rhino.Geometry.Intersect
         }
 
         static bool Lex(Point3d p, Point3d q) => p.X != q.X ? p.X < q.X : p.Y != q.Y ? p.Y < q.Y : p.Z < q.Z;
-
-        static bool Overlap(BoundingBox a, BoundingBox b, double t = 1e-9) =>
-            a.Min.X <= b.Max.X + t && b.Min.X <= a.Max.X + t && a.Min.Y <= b.Max.Y + t && b.Min.Y <= a.Max.Y + t
-            && a.Min.Z <= b.Max.Z + t && b.Min.Z <= a.Max.Z + t;
 
         /// <summary>The segment shared by two triangles (false when apart, coplanar or meeting in a point).</summary>
         internal static bool TriTri(Point3d a0, Point3d a1, Point3d a2, Point3d b0, Point3d b1, Point3d b2, out Line seg)
