@@ -105,8 +105,7 @@ namespace Rhino.Geometry
         {
             if (F.Count == 0) return false;
             if (ClosestPoint(point, out _, Math.Max(tolerance, 1e-12)) >= 0) return !strictlyIn;
-            var ix = Index();
-            return Enumerable.Range(0, 3).Count(r => ix.RayHits(point, r) % 2 == 1) >= 2;
+            return Inside(point);
         }
 
         MeshIndex _ix; int _tv = -1, _tf = -1;
