@@ -8,7 +8,7 @@ namespace Veldetix.Authoring;
 public static class ToolExecutionLogStore
 {
     private static readonly string Dir = System.IO.Path.Combine(
-        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.Create),
+        System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
         "McNeel", "Rhinoceros", "veldetix-exec-logs");
 
     public static void Append(string name, bool ok, double ms, string error)
