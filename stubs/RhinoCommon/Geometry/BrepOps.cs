@@ -143,15 +143,11 @@ namespace Rhino.Geometry
             double eps = 1e-9 * Scale(this);
             var b = Copy(_ => false); b.Closed = false;
             foreach (var t in T)
-                foreach (var p in SplitPoly(new List<Point3d> { t.A, t.B, t.C }, o, n, eps)[1])
-                { }
-            foreach (var t in T)
             {
                 var p = SplitPoly(new List<Point3d> { t.A, t.B, t.C }, o, n, eps)[1];
                 for (int i = 1; i + 1 < p.Count; i++) { var s = t.Sub(p[0], p[i], p[i + 1]); if (s.Area > eps * eps && (s.Mid - o) * n < 0) b.T.Add(s); }
             }
-            if (b.T.Count == 0 || b.T.Count == T.Count && b.GetBoundingBox(true).Diagonal.Length >= GetBoundingBox(true).Diagonal.Length - eps) return b.T.Count == 0 ? Array.Empty<Brep>() : new[] { b.Compact().Done(false) };
-            return new[] { b.Compact().Done(false) };
+            return b.T.Count == 0 ? Array.Empty<Brep>() : new[] { b.Compact().Done(false) };
         }
 
         // ---- sections ----
@@ -327,8 +323,6 @@ namespace Rhino.Geometry
             _ => new List<Tri>(),
         };
     }
-
-    public partial class BrepFace { }
 
     public partial class Unroller
     {
