@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon (a CAD system's SDK; not served): Brep constructors. Only the members src/ calls.
-// Exact: boxes, planar faces (ear-clipped, holes not cut: each closed curve gives its own face), ruled/straight
+// Exact: boxes, planar faces (ear-clipped; loops inside a loop are its holes, joined by slits), ruled/straight
 // lofts, corner-point and Coons edge surfaces, extrusions. Plain (not the NURBS kernel): lofts through 3+ curves use
 // Catmull-Rom blending; sweeps carry the first shape along the rail with parallel-transport frames (two rails: the
 // shape is moved, turned and scaled so its rail points follow both rails); pipes are circles on those frames;
@@ -60,7 +60,8 @@ namespace Rhino.Geometry
                 {
                     int a = idx[(i + idx.Count - 1) % idx.Count], b = idx[i], c = idx[(i + 1) % idx.Count];
                     if (Cross(a, b, c) <= 1e-14) continue;
-                    if (idx.Any(k => k != a && k != b && k != c && Cross(a, b, k) >= 0 && Cross(b, c, k) >= 0 && Cross(c, a, k) >= 0)) continue;
+                    bool Same(int k, int m) => Math.Abs(uv[k].x - uv[m].x) + Math.Abs(uv[k].y - uv[m].y) < 1e-12;
+                    if (idx.Any(k => !Same(k, a) && !Same(k, b) && !Same(k, c) && Cross(a, b, k) >= 0 && Cross(b, c, k) >= 0 && Cross(c, a, k) >= 0)) continue;
                     Add(r, loop[a], uv[a].x, uv[a].y, loop[b], uv[b].x, uv[b].y, loop[c], uv[c].x, uv[c].y);
                     idx.RemoveAt(i); cut = true;
                 }
@@ -70,15 +71,65 @@ namespace Rhino.Geometry
             return r;
         }
 
-        /// <summary>A planar face bounded by a closed loop; null when the loop is not planar within tolerance.</summary>
-        internal static bool AddPlanar(Brep b, List<Point3d> loop, double tol)
+        static List<Point3d> Open(List<Point3d> l, double tol)
+            => l.Count > 1 && l[0].DistanceTo(l[^1]) <= Math.Max(tol, 1e-9) ? l.Take(l.Count - 1).ToList() : l;
+
+        static (double x, double y) P2(Plane pl, Point3d p) => ((p - pl.Origin) * pl.XAxis, (p - pl.Origin) * pl.YAxis);
+
+        static double Area2(Plane pl, List<Point3d> l)
         {
-            if (loop.Count > 1 && loop[0].DistanceTo(loop[^1]) <= Math.Max(tol, 1e-9)) loop = loop.Take(loop.Count - 1).ToList();
+            double a = 0;
+            for (int i = 0; i < l.Count; i++) { var p = P2(pl, l[i]); var q = P2(pl, l[(i + 1) % l.Count]); a += p.x * q.y - q.x * p.y; }
+            return a / 2;
+        }
+
+        static bool InPoly(List<Point3d> poly, Plane pl, Point3d p)
+        {
+            var t = P2(pl, p); bool r = false;
+            for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++)
+            {
+                var a = P2(pl, poly[i]); var b = P2(pl, poly[j]);
+                if ((a.y > t.y) != (b.y > t.y) && t.x < (b.x - a.x) * (t.y - a.y) / (b.y - a.y) + a.x) r = !r;
+            }
+            return r;
+        }
+
+        /// <summary>One loop from an outer loop and its holes, each hole joined to a visible outer vertex by a slit.</summary>
+        static List<Point3d> Bridge(List<Point3d> outer, List<List<Point3d>> holes, Plane pl)
+        {
+            var m = Area2(pl, outer) < 0 ? Enumerable.Reverse(outer).ToList() : outer.ToList();
+            bool Cut((double x, double y) a, (double x, double y) b, (double x, double y) c, (double x, double y) d)
+            {
+                double O((double x, double y) p, (double x, double y) q, (double x, double y) r) => (q.x - p.x) * (r.y - p.y) - (q.y - p.y) * (r.x - p.x);
+                if (a == c || a == d || b == c || b == d) return false;
+                return O(a, b, c) * O(a, b, d) < 0 && O(c, d, a) * O(c, d, b) < 0;
+            }
+            foreach (var h0 in holes.OrderByDescending(h => h.Max(p => P2(pl, p).x)))
+            {
+                var h = Area2(pl, h0) > 0 ? Enumerable.Reverse(h0).ToList() : h0.ToList();
+                int hi = h.IndexOf(h.OrderByDescending(p => P2(pl, p).x).First());
+                var hp = P2(pl, h[hi]);
+                var segs = m.Select((p, k) => (P2(pl, p), P2(pl, m[(k + 1) % m.Count])))
+                    .Concat(holes.SelectMany(l => l.Select((p, k) => (P2(pl, p), P2(pl, l[(k + 1) % l.Count]))))).ToList();
+                int vi = Enumerable.Range(0, m.Count).OrderBy(k => m[k].DistanceTo(h[hi]))
+                    .FirstOrDefault(k => !segs.Any(e => Cut(P2(pl, m[k]), hp, e.Item1, e.Item2)), -1);
+                if (vi < 0) continue;
+                var ring = h.Skip(hi).Concat(h.Take(hi)).Append(h[hi]).Append(m[vi]);
+                m = m.Take(vi + 1).Concat(ring).Concat(m.Skip(vi + 1)).ToList();
+            }
+            return m;
+        }
+
+        /// <summary>A planar face bounded by a closed loop (and holes); false when not planar within tolerance.</summary>
+        internal static bool AddPlanar(Brep b, List<Point3d> loop, double tol, List<List<Point3d>> holes = null)
+        {
+            loop = Open(loop, tol);
             if (loop.Count < 3) return false;
             var pl = Fit(loop);
+            holes = (holes ?? new List<List<Point3d>>()).Select(h => Open(h, tol)).Where(h => h.Count >= 3).ToList();
             double size = new BoundingBox(loop).Diagonal.Length;
-            if (loop.Any(p => Math.Abs((p - pl.Origin) * pl.ZAxis) > Math.Max(tol, 1e-9 * size))) return false;
-            var tris = Triangulate(loop, pl);
+            if (loop.Concat(holes.SelectMany(h => h)).Any(p => Math.Abs((p - pl.Origin) * pl.ZAxis) > Math.Max(tol, 1e-9 * size))) return false;
+            var tris = Triangulate(holes.Count > 0 ? Bridge(loop, holes, pl) : loop, pl);
             if (tris.Count == 0) return false;
             double x0 = tris.Min(t => Math.Min(t.Ua, Math.Min(t.Ub, t.Uc))), x1 = tris.Max(t => Math.Max(t.Ua, Math.Max(t.Ub, t.Uc)));
             double y0 = tris.Min(t => Math.Min(t.Va, Math.Min(t.Vb, t.Vc))), y1 = tris.Max(t => Math.Max(t.Va, Math.Max(t.Vb, t.Vc)));
@@ -260,14 +311,21 @@ namespace Rhino.Geometry
             return b.Done();
         }
 
+        /// <summary>One face per outer loop; loops lying inside it (same plane) are its holes.</summary>
         public static Brep[] CreatePlanarBreps(IEnumerable<Curve> inputLoops, double tolerance)
         {
+            double tol = Math.Max(tolerance, 1e-9);
+            var loops = inputLoops.Where(c => c != null && At(c, 0).DistanceTo(At(c, 1)) <= tol).Select(c => Open(Pts(c), tol)).Where(l => l.Count >= 3).ToList();
+            var pls = loops.Select(Fit).ToList();
+            bool In(int j, int i) => i != j && loops[j].All(p => Math.Abs((p - pls[i].Origin) * pls[i].ZAxis) <= tol) && InPoly(loops[i], pls[i], loops[j][0]);
+            var depth = Enumerable.Range(0, loops.Count).Select(j => Enumerable.Range(0, loops.Count).Count(i => In(j, i))).ToList();
             var r = new List<Brep>();
-            foreach (var c in inputLoops)
+            for (int i = 0; i < loops.Count; i++)
             {
-                if (c == null || At(c, 0).DistanceTo(At(c, 1)) > Math.Max(tolerance, 1e-9)) continue;
+                if (depth[i] % 2 == 1) continue;
                 var b = new Brep();
-                if (AddPlanar(b, Pts(c), tolerance)) r.Add(b.Done());
+                var holes = Enumerable.Range(0, loops.Count).Where(j => depth[j] == depth[i] + 1 && In(j, i)).Select(j => loops[j]).ToList();
+                if (AddPlanar(b, loops[i], tolerance, holes)) r.Add(b.Done());
             }
             return r.ToArray();
         }
