@@ -44,7 +44,7 @@ namespace Rhino.Geometry
         readonly BrepFaceList faces = new();
         Topology topo;
 
-        public Brep() { }
+        internal Brep() { }
         public BrepFaceList Faces => faces;
         public BrepEdgeList Edges => Topo().E;
         public BrepVertexList Vertices => Topo().Vx;
