@@ -62,7 +62,7 @@ namespace Rhino.Geometry
             var list = (tris ?? Tess(s)).Select(t => { t.Face = i; return t; }).ToList();
             T.AddRange(list);
             var n = list.Select(t => t.N).FirstOrDefault(v => v.Length > 1e-12);
-            f.Planar = n.Length > 0 && list.All(t => { var m = n; m.Unitize(); return Math.Abs((t.A - list[0].A) * m) < 1e-9 && Math.Abs((t.B - list[0].A) * m) < 1e-9 && Math.Abs((t.C - list[0].A) * m) < 1e-9; });
+            f.Planar = n.Unitize() && list.All(t => new[] { t.A, t.B, t.C }.All(p => Math.Abs((p - list[0].A) * n) < 1e-9));
             topo = null;
             return f;
         }
