@@ -1,4 +1,5 @@
-// Stand-in for RhinoCommon (a CAD system's SDK; not served): surfaces, Breps and mass properties.
+// Stand-in for RhinoCommon (a CAD system's SDK; not served): surfaces, Breps and mass properties. Only the members
+// src/ calls, written from its callers; the implementation (and what is exact or approximate) is in Geometry/Surface.cs, Brep*.cs.
 namespace Rhino.Geometry {
     public abstract partial class Surface : GeometryBase { }
     public partial class PlaneSurface : Surface { }
