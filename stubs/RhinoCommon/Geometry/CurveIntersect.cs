@@ -6,9 +6,9 @@ public class IntersectionEvent
 {
     public Point3d PointA { get; internal set; }
     public Point3d PointB { get; internal set; }
-    public double ParameterA { get; internal set; }
-    public double ParameterB { get; internal set; }
-    public bool IsOverlap { get; internal set; }
+    internal double ParameterA { get; set; }
+    internal double ParameterB { get; set; }
+    internal bool IsOverlap { get; set; }
 }
 
 public partial class CurveIntersections : IEnumerable<IntersectionEvent>

@@ -120,7 +120,6 @@ public partial class NurbsCurve
     internal int Deg; internal Point3d[] P; internal double[] W; internal double[] K;
     /// <summary>Full knot vector (P.Length + degree + 1 knots).</summary>
     internal NurbsCurve(int degree, Point3d[] p, double[] w, double[] k) { Deg = degree; P = p; W = w ?? p.Select(_ => 1.0).ToArray(); K = k; }
-    public int Degree => Deg;
     public NurbsCurvePointList Points => new(this);
     public override Interval Domain => new(K[Deg], K[P.Length]);
 

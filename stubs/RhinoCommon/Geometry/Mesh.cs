@@ -17,7 +17,6 @@ namespace Rhino.Geometry
         public int C { get; set; }
         public int D { get; set; }
         public bool IsQuad => C != D;
-        public bool IsTriangle => C == D;
         internal int[] Corners => IsQuad ? new[] { A, B, C, D } : new[] { A, B, C };
         internal MeshFace Flip() => IsQuad ? new MeshFace(A, D, C, B) : new MeshFace(A, C, B);
     }
