@@ -25,9 +25,9 @@ namespace Rhino.Geometry {
     public partial class RTree { }
     public abstract partial class GeometryBase {
         /// <summary>A deep copy.</summary>
-        public virtual GeometryBase Duplicate() => throw new NotSupportedException(GetType().Name + ".Duplicate");
-        public virtual bool Transform(Transform xform) => throw new NotSupportedException(GetType().Name + ".Transform");
-        public virtual BoundingBox GetBoundingBox(bool accurate) => throw new NotSupportedException(GetType().Name + ".GetBoundingBox");
+        public abstract GeometryBase Duplicate();
+        public abstract bool Transform(Transform xform);
+        public abstract BoundingBox GetBoundingBox(bool accurate);
         public virtual bool IsValid => true;
     }
     public partial class Point : GeometryBase { }
