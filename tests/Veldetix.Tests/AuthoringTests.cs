@@ -35,6 +35,7 @@ public class AuthoringTests
         Assert.True(Ok("rollback_user_tool", new { name = "AUT_LIFE", version = 1 }).GetProperty("rolled_back").GetBoolean());
         Assert.Equal(Src("v1"), Ok("read_self_source", new { name = "AUT_LIFE" }).GetProperty("source").GetString());
         Assert.Equal("v1", Ok("dispatch_user_tool", new { name = "AUT_LIFE" }).GetProperty("result").GetString());
+        Assert.Equal(1, Ok("list_user_tools", new { }).GetProperty("tools").EnumerateArray().Single(m => m.GetProperty("name").GetString() == "AUT_LIFE").GetProperty("version").GetDouble());
         Assert.Equal("v1", Ok("run_smoke_test", new { name = "AUT_LIFE" }).GetProperty("result").GetString());
         Assert.Equal(Src("v2"), Ok("read_self_source", new { name = "AUT_LIFE", version = 2 }).GetProperty("source").GetString());
         Assert.Equal("TOOL_NOT_FOUND", Err("rollback_user_tool", new { name = "AUT_LIFE", version = 9 }));

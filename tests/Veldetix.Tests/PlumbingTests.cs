@@ -50,6 +50,7 @@ public class PlumbingTests
           {"op":"ping","args":{"assign":"p"}},
           {"op":"for_each","args":{"list":{"$ref":"l"},"as":"x","body":{"op":"set_var","args":{"name":"y","value":{"$ref":"x"}}}}},
           {"op":"branch","args":{"cond":{"$ref":"p.pong"},"then":{"op":"set_var","args":{"name":"b","value":"si"}},"else":{"op":"set_var","args":{"name":"b","value":"no"}}}},
+          {"op":"branch","args":{"cond":false,"then":{"op":"set_var","args":{"name":"z","value":{"$ref":"nessuno"}}},"else":{"op":"measure_distance","args":{"a":[0,0,0],"b":[6,8,0]}}}},
           {"op":"loop","args":{"count":2},"children":[{"op":"set_var","args":{"name":"k","value":{"$ref":"i"}}}]}
         ]}
         """).GetProperty("stato_post");
@@ -58,7 +59,8 @@ public class PlumbingTests
         Assert.Equal(3, outs[4].GetProperty("count").GetDouble());
         Assert.Equal(20, outs[4].GetProperty("results")[1].GetProperty("value").GetDouble());
         Assert.Equal("si", outs[5].GetProperty("value").GetString());
-        Assert.Equal(1, outs[6][1].GetProperty("value").GetDouble());
+        Assert.Equal(10, outs[6].GetProperty("distance").GetDouble());
+        Assert.Equal(1, outs[7][1].GetProperty("value").GetDouble());
     }
 
     [Fact]

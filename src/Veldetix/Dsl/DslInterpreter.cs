@@ -135,7 +135,7 @@ public sealed class DslInterpreter
 
     private static bool EvalCond(JsonElement args, VerbContext ctx)
     {
-        var r = Resolve(args, ctx);
+        var r = Resolve(args, ctx, "then", "else");
         if (!r.TryGetValue("cond", out var v)) throw new DslException("ARG_MISSING", "cond");
         return Truthy(v);
     }

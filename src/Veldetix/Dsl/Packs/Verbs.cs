@@ -850,6 +850,7 @@ namespace Veldetix.Dsl
                 var src = ToolRegistryStore.GetSource(name)!;
                 var r = VeldetixContext.Compiler.Compile(src, name);
                 if (r.Success) VeldetixContext.ToolRegistry.Save(name, r.Bytes);
+                PromotionManager.Register(ToolRegistryStore.LoadManifest(name)!, PromotionManager.IsRegistered(name));
                 return Dict(("rolled_back", true), ("name", name.ToUpperInvariant()),
                     ("to_version", (double)version));
             });
