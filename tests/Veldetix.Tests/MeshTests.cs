@@ -139,6 +139,8 @@ public class MeshTests
         Assert.Equal("SubD", sd.GetProperty("kind").GetString());
         var brep = Op("subd_to_brep", $$$""" "subd":"{{{sd.GetProperty("handle").GetString()}}}" """);
         Assert.Equal(6, Num(O($$$"""{"op":"brep_check","args":{"brep":"{{{brep}}}"}}"""), "face_count"));
+        var sph = O($$$"""{"op":"subd_from_mesh","args":{"mesh":"{{{Op("mesh_sphere", """ "center":[0,0,0],"radius":1 """)}}}"}}""").GetProperty("handle").GetString();
+        Assert.True(O($$$"""{"op":"brep_check","args":{"brep":"{{{Op("subd_to_brep", $$$$""" "subd":"{{{{sph}}}}" """)}}}"}}""").GetProperty("solid").GetBoolean());
         Assert.Equal("ARG_INVALID", H.Err($$$"""{"op":"subd_to_brep","args":{"subd":"{{{box}}}"}}"""));
     }
 

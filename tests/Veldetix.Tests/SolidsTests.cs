@@ -57,9 +57,13 @@ public class SolidsTests
         Near(20 * Math.PI, Area(Hd("surface_sweep1", $$""" "rail":"{{rail}}","sections":["{{circle}}"] """)), 0.01);
         var rail2 = Line("[4,0,0]", "[4,0,10]"); var prof = Line("[0,0,0]", "[4,0,0]");
         Near(40, Area(Hd("surface_sweep2", $$""" "rail1":"{{rail}}","rail2":"{{rail2}}","sections":["{{prof}}"] """)));
+        var sq1 = Hd("curve_polyline", """ "points":[[-0.5,0,-0.5],[0.5,0,-0.5],[0.5,0,0.5],[-0.5,0,0.5]],"closed":true """);
+        var arc = Hd("curve_arc_3pt", """ "a":[0,0,0],"b":[5,5,0],"c":[10,0,0] """);
+        Near(5 * Math.PI, Vol(Hd("brep_cap", $$""" "brep":"{{Hd("surface_sweep1", $$$""" "rail":"{{{arc}}}","sections":["{{{sq1}}}"] """)}}" """)), 0.01);
         Near(10 * Math.PI, Vol(Hd("surface_pipe", $$""" "curve":"{{rail}}","radius":1,"cap":"flat" """)), 0.01);
         Assert.Equal("Brep", O("surface_patch", """ "points":[[0,0,0],[10,0,0],[10,10,1],[0,10,0],[5,5,2]] """).GetProperty("kind").GetString());
         var sq = Hd("curve_polyline", """ "points":[[0,0,0],[4,0,0],[4,3,0],[0,3,0]],"closed":true """);
+        Near(12, Area(Hd("surface_patch", $$""" "curves":["{{sq}}"] """)));
         Near(12, Area(Hd("surface_boundary", $$""" "curves":["{{sq}}"] """)));
         var open = Hd("brep_trim", $$""" "brep":"{{Box("[0,0,0]", "[2,3,4]")}}","plane":{"origin":[0,0,4],"normal":[0,0,1]} """);
         Assert.Equal(4, Naked(open));
@@ -93,6 +97,8 @@ public class SolidsTests
         Assert.Equal(0, O("mass_properties", $$""" "geom":"{{flat}}" """).GetProperty("area_centroid")[2].GetDouble(), 9);
         var sphere = Hd("surface_sphere", """ "center":[0,0,0],"radius":1 """);
         Assert.Equal("ENGINE", Err("surface_unroll", $$""" "surface":"{{sphere}}" """));
+        var se = O("surface_evaluate", $$""" "surface":"{{sphere}}","u":0.2,"v":0.3,"normalized":true """);
+        Assert.True(se.GetProperty("point").EnumerateArray().Zip(se.GetProperty("normal").EnumerateArray()).Sum(p => p.First.GetDouble() * p.Second.GetDouble()) > 0.99);
         string p1 = Plane(2, 2), p2 = Hd("surface_corners", """ "a":[2,0,0],"b":[4,0,0],"c":[4,2,0],"d":[2,2,0] """);
         Assert.Equal(2, N(O("brep_check", $$""" "brep":"{{Hd("surface_merge", $$$""" "a":"{{{p1}}}","b":"{{{p2}}}" """)}}" """), "face_count"));
         var far = Hd("surface_corners", """ "a":[10,0,0],"b":[11,0,0],"c":[11,1,0],"d":[10,1,0] """);
@@ -124,6 +130,9 @@ public class SolidsTests
         Assert.Equal(2, N(split, "count"));
         Near(52, split.GetProperty("handles").EnumerateArray().Sum(h => Area(h.GetString())));
         Near(16, Area(Hd("brep_trim", $$""" "brep":"{{b1}}","plane":{"origin":[0,0,1],"normal":[0,0,1]} """)));
+        var axis = O("curve_brep_intersect", $$""" "curve":"{{Line("[0,0,-5]", "[0,0,5]")}}","brep":"{{Hd("surface_sphere", """ "center":[0,0,0],"radius":2 """)}}" """);
+        Assert.Equal(new[] { -2.0, 2 }, axis.GetProperty("points").EnumerateArray().Select(p => Math.Round(p[2].GetDouble(), 9)).Order());
+        Assert.Equal(1, N(O("curve_surface_intersect", $$""" "curve":"{{Line("[1,1,0]", "[1,1,3]")}}","surface":"{{Plane(4, 3)}}" """), "count"));
         var cs = O("curve_surface_intersect", $$""" "curve":"{{Line("[1,1,-1]", "[1,1,5]")}}","surface":"{{Plane(4, 3)}}" """);
         Assert.Equal(new[] { 1.0, 1, 0 }, cs.GetProperty("points")[0].EnumerateArray().Select(x => Math.Round(x.GetDouble(), 9)));
         var pp = O("project_points", $$""" "points":[[1,1,10]],"breps":["{{b1}}"] """).GetProperty("points");

@@ -141,7 +141,7 @@ namespace Rhino.Geometry
                     }
                     turn = Math.Max(turn, tw * 16 / 15);
                 }
-                int n = turn < 1e-7 ? 1 : Math.Clamp((int)Math.Ceiling(turn * 32 / Math.PI), 2, max);
+                int n = turn < 1e-7 ? 1 : Math.Clamp((int)Math.Ceiling(turn * 32 / Math.PI - 0.05), 2, max);
                 for (int k = 1; k <= n; k++) r.Add(k == n ? b : a + (b - a) * k / n);
             }
             return r;
@@ -361,14 +361,17 @@ namespace Rhino.Geometry
             return m;
         }
 
-        /// <summary>One face per mesh face: a bilinear (quad) or degenerate (triangle) patch through its corners.</summary>
+        /// <summary>One face per mesh face: a bilinear (quad) or degenerate (triangle) patch through its corners, meshed by
+        /// that face's own triangles.</summary>
         internal static Brep FromMesh(Mesh m)
         {
             var b = new Brep();
             foreach (var f in m.Faces)
             {
                 Point3d a = m.Vertices[f.A], c = m.Vertices[f.C], bb = m.Vertices[f.B], d = f.IsQuad ? m.Vertices[f.D] : m.Vertices[f.C];
-                b.AddFace(Bilinear(a, bb, c, d));
+                var tris = new List<Tri>();
+                Add(tris, a, 0, 0, bb, 1, 0, c, 1, 1); Add(tris, a, 0, 0, c, 1, 1, d, 0, 1);
+                b.AddFace(Bilinear(a, bb, c, d), tris);
             }
             return b.Done();
         }

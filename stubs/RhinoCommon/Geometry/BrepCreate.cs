@@ -287,7 +287,7 @@ namespace Rhino.Geometry
         {
             var pts = new List<Point3d>();
             foreach (var g in geometry)
-                if (g is Curve c) pts.AddRange(Pts(c, 32)); else if (g is Point p) pts.Add(p.Location);
+                if (g is Curve c) pts.AddRange(Open(Pts(c, 32), tolerance)); else if (g is Point p) pts.Add(p.Location);
             if (pts.Count < 3) return null;
             var pl = Fit(pts);
             var loc = pts.Select(p => (x: (p - pl.Origin) * pl.XAxis, y: (p - pl.Origin) * pl.YAxis, z: (p - pl.Origin) * pl.ZAxis)).ToList();

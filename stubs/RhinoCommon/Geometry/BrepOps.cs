@@ -272,7 +272,7 @@ namespace Rhino.Geometry
                 if (d.Length < 1e-15) continue;
                 foreach (var t in tris)
                 {
-                    double h = Mesh.RayHit(s[i].p, d, t.A, t.B, t.C);
+                    double h = Mesh.RayHit(s[i].p - d, d, t.A, t.B, t.C) - 1;   // from one step back: a hit at the sample itself counts
                     if (h < 0 || h > 1) continue;
                     var p = s[i].p + d * h;
                     if (!r.Any(x => x.Item2.DistanceTo(p) <= Math.Max(tol, 1e-9))) r.Add((s[i].t + (s[i + 1].t - s[i].t) * h, p));

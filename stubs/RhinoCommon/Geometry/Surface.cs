@@ -238,11 +238,12 @@ namespace Rhino.Geometry
             var c = Dup(revoluteCurve);
             Point3d o = axisOfRevolution.From; var k = axisOfRevolution.To - o;
             if (!k.Unitize() || endAngleRadians <= startAngleRadians) return null;
-            return new RevSurface().Init<RevSurface>((u, v) =>
+            return new RevSurface().Init<RevSurface>((v, u) =>
             {
                 var r = At(c, u) - o; double cs = Math.Cos(v), sn = Math.Sin(v);
+                if ((r - k * (k * r)).Length < 1e-12 * (1 + r.Length)) return o + k * (k * r);   // on the axis (a pole): one point
                 return o + r * cs + Vector3d.CrossProduct(k, r) * sn + k * ((k * r) * (1 - cs));
-            }, new Interval(0, 1), new Interval(startAngleRadians, endAngleRadians), Kinks(c));
+            }, new Interval(startAngleRadians, endAngleRadians), new Interval(0, 1), null, Kinks(c));
         }
     }
 }
