@@ -170,7 +170,8 @@ namespace Rhino.Display
             dir.Unitize();
             Camera.Location = Camera.Target - dir * distance;
             var up = Camera.Up - dir * (Camera.Up * dir);
-            if (up.Length < 1e-9) up = Vector3d.YAxis - dir * (Vector3d.YAxis * dir);
+            if (up.Length >= 1e-9) return;   // the camera's up stays as set: a level camera keeps it
+            up = Vector3d.YAxis - dir * (Vector3d.YAxis * dir);
             up.Unitize();
             Camera.Up = up;
         }

@@ -113,6 +113,8 @@ public class ViewsTests
         Assert.NotEqual(p1, Project(q));
         Ok("""{"op":"named_view_restore","args":{"name":"VwCam"}}""");
         Assert.Equal(p1, Project(q));
+        Ok("""{"op":"set_camera","args":{"target":[0,0,5],"location":[0,-60,5]}}""");
+        Assert.Equal(Project(new Point3d(0, 0, 0)).X, Project(new Point3d(0, 0, 10)).X, 1e-6);
         Assert.Equal("ARG_INVALID", H.Err("""{"op":"named_view_restore","args":{"name":"VwNone"}}"""));
         Assert.Equal("parallel", S(Ok("""{"op":"set_projection","args":{"mode":"parallel"}}"""), "projection"));
         Assert.Equal("perspective", S(Ok("""{"op":"set_projection","args":{"mode":"perspective"}}"""), "projection"));
