@@ -459,7 +459,7 @@ namespace Veldetix.Spatial
             int n = m.Vertices.Count;
             if (n == 0)
                 yield break;
-            int step = Math.Max(1, n / Math.Max(1, MeshSeedBudget - 8));
+            int step = Math.Max(1, (n + MeshSeedBudget - 8 - 1) / Math.Max(1, MeshSeedBudget - 8));
             for (int vi = 0; vi < n; vi += step)
             {
                 Point3f v = m.Vertices[vi];
@@ -474,7 +474,7 @@ namespace Veldetix.Spatial
             int n = m.Faces.Count;
             if (n == 0)
                 return samples;
-            int step = Math.Max(1, n / Math.Max(1, MeshSampleBudget));
+            int step = Math.Max(1, (n + MeshSampleBudget - 1) / Math.Max(1, MeshSampleBudget));
             for (int fi = 0; fi < n; fi += step)
             {
                 MeshFace f = m.Faces[fi];

@@ -181,7 +181,7 @@ public static class Onboarding
                 return (true, display + " installato (marker scritto); si carica al prossimo avvio di Grasshopper");
             // Versione piu' recente del pacchetto che contiene il .rhp.
             string? rhp = Directory.GetDirectories(pkgDir)
-                .OrderByDescending(d => d, StringComparer.OrdinalIgnoreCase)
+                .OrderByDescending(d => Version.TryParse(Path.GetFileName(d), out var v) ? v : null)
                 .Select(d => Path.Combine(d, rhpName))
                 .FirstOrDefault(File.Exists);
             if (rhp == null)
@@ -488,7 +488,8 @@ public sealed class OnboardingCefHost
                         _w.Push("window.__claudeInstall('line', " + JsonSerializer.Serialize(e.Data) + ");");
                 };
                 proc.BeginOutputReadLine();
-                proc.WaitForExit(600000);
+                proc.BeginErrorReadLine();
+                if (!proc.WaitForExit(600000)) proc.Kill(true);
                 string? found = Onboarding.DetectClaude();
                 if (found != null)
                     _w.Push("window.__claudeInstall('done', " + JsonSerializer.Serialize(found) + ");");

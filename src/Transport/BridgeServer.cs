@@ -6,7 +6,8 @@ using Veldetix.Dsl;
 namespace Veldetix.Transport;
 
 /// <summary>Bridge HTTP locale (solo 127.0.0.1): POST /api/dsl esegue il body con
-/// DslDispatcher.Execute e risponde l'envelope JSON; ogni altra richiesta 404.
+/// DslDispatcher.Execute e risponde l'envelope JSON; ogni altra richiesta 404, anche quella con header Origin
+/// (la manda un browser: una pagina web non comanda il documento).
 /// Porta fissa DefaultPort; la variabile d'ambiente VELDETIX_PORT la sostituisce (0 = una porta libera).</summary>
 public sealed class BridgeServer
 {
@@ -56,7 +57,7 @@ public sealed class BridgeServer
         {
             var req = ctx.Request;
             string json;
-            if (req.HttpMethod == "POST" && req.Url?.AbsolutePath == "/api/dsl")
+            if (req.HttpMethod == "POST" && req.Url?.AbsolutePath == "/api/dsl" && req.Headers["Origin"] == null)
             {
                 string body;
                 using (var r = new StreamReader(req.InputStream, Encoding.UTF8)) body = r.ReadToEnd();

@@ -43,6 +43,10 @@ namespace Eto.Forms
     {
         public int Width { get; set; } = -1;
         public int Height { get; set; } = -1;
+        bool _visible = true;
+        /// <summary>Turning it back on raises Shown.</summary>
+        public bool Visible { get => _visible; set { bool shown = value && !_visible; _visible = value; if (shown) Shown?.Invoke(this, EventArgs.Empty); } }
+        public event EventHandler<EventArgs> Shown;
         /// <summary>This control and every control inside it, depth first.</summary>
         public IEnumerable<Control> Children => Kids().Where(c => c != null).SelectMany(c => c.Children.Prepend(c));
         protected virtual IEnumerable<Control> Kids() => Enumerable.Empty<Control>();

@@ -245,6 +245,7 @@ namespace Rhino.UI
     {
         private static readonly Dictionary<Guid, Type> Registered = new();
         private static readonly Dictionary<Guid, object> Open = new();
+        private static readonly Dictionary<Guid, object> Made = new();   // as in Rhino, a panel is made once and shown again
 
         public static void RegisterPanel(PlugIn plugin, Type panelType, string caption, System.Drawing.Icon icon)
             => Registered[panelType.GUID] = panelType;
@@ -253,11 +254,17 @@ namespace Rhino.UI
 
         public static void OpenPanel(Guid panelId)
         {
-            if (!Open.ContainsKey(panelId) && Registered.TryGetValue(panelId, out var t))
-                Open[panelId] = Activator.CreateInstance(t);
+            if (Open.ContainsKey(panelId) || !Registered.TryGetValue(panelId, out var t)) return;
+            bool again = Made.TryGetValue(panelId, out var p);
+            if (!again) Made[panelId] = p = Activator.CreateInstance(t);
+            Open[panelId] = p;
+            if (again) ((Eto.Forms.Control)p).Visible = true;
         }
 
-        public static void ClosePanel(Guid panelId) => Open.Remove(panelId);
+        public static void ClosePanel(Guid panelId)
+        {
+            if (Open.Remove(panelId, out var p)) ((Eto.Forms.Control)p).Visible = false;
+        }
 
         /// <summary>The open panel's instance, or null.</summary>
         public static object GetPanel(Guid panelId) => Open.TryGetValue(panelId, out var p) ? p : null;

@@ -97,8 +97,10 @@ namespace Rhino.Render
         /// <summary>Degrees above the horizon.</summary>
         public double Altitude { get; set; }
 
+        /// <summary>Places the sun by date and place; under manual control the manual angles stay.</summary>
         public void SetPosition(DateTime when, double latitude, double longitude)
         {
+            if (ManualControlOn) return;
             var utc = when.Kind == DateTimeKind.Utc ? when : when.AddHours(-Math.Round(longitude / 15));
             double hour = utc.TimeOfDay.TotalHours, rad = Math.PI / 180;
             double g = 2 * Math.PI / 365 * (utc.DayOfYear - 1 + (hour - 12) / 24);
@@ -111,7 +113,6 @@ namespace Rhino.Render
             Altitude = Math.Asin(Math.Clamp(sinAlt, -1, 1)) / rad;
             double az = Math.Atan2(Math.Sin(ha), Math.Cos(ha) * Math.Sin(lat) - Math.Tan(decl) * Math.Cos(lat)) / rad + 180;
             Azimuth = (az % 360 + 360) % 360;
-            ManualControlOn = false;
         }
     }
 

@@ -66,6 +66,7 @@ public class AuthoringTests
         var cat = Ok("list_ai_catalog_tools", new { }).GetProperty("catalog");
         Assert.Contains(cat.EnumerateArray(), m => m.GetProperty("name").GetString() == "AUT_CAT" && m.GetProperty("agent_description").GetString() == "restituisce cat");
         Assert.Equal("cat", H.Ok("""{"op":"aut_cat"}""").GetProperty("stato_post").GetProperty("result").GetString());
+        Assert.Equal("cat", H.Ok("""{"op":"sequence","children":[{"op":"aut_cat","args":{"assign":"r"}},{"op":"set_var","args":{"name":"x","value":{"$ref":"r.result"}}}]}""").GetProperty("stato_post")[1].GetProperty("value").GetString());
 
         Ok("disable_tool", new { name = "AUT_CAT" });
         Assert.DoesNotContain("AUT_CAT", Names(Ok("list_ai_catalog_tools", new { }).GetProperty("catalog")));
@@ -121,6 +122,9 @@ public class AuthoringTests
         Assert.Equal(4, logs.Count);
         Assert.Contains("\tfail\t", logs[3]);
         Assert.Contains(logs, l => l.Contains("\tok\t"));
+        Assert.Equal("BLOCKED_NAMESPACE", Err("exec_csharp", new { source = "using  System.IO; public class Tool { public static string Run(){ return File.ReadAllText(\"/etc/hostname\"); } }" }));
+        for (int i = 0; i < 10 && System.Runtime.Loader.AssemblyLoadContext.All.Any(c => c.Name == "veldetix_usertool"); i++) { GC.Collect(); GC.WaitForPendingFinalizers(); }
+        Assert.DoesNotContain(System.Runtime.Loader.AssemblyLoadContext.All, c => c.Name == "veldetix_usertool");   // each run's context is unloaded
 
         var p = Ok("inspect_dot_net_api", new { type = "Rhino.Geometry.Point3d" });
         Assert.True(p.GetProperty("found").GetBoolean());

@@ -122,6 +122,7 @@ public class DocumentTests
         Assert.False(chk.GetProperty("clear").GetBoolean());
         Assert.Contains(chk.GetProperty("conflicts").EnumerateArray(), x => S(x, "id") == id && x.GetProperty("conflict").GetBoolean());
         Ok("set_origin", $"\"id\":\"{id}\",\"origin\":\"AiCreated\"");
+        Assert.True(Ok("conflict_pre_check", "\"area\":[-33001,-1,-1,-32989,11,6]").GetProperty("clear").GetBoolean());
         var moved = Id("move", $"\"id\":\"{id}\",\"delta\":[0,0,1]");
         Assert.Equal("AiCreated", S(Ent(moved), "origin"));
 

@@ -37,6 +37,9 @@ public class PlumbingTests
         Assert.True(H.Ok("""{"op":"ping"}""").GetProperty("stato_post").GetProperty("pong").GetBoolean());
         var get = new HttpClient().GetAsync($"http://127.0.0.1:{H.Port}/api/dsl").Result;
         Assert.Equal(404, (int)get.StatusCode);
+        var page = new HttpRequestMessage(HttpMethod.Post, $"http://127.0.0.1:{H.Port}/api/dsl") { Content = new StringContent("""{"op":"ping"}""") };
+        page.Headers.Add("Origin", "http://example.com");   // a web page's request
+        Assert.Equal(404, (int)new HttpClient().SendAsync(page).Result.StatusCode);
     }
 
     [Fact]

@@ -45,6 +45,10 @@ public class UiTests
         Assert.Single(H.Ok("""{"op":"read_execution_logs","args":{"name":"UI_PAL_B"}}""").GetProperty("stato_post").GetProperty("logs").EnumerateArray());
         Assert.Contains("palette chiusa", H.Command("Robohino"));
         Assert.False(H.Ui(() => Rhino.UI.Panels.IsPanelVisible(VeldetixPalettePanel.PanelId)));
+        Save("UI_PAL_C");   // while hidden
+        H.Command("Robohino");
+        Assert.Contains(PanelControls(), c => c is Label l && l.Text.StartsWith("UI_PAL_C"));
+        H.Command("Robohino");
     }
 
     [Fact]

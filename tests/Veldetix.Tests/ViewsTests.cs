@@ -52,6 +52,7 @@ public class ViewsTests
             Assert.False(Green(bmp, 300, 500, 280, 290));
             Assert.Contains(Enumerable.Range(6, 150), x => bmp.GetPixel(x, 12).R > 220);
         }
+        Assert.Equal(Path.Combine(Path.GetTempPath(), "veldetix-captures", "vw-up.png"), S(Ok("""{"op":"capture_viewport","args":{"mode":"activeviewport","name":"../vw-up"}}"""), "path"));
         Assert.Equal("ARG_INVALID", H.Err("""{"op":"capture_iso","args":{"corner":"xx"}}"""));
         Assert.True(File.Exists(S(Ok("""{"op":"capture_iso","args":{"corner":"sw"}}"""), "path")));
         Assert.Equal(600, N(Ok($$$"""{"op":"visual_verify","args":{"id":"{{{id}}}"}}"""), "height"));

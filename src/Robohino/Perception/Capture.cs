@@ -62,6 +62,7 @@ public static class Capture
             if (grounding)
                 DrawOverlay(bmp, vp);
         }
+        catch { bmp?.Dispose(); throw; }
         finally
         {
             // Restore viewport BEFORE save: CaptureToBitmap e' universo separato, niente garbage in PNG.
@@ -73,14 +74,19 @@ public static class Capture
         Directory.CreateDirectory(dir);
         string filename = string.IsNullOrEmpty(name)
             ? $"capture-{mode}-{Interlocked.Increment(ref _seq)}.png"
-            : (name.EndsWith(".png") ? name : name + ".png");
+            : Path.GetFileName(name.EndsWith(".png") ? name : name + ".png");
         string full = Path.Combine(dir, filename);
-        bmp.Save(full, ImageFormat.Png);
-        byte[] bytes = File.ReadAllBytes(full);
+        byte[] bytes;
+        int width, height;
+        try
+        {
+            bmp.Save(full, ImageFormat.Png);
+            bytes = File.ReadAllBytes(full);
+            width = bmp.Width;
+            height = bmp.Height;
+        }
+        finally { bmp.Dispose(); }
         string b64 = includeBase64 ? Convert.ToBase64String(bytes) : null;
-        int width = bmp.Width;
-        int height = bmp.Height;
-        bmp.Dispose();
         sw.Stop();
         return new Result(full, width, height, mode, sw.Elapsed.TotalMilliseconds, bytes.Length, b64);
     }

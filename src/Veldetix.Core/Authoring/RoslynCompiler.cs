@@ -15,7 +15,7 @@ public sealed class RoslynCompiler
 {
     private static readonly HashSet<string> Blocked = new()
         { "System.IO", "System.Net", "System.Net.Http", "System.Net.Sockets",
-          "System.Diagnostics", "System.Reflection.Emit", "System.Runtime.InteropServices" };
+          "System.Diagnostics", "System.Reflection", "System.Reflection.Emit", "System.Runtime.InteropServices" };
     private static readonly Lazy<MetadataReference[]> References = new(BuildRefs);
 
     private static MetadataReference[] BuildRefs()
@@ -41,10 +41,20 @@ public sealed class RoslynCompiler
     }
 
     /// Returns the blocked namespace name if the source references one, else null (shared by gate + compile backstop).
+    /// Besides the text, every name the source binds to (aliases and spacing included) is checked by its namespace.
     public static string? BlockedNamespace(string source)
     {
         foreach (var ns in Blocked)
             if (source.Contains("using " + ns) || source.Contains(ns + ".")) return ns;
+        var tree = CSharpSyntaxTree.ParseText(source);
+        var model = CSharpCompilation.Create("gate", new[] { tree }, References.Value).GetSemanticModel(tree);
+        foreach (var node in tree.GetRoot().DescendantNodes())
+        {
+            var sym = model.GetSymbolInfo(node).Symbol;
+            var used = (sym as INamespaceSymbol ?? sym?.ContainingNamespace)?.ToDisplayString();
+            var ns = used == null ? null : Blocked.FirstOrDefault(b => used == b || used.StartsWith(b + "."));
+            if (ns != null) return ns;
+        }
         return null;
     }
     public static bool IsBlocked(string source) => BlockedNamespace(source) != null;
@@ -91,17 +101,21 @@ public sealed class RoslynCompiler
     public string? LoadAndRun(byte[] bytes)
     {
         var alc = new CollectibleAlc("veldetix_usertool");
-        using (var ms = new MemoryStream(bytes))
+        try
         {
-            var asm = alc.LoadFromStream(ms);
-            var type = asm.GetTypes().FirstOrDefault(t => t.Name is "Tool" or "T")
-                ?? throw new InvalidOperationException("il tool deve definire una classe 'Tool' con metodo statico Run");
-            var run = type.GetMethod("Run", BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null)
-                ?? throw new InvalidOperationException("il tool deve avere 'public static Run()'");
-            // script.eval: single execution — assembly discarded by GC, no cache
-            var result = RhinoUi.Invoke(() => InvokeUnwrapped(run));
-            return result?.ToString();
+            using (var ms = new MemoryStream(bytes))
+            {
+                var asm = alc.LoadFromStream(ms);
+                var type = asm.GetTypes().FirstOrDefault(t => t.Name is "Tool" or "T")
+                    ?? throw new InvalidOperationException("il tool deve definire una classe 'Tool' con metodo statico Run");
+                var run = type.GetMethod("Run", BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null)
+                    ?? throw new InvalidOperationException("il tool deve avere 'public static Run()'");
+                // script.eval: single execution — the load context is unloaded after the run, no cache
+                var result = RhinoUi.Invoke(() => InvokeUnwrapped(run));
+                return result?.ToString();
+            }
         }
+        finally { alc.Unload(); }
     }
 
     /// <summary>Dispatch docet (the latency lever): loads assembly bytes INTO a collectible ALC
@@ -299,7 +313,7 @@ public sealed class ToolDispatchCache
     /// <summary>Forget cached dispatch data for `name` (used by tool.rebind). O(1).</summary>
     public void Evict(string name)
     {
-        _cache.TryRemove(Norm(name), out _);
+        if (_cache.TryRemove(Norm(name), out var old) && old.IsValueCreated) old.Value.Alc.Unload();
     }
 
     /// <summary>Drop every cached dispatch entry.</summary>

@@ -144,6 +144,7 @@ public static class LightVerbs
                     (int)Args.NumOr(a, "month", 6), (int)Args.NumOr(a, "day", 21),
                     (int)Args.NumOr(a, "hour", 12), (int)Args.NumOr(a, "minute", 0), 0,
                     System.DateTimeKind.Local);
+                sun.ManualControlOn = false;
                 sun.SetPosition(dt, Args.Num(a, "latitude"), Args.Num(a, "longitude"));
             }
             doc.Views.Redraw();

@@ -17,7 +17,7 @@ public static class PromotionManager
     /// <summary>Raised on every registry mutation (register/rename/delete/promotion state/favorite/disable),
     /// so that dependent caches can rebuild.</summary>
     public static event Action? OnRegistryChanged;
-    private static void Raise() { _catalogCache = null; try { OnRegistryChanged?.Invoke(); } catch { /* best-effort */ } }   // also invalidates the catalog cache
+    private static void Raise() { lock (CatalogGate) _catalogCache = null; try { OnRegistryChanged?.Invoke(); } catch { /* best-effort */ } }   // also invalidates the catalog cache
 
     public static void Register(ToolManifest m, bool registered = true) { _manifests[m.Name] = m; _registered[m.Name] = registered; Raise(); }
     public static ToolManifest? Get(string name) => _manifests.TryGetValue(Norm(name), out var m) ? m : null;
@@ -27,8 +27,9 @@ public static class PromotionManager
     /// <summary>All known tool manifests.</summary>
     public static System.Collections.Generic.IEnumerable<ToolManifest> All => _manifests.Values;
     private static volatile System.Collections.Generic.List<ToolManifest>? _catalogCache;
-    public static System.Collections.Generic.IEnumerable<ToolManifest> Catalog =>
-        _catalogCache ??= _manifests.Values.Where(m => m.IsPromoted && !m.IsDisabled && !string.IsNullOrEmpty(m.AgentDescription) && IsRegistered(m.Name)).ToList();
+    private static readonly object CatalogGate = new();   // a list built before a mutation is cleared after it
+    public static System.Collections.Generic.IEnumerable<ToolManifest> Catalog
+    { get { lock (CatalogGate) return _catalogCache ??= _manifests.Values.Where(m => m.IsPromoted && !m.IsDisabled && !string.IsNullOrEmpty(m.AgentDescription) && IsRegistered(m.Name)).ToList(); } }
     private static void Sync(string name) { var m = ToolRegistryStore.LoadManifest(name); if (m != null) _manifests[m.Name] = m; }
 
     // Mutators delegate to ToolRegistryStore (single writer) and re-sync _manifests.

@@ -54,7 +54,7 @@ public static class Args
 
     public static double[][] VecList(Dictionary<string, object?> a, string key)
         => Raw(a, key) is List<object?> l
-           ? l.Select(p => ToDoubleArray(p) ?? throw new DslException("ARG_INVALID", key + ": ogni punto [x,y(,z)]")).ToArray()
+           ? l.Select(p => ToDoubleArray(p) is { Length: >= 2 } d ? d : throw new DslException("ARG_INVALID", key + ": ogni punto [x,y(,z)]")).ToArray()
            : throw new DslException("ARG_INVALID", key + " deve essere lista di punti");
 
     public static Point3d Pt3(Dictionary<string, object?> a, string key)

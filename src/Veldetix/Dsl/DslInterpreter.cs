@@ -99,8 +99,9 @@ public sealed class DslInterpreter
                     // Promotion authoring (Run 13): un tool del catalog
                     // Veldetix non compilato in questo build gira come DSL promosso.
                     if (Veldetix.Authoring.PromotionManager.IsInCatalog(node.Op))
-                        return Veldetix.Authoring.PromotedToolRunner.Run(node.Op);
-                    throw new DslException("OP_UNKNOWN", $"verbo sconosciuto: {node.Op}");
+                        verb = (_, _) => Veldetix.Authoring.PromotedToolRunner.Run(node.Op);
+                    else
+                        throw new DslException("OP_UNKNOWN", $"verbo sconosciuto: {node.Op}");
                 }
                 var a = Resolve(node.Args, ctx);
                 // `assign` (meta-chiave, Run 8): salva il valore di ritorno in

@@ -20,7 +20,7 @@ public static class DslParser
     private static DslNode Build(JsonElement e)
     {
         if (e.ValueKind != JsonValueKind.Object || !e.TryGetProperty("op", out var opEl) ||
-            opEl.GetString() is not { Length: > 0 } op)
+            opEl.ValueKind != JsonValueKind.String || opEl.GetString() is not { Length: > 0 } op)
             throw new DslException("DSL_PARSE", "nodo senza 'op'");
 
         var args = e.TryGetProperty("args", out var a) ? a : default;

@@ -79,11 +79,13 @@ public static class TransformVerbs
             // (es. 180°) deve passare l'angolo esplicitamente.
             var angle = Args.NumOr(a, "angle", 360.0) * Math.PI / 180.0;
             var axis = a.ContainsKey("axis") ? Args.Vec3(a, "axis") : Rhino.Geometry.Vector3d.ZAxis;
+            // Giro completo: count passi (l'ultimo non ricopre il primo); arco: la copia finale sta sull'estremo.
+            var steps = count > 1 && Math.Abs(angle) < 2 * Math.PI - 1e-9 ? count - 1 : count;
             var outs = new List<Rhino.Geometry.GeometryBase>();
             for (var i = 0; i < count; i++)
             {
                 var g = src.Duplicate();
-                g.Transform(Rhino.Geometry.Transform.Rotation(angle * i / count, axis, center));
+                g.Transform(Rhino.Geometry.Transform.Rotation(angle * i / steps, axis, center));
                 outs.Add(g);
             }
 

@@ -95,6 +95,7 @@ namespace Rhino.Geometry
     public partial struct Rectangle3d
     {
         public Rectangle3d(Plane plane, double width, double height) { Plane = plane; X = new Interval(0, width); Y = new Interval(0, height); }
+        public Rectangle3d(Plane plane, Interval x, Interval y) { Plane = plane; X = x; Y = y; }
         internal Plane Plane { get; set; }
         internal Interval X { get; set; }
         internal Interval Y { get; set; }

@@ -5,7 +5,7 @@ using Veldetix.Authoring;
 
 namespace Veldetix.Ui {
     // Pannello palette (RobohinoPalette): un rigo per tool utente con Esegui, Metadata e Preferito.
-    // Rhino lo crea all'apertura (costruttore senza parametri); si aggiorna a ogni cambio del registry.
+    // Rhino lo crea alla prima apertura (costruttore senza parametri); si aggiorna a ogni cambio del registry.
     [System.Runtime.InteropServices.Guid("4a980bf3-f955-47e8-89ec-691054b994f7")]
     public class VeldetixPalettePanel : Panel {
         public static Guid PanelId => typeof(VeldetixPalettePanel).GUID;
@@ -19,6 +19,8 @@ namespace Veldetix.Ui {
             });
             PromotionManager.OnRegistryChanged += _changed;
             Refresh();
+            // Hidden, it stops listening; shown again (Rhino reuses the instance), it listens and refreshes again.
+            Shown += (s, e) => { PromotionManager.OnRegistryChanged -= _changed; PromotionManager.OnRegistryChanged += _changed; Refresh(); };
         }
 
         private void Refresh() {

@@ -420,7 +420,7 @@ namespace Veldetix.Dsl
                         if (map.TryGet(hit, out var rec))
                         {
                             bool conflict = TouchPermissionPolicy.Check(rec.Origin) !=
-                                Veldetix.Perception.TouchDecision.Denied;
+                                Veldetix.Perception.TouchDecision.Allowed;
                             hits.Add(new Dictionary<string, object?>
                             {
                                 ["id"] = hit.ToString(),
@@ -845,11 +845,17 @@ namespace Veldetix.Dsl
             {
                 string name = Args.Str(a, "name");
                 int version = Args.Int(a, "version");
+                int from = ToolRegistryStore.LoadManifest(name)?.Version ?? 0;
                 if (!ToolRegistryStore.Rollback(name, version))
                     throw new DslException("TOOL_NOT_FOUND", $"{name} v{version}");
                 var src = ToolRegistryStore.GetSource(name)!;
                 var r = VeldetixContext.Compiler.Compile(src, name);
                 if (r.Success) VeldetixContext.ToolRegistry.Save(name, r.Bytes);
+                else
+                {
+                    ToolRegistryStore.Rollback(name, from);   // the store goes back to the version still compiled
+                    throw new DslException("COMPILE_FAILED", string.Join("; ", r.Diagnostics.Where(d => d.Severity == "Error").Select(d => d.Code + ":" + d.Message)));
+                }
                 PromotionManager.Register(ToolRegistryStore.LoadManifest(name)!, PromotionManager.IsRegistered(name));
                 return Dict(("rolled_back", true), ("name", name.ToUpperInvariant()),
                     ("to_version", (double)version));

@@ -44,7 +44,10 @@ public static class CurveVerbs
             GeoHelp.One(new Ellipse(WorkPlane(a), Args.Num(a, "r1"), Args.Num(a, "r2")).ToNurbsCurve()));
         v.Register("curve_rectangle", (a, c) =>
         {
-            Rectangle3d r = new(WorkPlane(a), Args.Num(a, "width"), Args.Num(a, "height"));
+            double w = Args.Num(a, "width"), h = Args.Num(a, "height");
+            Rectangle3d r = a.ContainsKey("center") && !a.ContainsKey("plane")
+                ? new(WorkPlane(a), new Interval(-w / 2, w / 2), new Interval(-h / 2, h / 2))
+                : new(WorkPlane(a), w, h);
             return GeoHelp.One(r.ToPolyline().ToPolylineCurve());
         });
         v.Register("curve_polygon", (a, c) =>

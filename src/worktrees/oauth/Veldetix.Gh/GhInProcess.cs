@@ -212,7 +212,7 @@ namespace Veldetix.Gh
                 Created = true,
                 Name = name,
                 Category = "veldetix",
-                SubCategory = subCategory,
+                SubCategory = string.IsNullOrWhiteSpace(subCategory) ? "Robohino" : subCategory,
                 Path = uoPath,
                 DataLen = dataLen,
                 BaseGuid = guid,
