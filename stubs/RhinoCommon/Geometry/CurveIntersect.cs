@@ -11,9 +11,11 @@ public class IntersectionEvent
     internal bool IsOverlap { get; set; }
 }
 
-public partial class CurveIntersections : IEnumerable<IntersectionEvent>
+public partial class CurveIntersections : IEnumerable<IntersectionEvent>, IDisposable
 {
     internal readonly List<IntersectionEvent> Events = new();
+    /// <summary>Rhino's result holds native memory; here it lets go of its events.</summary>
+    public void Dispose() => Events.Clear();
     public int Count => Events.Count;
     public IntersectionEvent this[int index] => Events[index];
     public IEnumerator<IntersectionEvent> GetEnumerator() => Events.GetEnumerator();

@@ -28,7 +28,10 @@ public static class Predicates
         => Intersection.CurveCurve(a, b, tol, tol);
 
     public static bool Intersects(Curve a, Curve b, double tol = DefaultTol)
-        => Intersect(a, b, tol)?.Count > 0;
+    {
+        using var xs = Intersect(a, b, tol);
+        return xs?.Count > 0;
+    }
 
     public static double MinDistance(Curve a, Curve b)
     {
