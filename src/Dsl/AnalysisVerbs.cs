@@ -38,7 +38,7 @@ public static class AnalysisVerbs
             var b = GeoHelp.AsBrep(Args.Geom(a, "brep"));
             var curves = b.DuplicateNakedEdgeCurves(true, true) ?? System.Array.Empty<Curve>();
             var ids = curves.Select(e => (object)GeometryStore.Put(e)).ToList();
-            return GeoHelp.Dict(("edges", (object)ids), ("count", (double)ids.Count), ("closed", ids.Count == 0));
+            return GeoHelp.Dict(("edges", ids), ("count", (double)ids.Count), ("closed", ids.Count == 0));
         });
 
         v.Register("brep_check", (a, c) =>

@@ -18,7 +18,7 @@ public static class AnnotationVerbs
             if (id == System.Guid.Empty) throw new DslException("ENGINE", "create_text_dot: add fallito");
             VeldetixContext.TagAiCreated(id);
             doc.Views.Redraw();
-            return GeoHelp.Dict(("id", (object?)id.ToString()), ("type", "TextDot"));
-        }, 10000));
+            return GeoHelp.Dict(("id", id.ToString()), ("type", "TextDot"));
+        }, RhinoUi.DefaultTimeoutMs));
     }
 }

@@ -9,7 +9,7 @@ using Veldetix.Perception;
 
 namespace Veldetix.Dsl;
 
-// VERB-ULTRA: intersezioni avanzate curva/superficie, mesh, proiezioni.
+// Intersezioni avanzate curva/superficie, mesh, proiezioni.
 public static class IntersectAdvVerbs
 {
     public static void Register(DslVocabulary v)
@@ -54,10 +54,10 @@ public static class IntersectAdvVerbs
         {
             Mesh msh = GeoHelp.AsMesh(Args.Geom(a, "mesh"));
             Plane pl = Args.PlaneOr(a, "plane", Plane.WorldXY);
-            Polyline[] pl2 = Intersection.MeshPlane(msh, pl);
-            if (pl2 == null || pl2.Length == 0)
+            Polyline[] polylines = Intersection.MeshPlane(msh, pl);
+            if (polylines == null || polylines.Length == 0)
                 throw new DslException("ENGINE", "mesh_plane_intersect: nessuna sezione");
-            return GeoHelp.Many(pl2.Select(p => (GeometryBase)p.ToPolylineCurve()));
+            return GeoHelp.Many(polylines.Select(p => (GeometryBase)p.ToPolylineCurve()));
         });
 
         // project_points — proiezione punti su brep

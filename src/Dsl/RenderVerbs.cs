@@ -21,7 +21,7 @@ public static class RenderVerbs
             if (bg2 != null) rs.BackgroundColorBottom = Color.FromArgb(bg2[0], bg2[1], bg2[2]);
             doc.RenderSettings = rs;
             return GeoHelp.Dict(("width", (double)rs.ImageSize.Width), ("height", (double)rs.ImageSize.Height));
-        }, 10000));
+        }, Veldetix.Core.RhinoUi.DefaultTimeoutMs));
 
         v.Register("view_capture_to_file", (a, c) => Veldetix.Core.RhinoUi.Invoke<object?>(() =>
         {
@@ -43,8 +43,8 @@ public static class RenderVerbs
             if (bmp == null) throw new Veldetix.Core.DslException("ENGINE", "view_capture_to_file: cattura fallita");
             string path = Args.Str(a, "path");
             bmp.Save(path);
-            return GeoHelp.Dict(("path", (object?)path), ("width", (double)w), ("height", (double)h));
-        }, 10000));
+            return GeoHelp.Dict(("path", path), ("width", (double)w), ("height", (double)h));
+        }, Veldetix.Core.RhinoUi.DefaultTimeoutMs));
     }
 
     private static Rhino.RhinoDoc Doc()

@@ -1,6 +1,6 @@
 namespace Veldetix.Engine;
 
-/// <summary>Le operazioni V1 sul documento Rhino (implementate da RhinoToolEngine).</summary>
+/// <summary>Le operazioni sul documento Rhino (implementate da RhinoToolEngine).</summary>
 public interface IToolEngine {
     Guid CreateLine(double[] a, double[] b, string layer);
     Guid CreateCircle(double[] center, double radius, string layer);

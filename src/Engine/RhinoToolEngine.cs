@@ -33,7 +33,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         VeldetixContext.TagAiCreated(id);
         doc.Views.Redraw();
         return NotEmpty(id, "AddLine");
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public Guid CreateCircle(double[] center, double radius, string layer) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -41,7 +41,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         VeldetixContext.TagAiCreated(id);
         doc.Views.Redraw();
         return NotEmpty(id, "AddCircle");
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public Guid CreateRectangle(double[] corner, double width, double height, string layer) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -51,7 +51,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         VeldetixContext.TagAiCreated(id);
         doc.Views.Redraw();
         return NotEmpty(id, "AddRectangle");
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public Guid CreatePolyline(double[][] points, bool closed, string layer, bool allowSelfIntersect) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -68,7 +68,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         VeldetixContext.TagAiCreated(id);
         doc.Views.Redraw();
         return NotEmpty(id, "AddPolyline");
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public Guid CreateArc(double[] center, double radius, double startDeg, double endDeg, string layer) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -78,7 +78,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         VeldetixContext.TagAiCreated(id);
         doc.Views.Redraw();
         return NotEmpty(id, "AddArc");
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public Guid CreateText(double[] point, string content, double height, string layer, string? font = null) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -92,7 +92,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         VeldetixContext.TagAiCreated(id);
         doc.Views.Redraw();
         return NotEmpty(id, "AddText");
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     private Guid Xform(Guid id, Transform xf, string what) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -102,7 +102,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         VeldetixContext.OnTransformed(id, newId, origin);   // origine propagata al nuovo ID
         doc.Views.Redraw();
         return newId;
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public Guid Move(Guid id, double[] delta) => Xform(id, Transform.Translation(new Vector3d(delta[0], delta[1], delta.Length > 2 ? delta[2] : 0)), "Move");
     public Guid Rotate(Guid id, double angleDeg, double[] center) => Xform(id, Transform.Rotation(RhinoMath.ToRadians(angleDeg), Vector3d.ZAxis, P(center)), "Rotate");
@@ -116,9 +116,9 @@ public sealed class RhinoToolEngine : IToolEngine {
         VeldetixContext.TagAiCreated(newId);   // nuovo ID → ai_created + origin="ai"
         doc.Views.Redraw();
         return newId;
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
-    public bool Delete(Guid id) => RhinoUi.Invoke(() => { var doc = Doc; var ok = doc.Objects.Delete(id, true); if (ok) VeldetixContext.OnDeleted(id); doc.Views.Redraw(); return ok; }, 10000);
+    public bool Delete(Guid id) => RhinoUi.Invoke(() => { var doc = Doc; var ok = doc.Objects.Delete(id, true); if (ok) VeldetixContext.OnDeleted(id); doc.Views.Redraw(); return ok; }, RhinoUi.DefaultTimeoutMs);
 
     public Guid Offset(Guid id, double distance) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -130,7 +130,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         VeldetixContext.TagAiCreated(newId);
         doc.Views.Redraw();
         return NotEmpty(newId, "Offset");
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public bool SetLayer(Guid id, string layer) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -140,7 +140,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         var ok = doc.Objects.ModifyAttributes(id, attr, true);
         doc.Views.Redraw();
         return ok;
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public bool SetColor(Guid id, int[] rgb) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -151,7 +151,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         var ok = doc.Objects.ModifyAttributes(id, attr, true);
         doc.Views.Redraw();
         return ok;
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public bool SetLinetype(Guid id, string linetype) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -163,7 +163,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         var ok = doc.Objects.ModifyAttributes(id, attr, true);
         doc.Views.Redraw();
         return ok;
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public Guid CreateDimension(double[] p1, double[] p2, double offset, string layer) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -185,7 +185,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         VeldetixContext.TagAiCreated(id);
         doc.Views.Redraw();
         return NotEmpty(id, "AddLinearDimension");
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public Guid CreateHatch(Guid boundaryId, string pattern, double scale, double rotationDeg, string layer) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -210,7 +210,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         VeldetixContext.TagAiCreated(id);
         doc.Views.Redraw();
         return NotEmpty(id, "AddHatch");
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public Guid InsertBlock(string name, double[] point, double scale, double rotationDeg, Guid[] defineFromIds) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -239,7 +239,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         VeldetixContext.TagAiCreated(id);
         doc.Views.Redraw();
         return NotEmpty(id, "AddInstanceObject");
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public bool ModifyEntity(Guid id, string? layer, int[]? rgb, string? linetype, string? name, bool? visible) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -261,7 +261,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         var ok = doc.Objects.ModifyAttributes(id, attr, true);
         doc.Views.Redraw();
         return ok;
-    }, 10000);
+    }, RhinoUi.DefaultTimeoutMs);
 
     public ObjInfo GetObject(Guid id) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -273,7 +273,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         if (geo is Point pt)
             return new ObjInfo(true, "Point", null, new[] { pt.Location.X, pt.Location.Y, pt.Location.Z });
         return new ObjInfo(true, geo.GetType().Name, null, null);
-    }, 10000)!;
+    }, RhinoUi.DefaultTimeoutMs)!;
 
     public PropInfo GetProperties(Guid id) => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -290,7 +290,7 @@ public sealed class RhinoToolEngine : IToolEngine {
         return new PropInfo(true, TypeName(geo), layerName,
                             new[] { bb.Min.X, bb.Min.Y, bb.Min.Z }, new[] { bb.Max.X, bb.Max.Y, bb.Max.Z },
                             radius, length);
-    }, 10000)!;
+    }, RhinoUi.DefaultTimeoutMs)!;
 
     public List<ObjInfo> ListEntities() => RhinoUi.Invoke(() => {
         var doc = Doc;
@@ -301,21 +301,21 @@ public sealed class RhinoToolEngine : IToolEngine {
                                  new[] { bb.Center.X, bb.Center.Y, bb.Center.Z }));
         }
         return list;
-    }, 10000)!;
+    }, RhinoUi.DefaultTimeoutMs)!;
 
     public double[] MeasureBBox(Guid id) => RhinoUi.Invoke(() => {
         var doc = Doc;
         var obj = doc.Objects.FindId(id) ?? throw new InvalidOperationException($"MeasureBBox: id non trovato {id}");
         var bb = obj.Geometry.GetBoundingBox(true);
         return new[] { bb.Min.X, bb.Min.Y, bb.Min.Z, bb.Max.X, bb.Max.Y, bb.Max.Z };
-    }, 10000)!;
+    }, RhinoUi.DefaultTimeoutMs)!;
 
     public double[] BBoxCenter(Guid id) => RhinoUi.Invoke(() => {
         var doc = Doc;
         var obj = doc.Objects.FindId(id) ?? throw new InvalidOperationException($"BBoxCenter: id non trovato {id}");
         var bb = obj.Geometry.GetBoundingBox(true);
         return new[] { bb.Center.X, bb.Center.Y, bb.Center.Z };
-    }, 10000)!;
+    }, RhinoUi.DefaultTimeoutMs)!;
 
     static string TypeName(GeometryBase geo) => Geo.TypeName(geo);
 }
