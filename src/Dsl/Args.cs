@@ -85,7 +85,7 @@ public static class Args
 
     /// <summary>Piano da args: si accettano origin + xaxis + yaxis (frame esplicito)
     /// oppure origin + normal; altrimenti piano su origin con normale Z.
-    /// Run 14 — forma alternativa AL PIANO stesso: `{"plane":"active"}` = risolve
+    /// Forma alternativa AL PIANO stesso: `{"plane":"active"}` = risolve
     /// il work-plane attivo (VeldetixContext.WorkFrame).</summary>
     public static Plane PlaneOr(Dictionary<string, object?> a, string key, Plane def)
     {

@@ -10,7 +10,7 @@ using Veldetix.Core;
 
 namespace Veldetix.Dsl;
 
-// Alto impatto 2026H2 (backlog A+B): documento, viste, layer, gruppi, selezione, scena.
+// Documento, viste, layer, gruppi, selezione, scena.
 public static class DocViewVerbs
 {
     public static void Register(DslVocabulary v)

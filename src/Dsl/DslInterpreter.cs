@@ -62,7 +62,7 @@ public sealed class DslInterpreter
                 string asName = d.TryGetValue("as", out var asv) && asv is string s ? s : "item";
                 string? idxName = d.TryGetValue("index_as", out var iv) && iv is string si ? si : null;
                 var results = new List<object?>();
-                // Run 15: anche i `handle` dei child (se presenti) sono accumulati in
+                // Anche i `handle` dei child (se presenti) sono accumulati in
                 // `handles` — senza ciò un for_each che produce N geometrie perde la
                 // presa e ogni modify/delete successivo targetta "all".
                 var handles = new List<object?>();
@@ -78,7 +78,7 @@ public sealed class DslInterpreter
                         ld.TryGetValue("handle", out var h) && h is not null)
                         handles.Add(h);
                 }
-                // Output STRUTTURATO (Run 9): {results:[…], count:N} — `map` ora
+                // Output STRUTTURATO: {results:[…], count:N} — `map` ora
                 // dice la verità su se/quanti sotto-oggetti i figli hanno prodotto.
                 var mapOut = new Dictionary<string, object?>
                 {
@@ -96,7 +96,7 @@ public sealed class DslInterpreter
                 var verb = _vocab.Resolve(node.Op);
                 if (verb is null)
                 {
-                    // Promotion authoring (Run 13): un tool del catalog
+                    // Promotion authoring: un tool del catalog
                     // Veldetix non compilato in questo build gira come DSL promosso.
                     if (Veldetix.Authoring.PromotionManager.IsInCatalog(node.Op))
                         verb = (_, _) => Veldetix.Authoring.PromotedToolRunner.Run(node.Op);
@@ -104,14 +104,14 @@ public sealed class DslInterpreter
                         throw new DslException("OP_UNKNOWN", $"verbo sconosciuto: {node.Op}");
                 }
                 var a = Resolve(node.Args, ctx);
-                // `assign` (meta-chiave, Run 8): salva il valore di ritorno in
+                // `assign` (meta-chiave): salva il valore di ritorno in
                 // scope[assign] e lo restituisce da sé — si può dare un nome a
                 // OGNI operazione senza nodi set_var separati:
                 //   {"op":"add_surface_offset","args":{"surface_id":"$geo.id","assign":"off"}}
                 string? assign = null;
                 if (a.TryGetValue("assign", out var asv) && asv is string asName)
                 { assign = asName; a.Remove("assign"); }
-                // I22 — design-ownership gate prima di eseguire il verbo.
+                // Design-ownership gate prima di eseguire il verbo.
                 TouchGate.Enforce(node.Op, a);
                 var ret = verb(a, ctx);
                 if (assign is not null) ctx.Scope[assign] = ret;

@@ -42,7 +42,7 @@ public static class DslParser
                 else if (args.ValueKind == JsonValueKind.Object &&
                          args.TryGetProperty("steps", out var stepsEl) && stepsEl.ValueKind == JsonValueKind.Array)
                     foreach (var c in stepsEl.EnumerateArray()) node.Children.Add(Build(c));
-                // Run 9 — `body`: UNA sola operazione ("body":{op,args}) è la
+                // `body`: UNA sola operazione ("body":{op,args}) è la
                 // forma nativa per iterare un verbo per elemento.
                 else if (args.ValueKind == JsonValueKind.Object &&
                          args.TryGetProperty("body", out var bodyEl) && bodyEl.ValueKind == JsonValueKind.Object)

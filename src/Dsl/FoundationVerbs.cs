@@ -10,7 +10,7 @@ using Veldetix.Perception;
 
 namespace Veldetix.Dsl;
 
-// Fondamenta di composizione (motore 2026G): bake + handle + aritmetica + pianificazione.
+// Fondamenta di composizione: bake + handle + aritmetica + pianificazione.
 public static class FoundationVerbs
 {
     public static void Register(DslVocabulary v)
@@ -77,17 +77,17 @@ public static class FoundationVerbs
 
         v.Register("free_handle", (a, _) =>
         {
-            return (object)GeoHelp.Dict(("freed", GeometryStore.Remove(Args.Str(a, "handle"))));
+            return GeoHelp.Dict(("freed", GeometryStore.Remove(Args.Str(a, "handle"))));
         });
         v.Register("clear_handles", (a, _) =>
         {
-            return (object)GeoHelp.Dict(("cleared", (double)GeometryStore.Clear()));
+            return GeoHelp.Dict(("cleared", (double)GeometryStore.Clear()));
         });
         v.Register("list_handles", (a, _) =>
         {
             var items = GeometryStore.List().Select(t => (object)GeoHelp.Dict(
                 ("handle", t.Item1), ("kind", t.Item2))).ToList();
-            return (object)GeoHelp.Dict(("handles", items), ("count", (double)items.Count));
+            return GeoHelp.Dict(("handles", items), ("count", (double)items.Count));
         });
 
         // ---- Costruttori Plane ----
@@ -117,7 +117,7 @@ public static class FoundationVerbs
             var vals = new List<object?>();
             if (count == 1) vals.Add(start);
             else for (int i = 0; i < count; i++) vals.Add(start + (stop - start) * i / (count - 1)); // endpoint incluso
-            return (object)GeoHelp.Dict(("values", vals), ("count", (double)vals.Count));
+            return GeoHelp.Dict(("values", vals), ("count", (double)vals.Count));
         });
         v.Register("series", (a, _) =>
         {
@@ -127,7 +127,7 @@ public static class FoundationVerbs
             if (count < 0) throw new DslException("ARG_INVALID", "series: count >= 0");
             var vals = new List<object?>();
             for (int i = 0; i < count; i++) vals.Add(start + step * i);
-            return (object)GeoHelp.Dict(("values", vals), ("count", (double)vals.Count));
+            return GeoHelp.Dict(("values", vals), ("count", (double)vals.Count));
         });
         v.Register("random", (a, _) =>
         {
@@ -139,7 +139,7 @@ public static class FoundationVerbs
             var rnd = new System.Random(seed);
             var vals = new List<object?>();
             for (int i = 0; i < count; i++) vals.Add(min + rnd.NextDouble() * (max - min));
-            return (object)GeoHelp.Dict(("values", vals), ("count", (double)vals.Count), ("seed", (double)seed));
+            return GeoHelp.Dict(("values", vals), ("count", (double)vals.Count), ("seed", (double)seed));
         });
     }
 

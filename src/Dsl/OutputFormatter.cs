@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Veldetix.Dsl;
 
 /// <summary>
-/// Blocco F: envelope standard del verbo DSL.
+/// Envelope standard del verbo DSL.
 /// Pura: wrap e troncamento, nessuna mutazione dei documenti. Fail-open: un errore di
 /// serializzazione non blocca l'envelope.
 /// </summary>

@@ -67,7 +67,7 @@ public static class SurfaceVerbs
             double angleRad = Args.NumOr(a, "angle", 360.0) * System.Math.PI / 180.0;
             var rev = RevSurface.Create(curve, new Line(ap, ap + ad), 0.0, angleRad)
                 ?? throw new DslException("ENGINE", "surface_revolve: revolve fallito");
-            return GeoHelp.One(((Surface)rev).ToBrep());
+            return GeoHelp.One(rev.ToBrep());
         });
 
         v.Register("surface_extrude", (a, c) =>

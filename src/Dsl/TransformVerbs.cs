@@ -5,7 +5,7 @@ using System.Linq;
 namespace Veldetix.Dsl;
 
 /// <summary>
-/// Blocco C: trasformazioni/array di geometria, più verbi di matematica vettoriale e punti.
+/// Trasformazioni/array di geometria, più verbi di matematica vettoriale e punti.
 /// Vettori/punti in FORMA ARRAY [x,y,z].
 /// </summary>
 public static class TransformVerbs
@@ -118,7 +118,7 @@ public static class TransformVerbs
             return GeoHelp.Many(outs);
         });
 
-        // ---------------- Math & Vectors (L-MATH) ----------------
+        // ---------------- Math & Vectors ----------------
         v.Register("vector_cross", (a, c) =>
             GeoHelp.Dict(("vector", GeoHelp.Arr(Rhino.Geometry.Vector3d.CrossProduct(
                 Args.Vec3(a, "a"), Args.Vec3(a, "b"))))));
@@ -158,15 +158,15 @@ public static class TransformVerbs
         v.Register("vector_length", (a, c) =>
             GeoHelp.Dict(("value", Args.Vec3(a, "vector").Length)));
 
-        // ---------------- Points & Grids (L-MATH) ----------------
+        // ---------------- Points & Grids ----------------
         v.Register("points_cull_duplicates", (a, c) =>
         {
             var pts = Args.Pt3List(a, "points");
             var tol = Args.NumOr(a, "tolerance", GeoHelp.Tol);
-            var rimossi = Rhino.Geometry.Point3d.CullDuplicates(pts, tol) ?? pts.ToArray();
+            var unique = Rhino.Geometry.Point3d.CullDuplicates(pts, tol) ?? pts.ToArray();
             return GeoHelp.Dict(
-                ("points", GeoHelp.PointList(rimossi)),
-                ("count", (double)rimossi.Length));
+                ("points", GeoHelp.PointList(unique)),
+                ("count", (double)unique.Length));
         });
 
         v.Register("points_sort_along", (a, c) =>

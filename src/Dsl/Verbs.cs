@@ -48,7 +48,7 @@ namespace Veldetix.Dsl
             Spatial3DVerbs.RegisterFrame(v);
             Spatial3DVerbs.RegisterVolumetric(v);
 
-            // V1 primitive
+            // Primitive
             v.Register("create_line", (a, c) => Created(
                 c.Engine.CreateLine(Args.Vec(a, "from"), Args.Vec(a, "to"),
                                     Args.StrOpt(a, "layer")), "Line"));
@@ -101,7 +101,7 @@ namespace Veldetix.Dsl
                         te.Font.QuartetName,
                         found
                     };
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 return new Dictionary<string, object?>
                 {
                     ["width"] = res[0],
@@ -140,7 +140,7 @@ namespace Veldetix.Dsl
                 return Dict(("ok", ok));
             });
 
-            // V1 trasformazioni
+            // Trasformazioni
             v.Register("move", (a, c) => Created(
                 c.Engine.Move(Args.Guid(a, "id"), Args.Vec(a, "delta")), "moved"));
             v.Register("copy_entity", (a, c) => Created(
@@ -161,11 +161,11 @@ namespace Veldetix.Dsl
             v.Register("set_linetype", (a, c) => Dict(
                 ("ok", c.Engine.SetLinetype(Args.Guid(a, "id"), Args.Str(a, "linetype")))));
 
-            // V1 lettura (MentalMap quando viva)
+            // Lettura (MentalMap quando viva)
             v.Register("get_object", (a, c) => ObjDict(c.Engine.GetObject(Args.Guid(a, "id"))));
             v.Register("get_selection", (a, c) =>
             {
-                var ids = RhinoUi.Invoke(() => SelectionStateStore.Current(RhinoDoc.ActiveDoc), 10000);
+                var ids = RhinoUi.Invoke(() => SelectionStateStore.Current(RhinoDoc.ActiveDoc), RhinoUi.DefaultTimeoutMs);
                 var map = VeldetixContext.Map;
                 var records = ids.Select(id =>
                 {
@@ -242,7 +242,7 @@ namespace Veldetix.Dsl
                     ("version", (double)(map?.Version ?? 0)),
                     ("count", (double)(map?.Count ?? 0)),
                     ("mental_map_stale", map?.IsStale ?? false));
-                // v0.55: propaga il piano attivo nell'hash.
+                // Propaga il piano attivo nell'hash.
                 if (!VeldetixContext.WorkFrameIsDefault)
                 {
                     var pl = VeldetixContext.WorkFrame.Plane;
@@ -258,7 +258,7 @@ namespace Veldetix.Dsl
                     var doc = RhinoDoc.ActiveDoc;
                     if (doc == null || VeldetixContext.Map == null) return 0;
                     return VeldetixContext.Map.BootScan(doc);
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 return Dict(("count", (double)n));
             });
             v.Register("entities_in_region", (a, c) =>
@@ -280,7 +280,7 @@ namespace Veldetix.Dsl
                 };
             });
 
-            // V1 Visual capture
+            // Visual capture
             v.Register("capture_viewport", (a, c) =>
             {
                 string mode = Args.StrOpt(a, "mode") ?? "extents";
@@ -330,7 +330,7 @@ namespace Veldetix.Dsl
                 string name = Args.StrOpt(a, "name") ?? "Top";
                 if (!name.All(char.IsLetterOrDigit))
                     throw new DslException("ARG_INVALID", "nome vista non valido: " + name);
-                RhinoUi.Invoke(() => RhinoApp.RunScript("_" + name, false), 10000);
+                RhinoUi.Invoke(() => RhinoApp.RunScript("_" + name, false), RhinoUi.DefaultTimeoutMs);
                 return Dict(("view", name));
             });
             v.Register("isolate_layer", (a, c) =>
@@ -354,7 +354,7 @@ namespace Veldetix.Dsl
                     }
                     doc.Views.Redraw();
                     return visible;
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 return Dict(("isolated", layer), ("layers_shown", (double)vis));
             });
             v.Register("show_all_layers", (a, c) =>
@@ -369,7 +369,7 @@ namespace Veldetix.Dsl
                         if (!L.IsVisible) { L.IsVisible = true; doc.Layers.Modify(L, i, true); }
                     }
                     doc.Views.Redraw();
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 return Dict(("ok", true));
             });
             v.Register("zoom_extents", (a, c) =>
@@ -382,7 +382,7 @@ namespace Veldetix.Dsl
                         view.ActiveViewport.ZoomExtents();
                         view.Redraw();
                     }
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 return Dict(("ok", true));
             });
             v.Register("sync_state", (a, c) =>
@@ -453,7 +453,7 @@ namespace Veldetix.Dsl
                         view.ActiveViewport.ZoomBoundingBox(bb);
                         view.Redraw();
                     }
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 return Dict(("ok", true));
             });
             v.Register("measure_bbox", (a, c) =>
@@ -502,7 +502,7 @@ namespace Veldetix.Dsl
                 int n = (int)Args.NumOr(a, "count", 50);
                 var pts = RhinoUi.Invoke(() =>
                     Veldetix.Spatial.Predicates.Discretize(
-                        CurveOf(RhinoDoc.ActiveDoc, id), n), 10000);
+                        CurveOf(RhinoDoc.ActiveDoc, id), n), RhinoUi.DefaultTimeoutMs);
                 return Dict(("count", (double)pts.Length),
                     ("points", pts.Select(p => new[] { p.X, p.Y, p.Z }).ToList()));
             });
@@ -511,12 +511,12 @@ namespace Veldetix.Dsl
                 var id = Args.Guid(a, "id");
                 var pts = RhinoUi.Invoke(() =>
                     Veldetix.Spatial.Predicates.Vertices(
-                        CurveOf(RhinoDoc.ActiveDoc, id)), 10000);
+                        CurveOf(RhinoDoc.ActiveDoc, id)), RhinoUi.DefaultTimeoutMs);
                 return Dict(("count", (double)pts.Length),
                     ("points", pts.Select(p => new[] { p.X, p.Y, p.Z }).ToList()));
             });
 
-            // Predicati puntuali (v0.45)
+            // Predicati puntuali
             v.Register("point_in_closed_curve", (a, c) =>
             {
                 var id = Args.Guid(a, "id");
@@ -532,31 +532,31 @@ namespace Veldetix.Dsl
                             result[i] = Veldetix.Spatial.Predicates.PointInClosedCurve(
                                 crv, Pt(pts[i]), wpPlane);
                         return result;
-                    }, 10000);
+                    }, RhinoUi.DefaultTimeoutMs);
                     return Dict(("inside", res.Select(b => (object)b).ToList()),
                         ("count", (double)res.Length));
                 }
                 double[] p = Args.Vec(a, "point");
                 bool inside = RhinoUi.Invoke(() =>
                     Veldetix.Spatial.Predicates.PointInClosedCurve(
-                        CurveOf(RhinoDoc.ActiveDoc, id), Pt(p), wpPlane), 10000);
+                        CurveOf(RhinoDoc.ActiveDoc, id), Pt(p), wpPlane), RhinoUi.DefaultTimeoutMs);
                 return Dict(("inside", inside));
             });
             v.Register("point_on_curve", (a, c) =>
             {
                 var id = Args.Guid(a, "id");
                 double[] p = Args.Vec(a, "point");
-                double tol = Args.NumOr(a, "tol", 1e-6);
+                double tol = Args.NumOr(a, "tol", Veldetix.Spatial.Predicates.DefaultTol);
                 bool on = RhinoUi.Invoke(() =>
                     Veldetix.Spatial.Predicates.PointOnCurve(
-                        CurveOf(RhinoDoc.ActiveDoc, id), Pt(p), tol), 10000);
+                        CurveOf(RhinoDoc.ActiveDoc, id), Pt(p), tol), RhinoUi.DefaultTimeoutMs);
                 return Dict(("on", on));
             });
             v.Register("is_closed", (a, c) =>
             {
                 var id = Args.Guid(a, "id");
                 bool closed = RhinoUi.Invoke(() =>
-                    CurveOf(RhinoDoc.ActiveDoc, id).IsClosed, 10000);
+                    CurveOf(RhinoDoc.ActiveDoc, id).IsClosed, RhinoUi.DefaultTimeoutMs);
                 return Dict(("closed", closed));
             });
 
@@ -575,7 +575,7 @@ namespace Veldetix.Dsl
                     if (ev != null) foreach (var evt in ev)
                         pl.Add(new[] { evt.PointA.X, evt.PointA.Y, evt.PointA.Z });
                     return (n, pl);
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 return Dict(("intersects", count > 0), ("count", (double)count),
                     ("points", ptsList));
             });
@@ -587,7 +587,7 @@ namespace Veldetix.Dsl
                     var doc = RhinoDoc.ActiveDoc;
                     return Veldetix.Spatial.Predicates.MinDistance(
                         CurveOrOutlineOf(doc, ia), CurveOrOutlineOf(doc, ib));
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 return Dict(("distance", dist));
             });
             v.Register("check_overlaps", (a, c) =>
@@ -606,7 +606,7 @@ namespace Veldetix.Dsl
                         ["id"] = others[h.Index].ToString(), ["count"] = (double)h.Count
                     }).ToList();
                     return (result.Item1, hs);
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 return new Dictionary<string, object?>
                 {
                     ["clear"] = clear,
@@ -636,14 +636,14 @@ namespace Veldetix.Dsl
                             result.Add(cid.ToString());
                     }
                     return result;
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 return new Dictionary<string, object?>
                 {
                     ["ids"] = found, ["count"] = (double)found.Count
                 };
             });
 
-            // Analisi + clustering (v0.45)
+            // Analisi + clustering
             v.Register("adjacency_pairs", (a, c) =>
             {
                 var ids = GuidList(a, "ids");
@@ -653,7 +653,7 @@ namespace Veldetix.Dsl
                     var doc = RhinoDoc.ActiveDoc;
                     var curves = ids.Select(g => CurveOf(doc, g)).ToList();
                     return Veldetix.Spatial.Clustering.AdjacencyPairs(curves, thr);
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 var result = pairs.Select(p => (object)new[]
                     { ids[p.Item1].ToString(), ids[p.Item2].ToString() }).ToList();
                 return Dict(("pairs", result), ("count", (double)result.Count));
@@ -683,7 +683,7 @@ namespace Veldetix.Dsl
                         var doc = RhinoDoc.ActiveDoc;
                         return ids.Select(id =>
                             CurveOf(doc, id).GetBoundingBox(true).Center).ToList();
-                    }, 10000);
+                    }, RhinoUi.DefaultTimeoutMs);
                 }
 
                 var clusters = Veldetix.Spatial.Clustering.ByProximity(centers, maxClusters);
@@ -693,7 +693,7 @@ namespace Veldetix.Dsl
                 return Dict(("clusters", labeled), ("count", (double)clusters.Count));
             });
 
-            // Analisi geometrica: inscribed rect (v0.47)
+            // Analisi geometrica: inscribed rect
             v.Register("find_largest_inscribed_rect", (a, c) =>
             {
                 var id = Args.Guid(a, "id");
@@ -701,7 +701,7 @@ namespace Veldetix.Dsl
                 int grid = (int)Args.NumOr(a, "grid_resolution", 60);
                 double off = Args.NumOr(a, "offset", 0);
                 double clearance = Args.NumOr(a, "clearance", 0);
-                // v0.52 frame-aware: l'analisi avviene nel piano attivo normalizzato a XY
+                // Frame-aware: l'analisi avviene nel piano attivo normalizzato a XY
                 bool irFramed = !VeldetixContext.WorkFrameIsDefault;
                 var irPlane = VeldetixContext.WorkFrame.Plane;
                 var r = RhinoUi.Invoke(() =>
@@ -714,7 +714,7 @@ namespace Veldetix.Dsl
                         var w2p = FrameTransforms.WorldToPlane(irPlane);
                         var tDup = target.DuplicateCurve();
                         tDup.Transform(w2p); target = tDup;
-                        exc = exc.Select(e => { var d = e.DuplicateCurve(); d.Transform(w2p); return (Curve)d; }).ToList();
+                        exc = exc.Select(e => { var d = e.DuplicateCurve(); d.Transform(w2p); return d; }).ToList();
                     }
                     return Veldetix.Spatial.InscribedRect.Find(
                         target, exc, grid, off, clearance);
@@ -736,11 +736,11 @@ namespace Veldetix.Dsl
 
             // Diagnostica
             v.Register("run_spatial_selftest", (a, c) =>
-                RhinoUi.Invoke(() => Veldetix.Spatial.SpatialSelfTest.Run(), 10000));
+                RhinoUi.Invoke(() => Veldetix.Spatial.SpatialSelfTest.Run(), RhinoUi.DefaultTimeoutMs));
             v.Register("check_self_intersection", (a, c) =>
             {
                 var pts = Args.VecList(a, "points");
-                // v0.57: default closed=true.
+                // Default closed=true.
                 bool closed = Args.BoolOr(a, "closed", true);
                 int count = RhinoUi.Invoke(() =>
                 {
@@ -752,7 +752,7 @@ namespace Veldetix.Dsl
                     var crv = new Polyline(polyPts).ToPolylineCurve();
                     var evs = Rhino.Geometry.Intersect.Intersection.CurveSelf(crv, 1e-6);
                     return evs?.Count ?? 0;
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 return Dict(("self_intersects", count > 0), ("count", (double)count));
             });
             v.Register("visual_verify", (a, c) =>
@@ -777,7 +777,7 @@ namespace Veldetix.Dsl
                     }
                     b.Inflate(margin);
                     return b;
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 var res = RhinoUi.Invoke(() => Veldetix.Perception.Capture.Run(
                     "region", box, grounding, false, name, null), 30000);
                 return Dict(("path", res.Path), ("width", (double)res.Width),
@@ -793,7 +793,7 @@ namespace Veldetix.Dsl
                 {
                     Veldetix.Perception.Provenance.Write(RhinoDoc.ActiveDoc, id, tag);
                     VeldetixContext.Map?.SetOrigin(id, tag);
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 return Dict(("id", id.ToString()), ("origin", tag.ToString()));
             });
             v.Register("import_file", (a, c) =>
@@ -808,7 +808,7 @@ namespace Veldetix.Dsl
                     var doc = RhinoDoc.ActiveDoc;
                     if (doc == null || VeldetixContext.Map == null) return 0;
                     return VeldetixContext.Map.BootScan(doc);
-                }, 10000);
+                }, RhinoUi.DefaultTimeoutMs);
                 return Dict(("imported", ok), ("count", (double)count));
             });
 
@@ -860,7 +860,7 @@ namespace Veldetix.Dsl
                 return Dict(("rolled_back", true), ("name", name.ToUpperInvariant()),
                     ("to_version", (double)version));
             });
-            // Lifecycle catalog (v0.44): metadata, promotion, enable/disable,
+            // Lifecycle catalog: metadata, promotion, enable/disable,
             // rename and deletion of user tools.
             v.Register("update_tool_metadata", (a, c) =>
             {
@@ -991,7 +991,7 @@ namespace Veldetix.Dsl
             bool compiled = false;
             try
             {
-                // v0.42: the only free path routes through source validation
+                // The only free path routes through source validation
                 // + explicit approval + compiler.
                 VeldetixContext.Compiler.ValidateSource(source);
                 VeldetixContext.Compiler.RequestApproval("exec_csharp");
@@ -1009,7 +1009,7 @@ namespace Veldetix.Dsl
             catch (System.Exception ex) { error = ex.Message; throw; }
             finally
             {
-                // v0.38: any executed snippet leaves the mental map stale
+                // Any executed snippet leaves the mental map stale
                 // until it is reconciled.
                 if (compiled) VeldetixContext.MarkStaleAndReconcile();
                 sw.Stop();
@@ -1021,7 +1021,7 @@ namespace Veldetix.Dsl
         private static Point3d Pt(double[] v) =>
             new Point3d(v[0], v[1], v.Length > 2 ? v[2] : 0);
 
-        /// <summary>v0.48: stesso contratto di CurveOf, ma accetta anche i
+        /// <summary>Stesso contratto di CurveOf, ma accetta anche i
         /// TextEntity come outline = bbox rettangolare restituito come curva
         /// chiusa (perimetro).</summary>
         private static Curve CurveOrOutlineOf(RhinoDoc doc, Guid id)
