@@ -10,7 +10,7 @@ using Rhino.Geometry;
 namespace Veldetix.Gh
 {
     /// <summary>
-    /// Integrazione Grasshopper IN-PROCESS (S3). Veldetix gira GIÀ dentro il processo di Rhino/GH:
+    /// Integrazione Grasshopper IN-PROCESS. Veldetix gira GIÀ dentro il processo di Rhino/GH:
     /// per leggere/risolvere la definizione attiva basta l'API del processo.
     ///
     /// Tutto via REFLECTION sull'assembly `Grasshopper` già caricato: senza GH in sessione le chiamate
@@ -20,16 +20,16 @@ namespace Veldetix.Gh
     {
         /// <summary>
         /// Imposta gli input (slider per NickName), risolve la soluzione e legge gli output per NickName.
-        /// Lo slice A copre slider numerici; le geometrie in output sono bakate nel RhinoDoc attivo.
+        /// Copre slider numerici; le geometrie in output sono bakate nel RhinoDoc attivo.
         /// </summary>
         public static GhResult Run(Dictionary<string, object> inputs, List<string> outputs)
         {
             var gh = GetActiveGhDocument();
             var objects = Prop(gh, "Objects") as System.Collections.IEnumerable
                           ?? throw new DslException("GH_NO_DOCUMENT", "GH_Document senza Objects accessibili");
-            var doc = objects.Cast<object>().ToList();
+            var docObjects = objects.Cast<object>().ToList();
 
-            // 1) set input: solo slider per NickName per lo slice A (set TIPIZZATO: «6» stringa non accettata)
+            // 1) set input: solo slider per NickName (set TIPIZZATO: «6» stringa non accettata)
             foreach (var kv in inputs)
             {
                 double number = kv.Value switch
@@ -37,7 +37,7 @@ namespace Veldetix.Gh
                     double d => d,
                     _ => throw new DslException("GH_INPUT_TYPE", $"input '{kv.Key}': lo slice A accetta solo numeri (slider)"),
                 };
-                var slider = doc.FirstOrDefault(o => NickEquals(o, kv.Key) && (o.GetType().FullName ?? "").Contains("GH_NumberSlider"))
+                var slider = docObjects.FirstOrDefault(o => NickEquals(o, kv.Key) && (o.GetType().FullName ?? "").Contains("GH_NumberSlider"))
                              ?? throw new DslException("GH_INPUT_NOT_FOUND", $"nessuno slider con NickName '{kv.Key}' nella definizione aperta");
                 CallByName(slider, "SetSliderValue", (decimal)number);
                 CallByName(slider, "ExpireSolution", false);
@@ -47,14 +47,14 @@ namespace Veldetix.Gh
             try { CallByName(gh, "NewSolution", false); }
             catch (Exception ex) { throw new DslException("GH_SOLVE_FAILED", $"NewSolution: {ex.InnerException?.Message ?? ex.Message}"); }
 
-            // 3) leggi output per NickName + BAKE delle geometrie (S4): le geometrie vanno nel RhinoDoc
+            // 3) leggi output per NickName + BAKE delle geometrie: le geometrie vanno nel RhinoDoc
             //    e si restituisce il loro Guid.
             var result = new GhResult();
-            var doc2 = RhinoDoc.ActiveDoc
-                       ?? throw new DslException("GH_NO_RHINODOC", "nessun RhinoDoc attivo per il bake");
+            var rhinoDoc = RhinoDoc.ActiveDoc
+                           ?? throw new DslException("GH_NO_RHINODOC", "nessun RhinoDoc attivo per il bake");
             foreach (var name in outputs)
             {
-                var param = doc.FirstOrDefault(o => NickEquals(o, name) && o.GetType().GetProperty("VolatileData") is not null)
+                var param = docObjects.FirstOrDefault(o => NickEquals(o, name) && o.GetType().GetProperty("VolatileData") is not null)
                             ?? throw new DslException("GH_OUTPUT_NOT_FOUND", $"nessun parametro/panel top-level con NickName '{name}' (output)");
                 var volatileData = Prop(param, "VolatileData")
                                    ?? throw new DslException("GH_OUTPUT_EMPTY", $"output '{name}' senza VolatileData");
@@ -64,13 +64,12 @@ namespace Veldetix.Gh
                 foreach (var branch in branches)
                     {
                         if (branch is null) continue;
-                        var inner = CallByName0(branch, "ScriptVariable");
-                        ClassifyAndBake(inner, doc2, result, values);
+                        ClassifyAndBake(CallByName0(branch, "ScriptVariable"), rhinoDoc, result, values);
                     }
                 }
             // TAG: gli oggetti bakati sono "AI-created"
             foreach (var gid in result.Ids) VeldetixContext.TagAiCreated(gid);
-            if (result.Ids.Count > 0) doc2.Views.Redraw();
+            if (result.Ids.Count > 0) rhinoDoc.Views.Redraw();
             return result;
         }
 
@@ -289,7 +288,7 @@ namespace Veldetix.Gh
         }
 
         /// <summary>
-        /// S4 — classifica un valore di output: scalari e stringhe nel bucket, geometrie BAKATE nel
+        /// Classifica un valore di output: scalari e stringhe nel bucket, geometrie BAKATE nel
         /// RhinoDoc con il Guid in <see cref="GhResult.Ids"/>.
         /// </summary>
         private static void ClassifyAndBake(object? val, RhinoDoc doc, GhResult res, List<object> bucket)

@@ -5,7 +5,7 @@ using Veldetix.Dsl;
 namespace Veldetix.Gh;
 
 /// <summary>
-/// gh_run (solver in-process, slice A): esegue una definizione Grasshopper GIA' APERTA e ne
+/// gh_run (solver in-process): esegue una definizione Grasshopper GIA' APERTA e ne
 /// restituisce i valori delle OUTPUT. Con create_userobject incapsula invece in un User Object
 /// un componente esistente.
 /// </summary>
@@ -27,17 +27,17 @@ public static class GhRunVerb
             string? udesc = a.TryGetValue("description", out var de) ? de as string : null;
             string? nick = a.TryGetValue("nickname", out var nn) ? nn as string : null;
             // Il lavoro gira sul thread UI di Rhino; attesa massima 60s.
-            var cu0 = RhinoUi.Invoke(() =>
+            var uoResult = RhinoUi.Invoke(() =>
                 GhInProcess.CreateUserObject(from, createUo, sub, udesc, nick), 60000);
             return new Dictionary<string, object>
             {
-                ["created"] = cu0.Created,
-                ["name"] = cu0.Name,
-                ["category"] = cu0.Category,
-                ["subcategory"] = cu0.SubCategory,
-                ["path"] = cu0.Path,
-                ["data_len"] = cu0.DataLen,
-                ["base_guid"] = cu0.BaseGuid.ToString(),
+                ["created"] = uoResult.Created,
+                ["name"] = uoResult.Name,
+                ["category"] = uoResult.Category,
+                ["subcategory"] = uoResult.SubCategory,
+                ["path"] = uoResult.Path,
+                ["data_len"] = uoResult.DataLen,
+                ["base_guid"] = uoResult.BaseGuid.ToString(),
             };
         }
 

@@ -46,7 +46,7 @@ public static class Onboarding
 
     /// <summary>
     /// Chiamato dall'OnLoad: corsa prossimo-idle (in Idle la persistenza non e'
-    /// ancora letta; safety v0.4.5: NON await nell'handler), in cui va all'UI
+    /// ancora letta; safety: NON await nell'handler), in cui va all'UI
     /// thread solo la UI del wizard.
     /// </summary>
     public static void Install()
