@@ -31,8 +31,8 @@ public static class Capture
     {
         var sw = Stopwatch.StartNew();
         var doc = RhinoDoc.ActiveDoc ?? throw new InvalidOperationException("nessun RhinoDoc attivo");
-        var view_ = doc.Views.ActiveView ?? throw new InvalidOperationException("nessuna vista attiva");
-        var vp = view_.ActiveViewport;
+        var activeView = doc.Views.ActiveView ?? throw new InvalidOperationException("nessuna vista attiva");
+        var vp = activeView.ActiveViewport;
         var state = new ViewportInfo(vp); // restore al termine
         Bitmap bmp = null;
         try
@@ -57,7 +57,7 @@ public static class Capture
             }
             if (mode == "extents") vp.ZoomExtents();
             else if (mode == "region" && region.HasValue) vp.ZoomBoundingBox(region.Value);
-            bmp = view_.CaptureToBitmap(false, false, false);
+            bmp = activeView.CaptureToBitmap(false, false, false);
             if (bmp == null) throw new InvalidOperationException("CaptureToBitmap ha restituito null");
             if (grounding)
                 DrawOverlay(bmp, vp);
@@ -67,7 +67,7 @@ public static class Capture
         {
             // Restore viewport BEFORE save: CaptureToBitmap e' universo separato, niente garbage in PNG.
             vp.SetViewProjection(state, true);
-            view_.Redraw();
+            activeView.Redraw();
         }
 
         var dir = Path.Combine(Path.GetTempPath(), "veldetix-captures");
@@ -125,8 +125,8 @@ public static class Capture
             float h = (float)Math.Max(maxY - minY, 4);
             g.DrawRectangle(pen, x, y, w, h);
             // sigla dell'origin sopra il rettangolo
-            string id = rec.Origin.ToString();
-            g.DrawString(id.Length > 4 ? id.Substring(0, 4) : id, font, labelBrush, x, y - 12);
+            string tag = rec.Origin.ToString();
+            g.DrawString(tag.Length > 4 ? tag.Substring(0, 4) : tag, font, labelBrush, x, y - 12);
         }
         // legenda in alto a sinistra
         using var hudBrush = new SolidBrush(Color.White);

@@ -71,12 +71,12 @@ public static class EventBridge
         if (AiDispatchScope.Active && !(Veldetix.Core.VeldetixContext.Map?.TryGet(e.RhinoObject.Id, out _) ?? false)) return;
         var map = Veldetix.Core.VeldetixContext.Map;
         if (map == null) return;
-        var rec = e.RhinoObject;
-        if (rec?.Geometry == null) return;
-        var doc = e.Document ?? rec.Document ?? RhinoDoc.ActiveDoc;
+        var obj = e.RhinoObject;
+        if (obj?.Geometry == null) return;
+        var doc = e.Document ?? obj.Document ?? RhinoDoc.ActiveDoc;
         if (doc == null) { map.MarkStale(); return; }
-        var origin = map.TryGet(rec.Id, out var r) ? r.Origin : OriginTag.Baseline;
-        map.Update(rec.Id, rec.Geometry.GetBoundingBox(true), Geo.TypeName(rec.Geometry),
-                   LayerName(doc, rec), origin);
+        var origin = map.TryGet(obj.Id, out var r) ? r.Origin : OriginTag.Baseline;
+        map.Update(obj.Id, obj.Geometry.GetBoundingBox(true), Geo.TypeName(obj.Geometry),
+                   LayerName(doc, obj), origin);
     }
 }

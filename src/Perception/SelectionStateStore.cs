@@ -7,7 +7,7 @@ using Rhino;
 namespace Veldetix.Perception;
 
 /// <summary>
-/// v0.4: selezione corrente per-documento, aggiornata dagli hook di selezione
+/// Selezione corrente per-documento, aggiornata dagli hook di selezione
 /// (Select/Deselect/DeselectAll).
 /// </summary>
 public static class SelectionStateStore

@@ -4,7 +4,7 @@ using Veldetix.Core;
 
 namespace Veldetix.Perception;
 
-/// <summary>v0.3.5 anti-drift mental map (check L2, rebuild full L3, heal L4).</summary>
+/// <summary>Anti-drift mental map (check L2, rebuild full L3, heal L4).</summary>
 public static class SyncOrchestrator
 {
     /// <summary>Soglia ratio oltre la quale L4 = healed(alarm).</summary>
@@ -41,7 +41,7 @@ public static class SyncOrchestrator
         bool mapVsDoc = (docCount == 0) ^ (mapCount == 0);
         double ratio = docCount == 0 ? 1.0 : (double)delta / docCount;
 
-        // v0.3.5 verify-after-rebuild: il rebuild DEVE riconciliare.
+        // verify-after-rebuild: il rebuild DEVE riconciliare.
         int rebuilt = map.BootScan(doc); // full L3 reset
         int docAfter = MentalMap.RealCount(doc);
         if (rebuilt != docAfter)
@@ -50,7 +50,7 @@ public static class SyncOrchestrator
 
         string severity = (ratio > Threshold || mapVsDoc) ? "alarm" : "minor";
         return Result("L3", docAfter, rebuilt, "rebuilt", severity);
-        }, 10000); // RhinoUi.Invoke
+        }, RhinoUi.DefaultTimeoutMs);
     }
 
     private static Dictionary<string, object?> Result(string level, int doc, int map, string status,

@@ -3,7 +3,7 @@ using Veldetix.Core;
 namespace Veldetix.Perception;
 
 /// <summary>
-/// v0.4.1 origin-tag touch-permission check (policy pura).
+/// Origin-tag touch-permission check (policy pura).
 /// </summary>
 public static class TouchPermissionPolicy
 {

@@ -337,7 +337,7 @@ namespace Veldetix.Spatial
                     bg += Sq(Math.Max(0.0, Math.Max(ba.Min.Z - bb.Max.Z, bb.Min.Z - ba.Max.Z)));
                     if (pairs.Count >= maxPairs && bg > Sq(pairs[pairs.Count - 1].Item3))
                         continue;
-                    if (!((Curve)ea).ClosestPoints((Curve)eb, out Point3d pa, out Point3d pb))
+                    if (!ea.ClosestPoints(eb, out Point3d pa, out Point3d pb))
                         continue;
                     double d = pa.DistanceTo(pb);
                     pairs.Add((i, j, d, pa, pb));

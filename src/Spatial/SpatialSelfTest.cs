@@ -72,7 +72,7 @@ public static class SpatialSelfTest
         map.TryGet(id1, out var e1rec);
         check("L1.15 map bbox esposta", e1rec != null && System.Math.Abs(e1rec.Bbox.Max.Z - 2.0) < 1e-9, e1rec?.Bbox.Max.Z, 2);
 
-        // ---- F1.1: chiusura solido/campo/collision/misura/indici/tolleranza ----
+        // ---- chiusura solido/campo/collision/misura/indici/tolleranza ----
         var solid = new Box(Plane.WorldXY, new Interval(0, 10), new Interval(0, 10), new Interval(0, 10)).ToBrep();
         check("L1.16 solido chiuso", solid != null && solid.IsSolid, solid?.IsSolid, true);
         check("L1.17 point_in centro", Predicates3D.PointInSolid(solid!, new Point3d(5, 5, 5), 1e-6), true, true);
@@ -149,7 +149,7 @@ public static class SpatialSelfTest
         var (touch2, pen2, _) = Predicates3D.TouchCheck(connPen, solid!, 1e-4);
         check("L1.36 penetrazione rilevata", touch2 && pen2, $"touch={touch2} pen={pen2}", "touch=T pen=T");
 
-        // ---- F1.2: mesh solids / MeshField ----
+        // ---- mesh solids / MeshField ----
         var mbox = Mesh.CreateFromBox(
             new BoundingBox(new Point3d(0, 0, 0), new Point3d(10, 10, 10)), 1, 1, 1);
         check("L1.37 mesh in/out", mbox != null &&
@@ -221,7 +221,6 @@ public static class SpatialSelfTest
         var pl = new Point3d[] {
             new Point3d(x, y, 0), new Point3d(x + w, y, 0), new Point3d(x + w, y + h, 0),
             new Point3d(x, y + h, 0), new Point3d(x, y, 0) };
-        var pline = new Polyline(pl);
-        return pline.ToNurbsCurve();
+        return new Polyline(pl).ToNurbsCurve();
     }
 }
