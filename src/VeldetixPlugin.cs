@@ -72,10 +72,10 @@ namespace Veldetix {
                 VeldetixContext.ServerPort = _server.Port;
 
                 // Native panel.
-                System.Drawing.Icon r6icon = null;
-                try { r6icon = Veldetix.Ui.VeldetixIcon.Icon(); } catch { /* non-compromettente */ }
+                System.Drawing.Icon panelIcon = null;
+                try { panelIcon = Veldetix.Ui.VeldetixIcon.Icon(); } catch { /* non-compromettente */ }
                 Rhino.UI.Panels.RegisterPanel(this, typeof(Veldetix.Ui.VeldetixPalettePanel),
-                    "Robohino", r6icon);
+                    "Robohino", panelIcon);
                 FavoritesToolbar.CaptureLiveSet();
                 FavoritesToolbar.Rebuild();
                 InstallGhBootAutoIngest();
@@ -94,16 +94,16 @@ namespace Veldetix {
         // ingests the GH user objects and starts the user-object poller.
         // If Grasshopper never loads, the handler never does any work.
         private static void InstallGhBootAutoIngest() {
-            System.EventHandler isOnce = null;
-            isOnce = (s, e) => {
+            System.EventHandler onIdle = null;
+            onIdle = (s, e) => {
                 try {
                     if (!GhInProcess.IsGrasshopperLoaded()) return;
-                    Rhino.RhinoApp.Idle -= isOnce;
+                    Rhino.RhinoApp.Idle -= onIdle;
                     GhIngestVerb.Ingest(false);
                     GhUserObjectPoller.Start();
                 } catch { /* non-bloccante; l'agente puo' ingerire on-demand */ }
             };
-            Rhino.RhinoApp.Idle += isOnce;
+            Rhino.RhinoApp.Idle += onIdle;
         }
 
         protected override void OnShutdown() {

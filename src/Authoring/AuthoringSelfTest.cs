@@ -57,8 +57,8 @@ public static class AuthoringSelfTest
 
             // Reference geometry store: put a live RhinoCommon object, get it back by ref.
             var refId = Engine.GeometryStore.Put(new Rhino.Geometry.LineCurve(new Rhino.Geometry.Point3d(0,0,0), new Rhino.Geometry.Point3d(1,0,0)));
-            check("L1.17 store put->get round-trip", Engine.GeometryStore.TryGet(refId, out var grr) && grr is Rhino.Geometry.Curve);
-            check("L1.17b kind naming (Line)", Perception.Geo.TypeName(grr) == "Line");
+            check("L1.17 store put->get round-trip", Engine.GeometryStore.TryGet(refId, out var stored) && stored is Rhino.Geometry.Curve);
+            check("L1.17b kind naming (Line)", Perception.Geo.TypeName(stored) == "Line");
 
             // Reconstruction: the heavier primitives run for real (RhinoCommon only), with deterministic results.
             var r1 = Rhino.Geometry.Curve.CreateInterpolatedCurve(new[] { new Rhino.Geometry.Point3d(0,0,0), new Rhino.Geometry.Point3d(3,2,0), new Rhino.Geometry.Point3d(7,2,0), new Rhino.Geometry.Point3d(10,0,0) }, 3);
@@ -96,14 +96,14 @@ public static class AuthoringSelfTest
             try { ToolRegistryStore.Archive("SELFTEST_CACHE"); } catch { }
             VeldetixContext.DispatchCache?.Evict("SELFTEST_CACHE");
 
-            SaveC("SELFTEST_CACHE", "public class Tool { public static string Run(){ return \"cv1\"; } }");
+            SaveAndCompile("SELFTEST_CACHE", "public class Tool { public static string Run(){ return \"cv1\"; } }");
             var l1 = VeldetixContext.DispatchCache!.GetOrLoad("SELFTEST_CACHE");
             check("L1.8 cache hit ritorna v1", l1.Invoker.Invoke()?.ToString() == "cv1", l1.Invoker.Invoke());
             var l1b = VeldetixContext.DispatchCache.GetOrLoad("SELFTEST_CACHE");
             check("L1.8b 2o get = stessa istanza (cached)", ReferenceEquals(l1, l1b));
 
             var oldHash = l1.Hash;
-            SaveC("SELFTEST_CACHE", "public class Tool { public static string Run(){ return \"cv2\"; } }");
+            SaveAndCompile("SELFTEST_CACHE", "public class Tool { public static string Run(){ return \"cv2\"; } }");
             var l2 = VeldetixContext.DispatchCache.GetOrLoad("SELFTEST_CACHE");
             check("L1.9 re-save invalida -> v2", l2.Invoker.Invoke()?.ToString() == "cv2", l2.Invoker.Invoke());
             check("L1.9b hash cambiato", l2.Hash != oldHash, l2.Hash);
@@ -140,7 +140,7 @@ public static class AuthoringSelfTest
     }
 
     /// <summary>Test helper: save source -> compile -> save bytes -> register (so it is dispatchable).</summary>
-    internal static void SaveC(string nm, string src)
+    internal static void SaveAndCompile(string nm, string src)
     {
         ToolRegistryStore.Save(nm, src, "d", "ad");
         var a = VeldetixContext.Compiler!.Compile(src, nm);

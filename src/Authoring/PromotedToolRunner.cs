@@ -18,7 +18,7 @@ public static class PromotedToolRunner
             VeldetixContext.Compiler!.RequestApproval("dispatch:" + name);   // user approval required
 
             var loaded = VeldetixContext.DispatchCache!.GetOrLoad(name);     // GetOrLoad throws the "not found" tool error for unknown names
-            res = RhinoUi.Invoke(() => loaded.Invoker.Invoke(), 10000)?.ToString();
+            res = RhinoUi.Invoke(() => loaded.Invoker.Invoke(), RhinoUi.DefaultTimeoutMs)?.ToString();
             success = true;
             return new Dictionary<string, object?> { ["dispatched"] = true, ["name"] = name.ToUpperInvariant(), ["result"] = res };
         }

@@ -111,8 +111,7 @@ public sealed class RoslynCompiler
                 var run = type.GetMethod("Run", BindingFlags.Public | BindingFlags.Static, null, Type.EmptyTypes, null)
                     ?? throw new InvalidOperationException("il tool deve avere 'public static Run()'");
                 // script.eval: single execution — the load context is unloaded after the run, no cache
-                var result = RhinoUi.Invoke(() => InvokeUnwrapped(run));
-                return result?.ToString();
+                return RhinoUi.Invoke(() => InvokeUnwrapped(run))?.ToString();
             }
         }
         finally { alc.Unload(); }
@@ -224,7 +223,7 @@ public static class ToolAliasSync
 /// only the call itself instead of repaying disk-read + assembly-load + reflection lookup
 /// on every invocation.
 ///
-/// This EXTENDS the docet (D14c.6) rather than bypassing it: it is still the validated install
+/// This EXTENDS the docet rather than bypassing it: it is still the validated install
 /// output, recompiled NOTHING — only its *execution* is amortized. Correctness against VERSIONS
 /// rests on the content hash: the entry carries the manifest hash it was built from, so an
 /// `install --replace` that changes the manifest hash makes the cached entry stale and rebuilt.
@@ -288,10 +287,10 @@ public sealed class ToolDispatchCache
         var k = Norm(name);
         while (true)
         {
-            var lazyTask = _cache.GetOrAdd(k, kk => new System.Lazy<LoadedTool>(() => Build(kk)));
+            var lazyEntry = _cache.GetOrAdd(k, kk => new System.Lazy<LoadedTool>(() => Build(kk)));
             LoadedTool? entry;
-            try { entry = lazyTask.Value; }
-            catch { _cache.TryRemove(new KeyValuePair<string, System.Lazy<LoadedTool>>(k, lazyTask)); throw; }
+            try { entry = lazyEntry.Value; }
+            catch { _cache.TryRemove(new KeyValuePair<string, System.Lazy<LoadedTool>>(k, lazyEntry)); throw; }
             // The entry carries the hash it was built from; compare it with the live manifest
             // hash. An empty or missing manifest hash serves the entry as is.
             var liveHash = PromotionManager.Get(k)?.Hash;
@@ -299,7 +298,7 @@ public sealed class ToolDispatchCache
                 return entry;
             // A concurrent install/replace/restore moved the registry while this entry
             // was in flight: discard it and converge on the new content on the retry.
-            _cache.TryRemove(new KeyValuePair<string, System.Lazy<LoadedTool>>(k, lazyTask));
+            _cache.TryRemove(new KeyValuePair<string, System.Lazy<LoadedTool>>(k, lazyEntry));
         }
     }
 

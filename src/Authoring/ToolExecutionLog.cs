@@ -49,7 +49,7 @@ public static class ToolIconStyle
 }
 
 /// <summary>Installs a tool: Roslyn-compiles a C# source, persists source + compiled
-/// bytes + manifest to the tool registry, and optionally tags a partition (design §5.8, R5).
+/// bytes + manifest to the tool registry, and optionally tags a partition (design §5.8).
 /// Gates: escape hatch (HITL via TouchGate) and denied namespaces.</summary>
 public static class ToolInstaller
 {
